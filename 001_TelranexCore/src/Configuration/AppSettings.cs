@@ -1,0 +1,86 @@
+using System.Text.Json.Serialization;
+
+namespace Telranex.Core.Configuration;
+
+/// <summary>What a language pass is for, so each can be switched off on its own.</summary>
+public enum EgressPurpose { Summary, SpeakerNames }
+
+/// <summary>
+/// The user's settings. The JSON names are the snake_case keys of the settings file.
+/// </summary>
+public sealed class AppSettings
+{
+    [JsonPropertyName("recordings_dir")]
+    public string RecordingsDirectory { get; set; } =
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Telranex Data", "Recordings");
+
+    [JsonPropertyName("keep_audio")] public bool KeepAudio { get; set; } = true;
+    [JsonPropertyName("start_at_login")] public bool StartAtLogin { get; set; }
+    [JsonPropertyName("tray_icon")] public bool TrayIcon { get; set; } = true;
+    [JsonPropertyName("taskbar_icon")] public bool TaskbarIcon { get; set; } = true;
+    [JsonPropertyName("analytics")] public bool Analytics { get; set; }
+    [JsonPropertyName("transcript_echo_filter")] public bool TranscriptEchoFilter { get; set; } = true;
+    [JsonPropertyName("transcription")] public TranscriptionSettings Transcription { get; set; } = new();
+    [JsonPropertyName("summary")] public SummarySettings Summary { get; set; } = new();
+    [JsonPropertyName("speaker_names")] public SpeakerNameSettings SpeakerNames { get; set; } = new();
+    [JsonPropertyName("auto_record")] public AutoRecordSettings AutoRecord { get; set; } = new();
+}
+
+public sealed class TranscriptionSettings
+{
+    [JsonPropertyName("enabled")] public bool Enabled { get; set; } = true;
+    /// <summary>The spoken language's code; null lets the recogniser detect it.</summary>
+    [JsonPropertyName("language")] public string? Language { get; set; }
+}
+
+public sealed class SummarySettings
+{
+    [JsonPropertyName("enabled")] public bool Enabled { get; set; } = true;
+    /// <summary>The summary's language code; null writes it in the transcript's language.</summary>
+    [JsonPropertyName("language")] public string? Language { get; set; }
+    /// <summary>Null or blank uses the default template.</summary>
+    [JsonPropertyName("template")] public string? Template { get; set; }
+}
+
+public sealed class SpeakerNameSettings
+{
+    [JsonPropertyName("enabled")] public bool Enabled { get; set; } = true;
+}
+
+/// <summary>Which apps start a recording on their own when they use the microphone.</summary>
+public sealed class AutoRecordSettings
+{
+    /// <summary>The call apps the program knows, each with the executables it runs as.</summary>
+    public static IReadOnlyList<(string Name, IReadOnlyList<string> Executables)> DefaultApps { get; } =
+    [
+        ("Zoom", ["Zoom.exe"]),
+        ("Microsoft Teams", ["ms-teams.exe", "Teams.exe"]),
+        ("Google Chrome", ["chrome.exe"]),
+        ("Microsoft Edge", ["msedge.exe"]),
+        ("Firefox", ["firefox.exe"]),
+        ("Slack", ["slack.exe"]),
+        ("Discord", ["Discord.exe"]),
+        ("Webex", ["CiscoCollabHost.exe"]),
+        ("WhatsApp", ["WhatsApp.exe"]),
+    ];
+
+    public static IReadOnlyList<string> DefaultCallProcesses { get; } =
+        [.. DefaultApps.SelectMany(app => app.Executables)];
+
+    [JsonPropertyName("enabled")] public bool Enabled { get; set; }
+    [JsonPropertyName("call_processes")] public List<string> CallProcesses { get; set; } = [.. DefaultCallProcesses];
+    [JsonPropertyName("ignore_processes")] public List<string> IgnoreProcesses { get; set; } = [];
+
+    /// <summary>
+    /// Moves a process to the call list or to the ignore list; every entry of the same
+    /// normalized name leaves the other list, so the process stays listed either way.
+    /// </summary>
+    public void SetMonitored(string process, bool enabled)
+    {
+        var name = Recording.CallProcessMatcher.Normalize(process);
+        bool Same(string entry) => Recording.CallProcessMatcher.Normalize(entry).Equals(name, StringComparison.OrdinalIgnoreCase);
+        CallProcesses.RemoveAll(Same);
+        IgnoreProcesses.RemoveAll(Same);
+        (enabled ? CallProcesses : IgnoreProcesses).Add(process);
+    }
+}
