@@ -42,7 +42,7 @@ static class RecordingSpeakers
 		Dictionary<string, VoicePrint> prints = voices.ToDictionary(
 			pair => SpeakerLabels.Raw("", pair.Key.ToString(CultureInfo.InvariantCulture)),
 			pair => pair.Value);
-		return AssignLabels(SpeakerTurns.Label(joined, turns, "", 0, nearest: false), prints);
+		return AssignLabels(SpeakerTurns.Label(joined, turns, "", 0, preserveShortVoices: false), prints);
 	}
 
 	/// <summary>A print needs a non-empty, finite, non-silent vector and a positive, finite duration.</summary>
@@ -76,7 +76,7 @@ static class RecordingSpeakers
 		// unchanged.
 		if (block.Turns.Count == 0 || block.Voices.Count == 0) return segments;
 		IReadOnlyList<TranscriptSegment> labelled = SpeakerTurns.Label(segments, block.Turns, "them", offset,
-			nearest: true);
+			preserveShortVoices: true);
 		Dictionary<string, VoicePrint> blockVoices = block.Voices.ToDictionary(
 			pair => SpeakerLabels.Raw("them", pair.Key.ToString(CultureInfo.InvariantCulture)),
 			pair => pair.Value);

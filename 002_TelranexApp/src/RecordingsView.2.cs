@@ -130,7 +130,7 @@ internal sealed partial class RecordingsView : System.Windows.Controls.UserContr
         grid.SelectionChanged += async (_, _) => { if (!rebuildingRows) await ShowSelectedAsync(); };
         // Double-click is ignored during title editing. It only jumps to the transcript once
         // transcription has completed.
-        grid.MouseDoubleClick += (_, _) => { if (titleEdit is not null || Selected is not { } row) return; if (row.Item.Transcript == ProcessingStep.Completed) transcriptTab.IsChecked = true; };
+        grid.MouseDoubleClick += (_, _) => { if (titleEdit is not null || Selected is not { } row) return; if (row.Item.Transcript == ProcessingStep.Done) transcriptTab.IsChecked = true; };
         ScrollViewer.SetHorizontalScrollBarVisibility(grid, ScrollBarVisibility.Disabled);
         empty.SetResourceReference(TextBlock.ForegroundProperty, "TelranexMuted");
         var columns = new Grid { Margin = new Thickness(10, 12, 10, 10), Children = { empty, grid } };

@@ -107,7 +107,7 @@ public sealed class VoiceLibrary(string dataDirectory)
                 // replaced by the new sample rather than averaged with it.
                 var knownVector = index >= 0 ? TryDecode(people[index].Vector) : [];
                 // The saved voice's weight is capped at an hour so a new sample still adapts it.
-                var knownVoice = knownVector.Length == heardVoice.Vector.Length
+                var knownVoice = index >= 0 && knownVector.Length == heardVoice.Vector.Length
                     ? VoicePrint.Average([new VoicePrint(knownVector, Math.Min(people[index].Seconds, 3600)), heardVoice])
                     : VoicePrint.Average([heardVoice]);
                 var updated = new Person(name, Encode(knownVoice.Vector), knownVoice.Seconds, DateTimeOffset.UtcNow);
