@@ -114,15 +114,13 @@ public class RecordingDisplayTests
     }
 
     [Theory]
-    [InlineData(0f, -100)]
-    [InlineData(0.000005f, -100)]
-    [InlineData(1f, 0)]
-    [InlineData(0.1f, -20)]
-    public void FrameDb_is_rms_in_dbfs(float sample, double db)
-        => Assert.Equal(db, SpeechActivity.FrameDb(Enumerable.Repeat(sample, 320).ToArray()), 6);
-
-    [Fact]
-    public void FrameDb_of_an_empty_frame_is_silence() => Assert.Equal(-100, SpeechActivity.FrameDb([]));
+    [InlineData(0f, 0, -100)]
+    [InlineData(0f, 320, -100)]
+    [InlineData(0.000005f, 320, -100)]
+    [InlineData(1f, 320, 0)]
+    [InlineData(0.1f, 320, -20)]
+    public void FrameDb_is_rms_in_dbfs(float sample, int count, double db)
+        => Assert.Equal(db, SpeechActivity.FrameDb(Enumerable.Repeat(sample, count).ToArray()), 6);
 
     [Fact]
     public void Threshold_is_the_quietest_decile_plus_margin_within_bounds()
