@@ -114,6 +114,10 @@ public class SpeakerTests
         Assert.False(SpeakerNameValidator.Accept("low", quote, transcript, speaker, "Marco"));
     }
 
+    [Fact]
+    public void AcceptIdentityNeedsANameOfTwoLetters() =>
+        Assert.False(SpeakerNameValidator.Accept("high", "sono M", "them 1: sono M davvero.", "them 1", "M"));
+
     // ---- Voice regrouping ----
 
     static readonly float[] A = [1, 0, 0], B = [0, 1, 0], C = [0, 0.8f, 0.6f], D = [0.1f, 0, 1];
@@ -181,9 +185,12 @@ public class SpeakerTests
     }
 
     [Fact]
-    public void WhenNothingIsSureEveryKeptGroupIsUnsure()
+    public void APieceIsSureWhenHalfOfItIsItsVoiceAloneElseEveryKeptGroupIsUnsure()
     {
-        var result = Regroup([new(0, 2000, 0), new(2000, 4000, 1), new(4000, 6000, 0)], [A, B, A]);
+        // Overlapping turns of another voice are counted once: 1500 ms shared of 4000 leaves it sure.
+        Assert.Empty(Regroup([new(0, 4000, 0), new(1000, 2500, 1), new(1500, 2500, 1)], [A, B, B]).Unsure!);
+        // 2500 ms shared: nothing is sure, and the kept group is unsure.
+        var result = Regroup([new(0, 4000, 0), new(1000, 3000, 1), new(2000, 3500, 1)], [A, B, B]);
         Assert.All(result.Turns, turn => Assert.Equal(1, turn.Voice));
         Assert.Equal([1], result.Unsure!);
     }
