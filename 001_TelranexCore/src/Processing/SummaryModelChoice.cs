@@ -43,11 +43,11 @@ public sealed record SummaryModelChoice(
 
     /// <summary>
     /// Fixed budget per hour of audio: 15000 tokens read and 1200 written. At 500 read and 20
-    /// written per second that is 30 + 60 = 90 seconds. The negated tests also send NaN and zero
+    /// written per second that is 30 + 60 = 90 seconds. The positive tests also send NaN and zero
     /// rates to infinity.
     /// </summary>
     public static double SecondsForAnHour(double readPerSecond, double writtenPerSecond) =>
-        !(readPerSecond <= 0) && !(writtenPerSecond <= 0) ? 15000 / readPerSecond + 1200 / writtenPerSecond : double.PositiveInfinity;
+        readPerSecond > 0 && writtenPerSecond > 0 ? 15000 / readPerSecond + 1200 / writtenPerSecond : double.PositiveInfinity;
 
     // A stored choice that is missing, unreadable or without a model is no choice.
     public static SummaryModelChoice? Load(string dataDirectory)
