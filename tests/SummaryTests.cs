@@ -115,7 +115,7 @@ public class SummaryTests
     [InlineData("a budget of 1.500 euro", "we spend 1500", true)]
     [InlineData("12 people", "twelve people came", true)]
     [InlineData("twenty one people", "we were 21", true)]
-    [InlineData("quarantotto sedie", "forty eight chairs", true)]
+    [InlineData("48 sedie", "quarantotto sedie", true)]
     [InlineData("ventitré ospiti", "23 guests", true)]
     [InlineData("250 euro", "duecento e rotti", true)]
     [InlineData("meet at 12:03", "nothing numeric", true)]
@@ -209,13 +209,13 @@ public class SummaryTests
         {
             Facts(keyPoints: ["The budget for the new website was approved by the board today"], context: "Part one.",
                 actions: [new("Marco", "send report", "", "00:10", "q")]) with { Labels = first, Takeaway = "First." },
-            Facts(keyPoints: ["The budget for the new website was approved by the board", "Hiring starts in May"], context: " ",
+            Facts(keyPoints: ["The budget for the new website was approved by the board", "Hiring starts in May", "..."], context: " ",
                 actions: [new("Anna", "send report", "", "00:20", "q")]) with { Labels = first with { Context = "Other" }, Takeaway = "Second." },
             Facts(context: "Part three.") with { Takeaway = " " },
         };
         var merged = SummaryExtraction.Merge(parts);
         Assert.Equal("Part one. Part three.", merged.Context);
-        // 9 of 10 distinct words shared is the same point (>= 80%); 2 of 3 is not.
+        // 9 of 10 distinct words shared is the same point (>= 80%); 2 of 3 is not; no words at all is dropped.
         Assert.Equal(["The budget for the new website was approved by the board today", "Hiring starts in May"], merged.KeyPoints);
         Assert.Equal(["Marco", "Anna"], merged.Actions.Select(a => a.Owner));
         Assert.Same(first, merged.Labels);
@@ -286,6 +286,8 @@ public class SummaryTests
         // Lines are 10 characters; the 28-second pause after line 3 is too early, the 26-second one after line 8 counts.
         var text = TimedLines(0, 1, 2, 30, 31, 32, 33, 34, 60, 61, 62, 63);
         Assert.Equal(text[..80], SummaryChunker.Split(text, 100)[0]);
+        // Of two equal pauses the later one wins.
+        Assert.Equal(90, SummaryChunker.Split(TimedLines(0, 1, 2, 3, 4, 5, 6, 7, 27, 47, 48, 49), 100)[0].Length);
         // A pause under 15 seconds leaves the cut at the last line end.
         Assert.Equal(100, SummaryChunker.Split(TimedLines(0, 1, 2, 3, 4, 5, 6, 7, 20, 21, 22), 100)[0].Length);
     }
