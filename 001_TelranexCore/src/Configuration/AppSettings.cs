@@ -19,6 +19,8 @@ public sealed class AppSettings
     [JsonPropertyName("tray_icon")] public bool TrayIcon { get; set; } = true;
     [JsonPropertyName("taskbar_icon")] public bool TaskbarIcon { get; set; } = true;
     [JsonPropertyName("analytics")] public bool Analytics { get; set; }
+    /// <summary>The user's own name, given to the microphone's speaker.</summary>
+    [JsonPropertyName("user_name")] public string? UserName { get; set; }
     [JsonPropertyName("transcript_echo_filter")] public bool TranscriptEchoFilter { get; set; } = true;
     [JsonPropertyName("transcription")] public TranscriptionSettings Transcription { get; set; } = new();
     [JsonPropertyName("summary")] public SummarySettings Summary { get; set; } = new();
