@@ -1,12 +1,12 @@
 using System.IO;
 using System.Windows;
 using System.Windows.Media.Imaging;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.Rendering;
-using PdfSharp.Drawing;
-using Color = MigraDoc.DocumentObjectModel.Color;
-using Font = MigraDoc.DocumentObjectModel.Font;
-using Paragraph = MigraDoc.DocumentObjectModel.Paragraph;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.Rendering;
+using PdfSharpCore.Drawing;
+using Color = MigraDocCore.DocumentObjectModel.Color;
+using Font = MigraDocCore.DocumentObjectModel.Font;
+using Paragraph = MigraDocCore.DocumentObjectModel.Paragraph;
 using WpfDocument = System.Windows.Documents.FlowDocument;
 using Span = System.Windows.Documents.Span;
 using List = System.Windows.Documents.List;
@@ -14,7 +14,7 @@ using WpfSection = System.Windows.Documents.Section;
 using Table = System.Windows.Documents.Table;
 using WpfFontStyles = System.Windows.FontStyles;
 using Paragraphs = System.Windows.Documents.Paragraph;
-using Underline = MigraDoc.DocumentObjectModel.Underline;
+using Underline = MigraDocCore.DocumentObjectModel.Underline;
 
 namespace Telranex.App;
 
@@ -26,7 +26,7 @@ internal static class RecordingPdfExport
     /// </summary>
     private const double Margin = 52, ContentWidth = 491.28, BodySize = 11;
     private const string FontName = "Segoe UI";
-    private static readonly Color Ink = Color.FromRgb(19, 29, 52);
+    private static readonly Color Ink = new Color(19, 29, 52);
     /// <summary>
     /// These colours are for the PDFsharp branding drawn onto the finished pages; MigraDoc layout
     /// uses its own Color type.
@@ -60,8 +60,8 @@ internal static class RecordingPdfExport
     {
         // Layout has to finish first; the branding is drawn on the pages that rendering produced,
         // so it also counts their total.
-        var renderer = new PdfDocumentRenderer { Document = layout }; renderer.RenderDocument();
-        using PdfSharp.Pdf.PdfDocument pdf = renderer.PdfDocument;
+        var renderer = new PdfDocumentRenderer(true) { Document = layout }; renderer.RenderDocument();
+        using PdfSharpCore.Pdf.PdfDocument pdf = renderer.PdfDocument;
         AddBranding(pdf, kind);
         pdf.Save(path);
     }
@@ -69,12 +69,12 @@ internal static class RecordingPdfExport
     private static Document Start(string title, string kind, out Section section)
     {
         var document = new Document { Info = { Title = title, Subject = kind } };
-        MigraDoc.DocumentObjectModel.Style normal = document.Styles["Normal"];
+        MigraDocCore.DocumentObjectModel.Style normal = document.Styles["Normal"];
         normal.Font.Name = FontName; normal.Font.Size = Unit.FromPoint(BodySize); normal.Font.Color = Ink;
         normal.ParagraphFormat.SpaceAfter = Unit.FromPoint(7);
         normal.ParagraphFormat.LineSpacingRule = LineSpacingRule.AtLeast;
         normal.ParagraphFormat.LineSpacing = Unit.FromPoint(15); normal.ParagraphFormat.WidowControl = true;
-        Font link = document.Styles["Hyperlink"].Font; link.Color = Color.FromRgb(43, 47, 224); link.Underline = Underline.Single;
+        Font link = document.Styles["Hyperlink"].Font; link.Color = new Color(43, 47, 224); link.Underline = Underline.Single;
         section = document.AddSection();
         section.PageSetup.PageFormat = PageFormat.A4;
         section.PageSetup.LeftMargin = section.PageSetup.RightMargin = Unit.FromPoint(Margin);
@@ -112,7 +112,7 @@ internal static class RecordingPdfExport
                     }
                     if (paragraph.BorderThickness.Bottom > 0)
                     {
-                        output.Format.Borders.Bottom.Color = Color.FromRgb(224, 229, 239);
+                        output.Format.Borders.Bottom.Color = new Color(224, 229, 239);
                         output.Format.Borders.Bottom.Width = Unit.FromPoint(.75);
                     }
                     AppendInlines(output.Elements, paragraph.Inlines, WordLimit(indent, size)); break;
@@ -209,7 +209,7 @@ internal static class RecordingPdfExport
         if (last < text.Length) target.AddText(text[last..].ReplaceLineEndings("\n"));
     }
 
-    private static void AddBranding(PdfSharp.Pdf.PdfDocument pdf, string kind)
+    private static void AddBranding(PdfSharpCore.Pdf.PdfDocument pdf, string kind)
     {
         using Stream icon = System.Windows.Application.GetResourceStream(new Uri(
             "/Telranex;component/Assets/Telranex.ico", UriKind.Relative)).Stream;
@@ -220,15 +220,15 @@ internal static class RecordingPdfExport
         encoder.Frames.Add(decoder.Frames.MaxBy(frame => frame.PixelWidth)!);
         using var png = new MemoryStream();
         encoder.Save(png); png.Position = 0;
-        using XImage image = XImage.FromStream(png);
-        var headline = new XFont(FontName, 12, XFontStyleEx.Bold);
-        var footerFont = new XFont(FontName, 10, XFontStyleEx.Bold);
+        using XImage image = XImage.FromStream(() => png);
+        var headline = new XFont(FontName, 12, XFontStyle.Bold);
+        var footerFont = new XFont(FontName, 10, XFontStyle.Bold);
         var muted = new XFont(FontName, 9);
-        var ink = new XSolidBrush(XColor.FromArgb(19, 29, 52)), accent = new XSolidBrush(Accent), dim = new XSolidBrush(Muted);
+        XSolidBrush ink = new XSolidBrush(XColor.FromArgb(19, 29, 52)), accent = new XSolidBrush(Accent), dim = new XSolidBrush(Muted);
         var rule = new XPen(Rule, .75);
         for (int n = 0; n < pdf.PageCount; n++)
         {
-            PdfSharp.Pdf.PdfPage page = pdf.Pages[n];
+            PdfSharpCore.Pdf.PdfPage page = pdf.Pages[n];
             using XGraphics canvas = XGraphics.FromPdfPage(page);
             // The header and footer span the same width as the body text on every page.
             double width = page.Width.Point - Margin * 2;

@@ -85,7 +85,7 @@ internal static class RecordingShare {
                 // Preparation reads the live FlowDocument: build it on the UI
                 // thread where it lives, then let the rendering backend
                 // rasterize images and write the file off it.
-                MigraDoc.DocumentObjectModel.Document layout =
+                MigraDocCore.DocumentObjectModel.Document layout =
                     RecordingPdfExport.Prepare(title, kind, content.Document);
                 // Only the prepared layout crosses to the worker; the FlowDocument itself is never
                 // touched off the UI thread.

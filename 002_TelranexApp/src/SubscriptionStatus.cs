@@ -37,3 +37,6 @@ internal sealed class SubscriptionApiException(System.Net.HttpStatusCode? status
     /// </summary>
     public bool IsUnavailable => StatusCode is null or System.Net.HttpStatusCode.RequestTimeout or >= System.Net.HttpStatusCode.InternalServerError;
 }
+
+/// <summary>The subscription's state as the billing service reports it.</summary>
+internal enum SubscriptionState { None, Active, Expired, PastDue, Pending, Suspended, TransferRequired }

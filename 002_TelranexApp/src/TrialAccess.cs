@@ -123,7 +123,7 @@ internal sealed class TrialAccess(string registryPath, string filePath, TimeProv
             if (record != file)
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(filePath)!);
-                AtomicFiles.WriteTextAsync(filePath, Convert.ToBase64String(bytes)).GetAwaiter().GetResult();
+                AtomicFiles.WriteTextAsync(filePath, Convert.ToBase64String(bytes), CancellationToken.None).GetAwaiter().GetResult();
             }
         }
         return new TrialStatus(

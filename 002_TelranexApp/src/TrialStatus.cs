@@ -10,3 +10,7 @@ internal readonly record struct TrialStatus(int DaysRemaining, TrialVerification
     /// </summary>
     public bool CanRun => DaysRemaining > 0 && !VerificationFailed;
 }
+
+/// <summary>Why the trial could not be verified: its stores are unreadable or inconsistent, or
+/// they are busy for now.</summary>
+internal enum TrialVerificationFailure { None, InvalidState, TemporaryAccess }
