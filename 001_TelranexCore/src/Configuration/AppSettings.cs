@@ -22,6 +22,9 @@ public sealed class AppSettings
     /// <summary>The user's own name, given to the microphone's speaker.</summary>
     [JsonPropertyName("user_name")] public string? UserName { get; set; }
     [JsonPropertyName("transcript_echo_filter")] public bool TranscriptEchoFilter { get; set; } = true;
+    /// <summary>The code of the language the program's own text is in: "it" is Italian, anything else English.</summary>
+    [JsonPropertyName("interface_language")] public string? InterfaceLanguage { get; set; }
+    [JsonPropertyName("check_for_updates")] public bool CheckForUpdates { get; set; } = true;
     [JsonPropertyName("transcription")] public TranscriptionSettings Transcription { get; set; } = new();
     [JsonPropertyName("summary")] public SummarySettings Summary { get; set; } = new();
     [JsonPropertyName("speaker_names")] public SpeakerNameSettings SpeakerNames { get; set; } = new();
@@ -72,6 +75,10 @@ public sealed class AutoRecordSettings
     [JsonPropertyName("enabled")] public bool Enabled { get; set; }
     [JsonPropertyName("call_processes")] public List<string> CallProcesses { get; set; } = [.. DefaultCallProcesses];
     [JsonPropertyName("ignore_processes")] public List<string> IgnoreProcesses { get; set; } = [];
+    /// <summary>An automatic recording shorter than this is not kept.</summary>
+    [JsonPropertyName("min_duration_seconds")] public int MinDurationSeconds { get; set; } = 60;
+    /// <summary>An automatic recording stops after this long.</summary>
+    [JsonPropertyName("max_duration_minutes")] public int MaxDurationMinutes { get; set; } = 240;
 
     /// <summary>
     /// Moves a process to the call list or to the ignore list; every entry of the same
