@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.IO;
 using Telranex.Core.Localization;
 using Telranex.Core.Processing;
 

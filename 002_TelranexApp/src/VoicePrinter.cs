@@ -79,6 +79,33 @@ internal static class VoicePrinter
     static ProcessingFailure Failure(string? detail, Exception? inner = null) => new(FailureKind.Operational,
         Localized.T("Recognizing the voices failed: ", "Non è stato possibile riconoscere le voci: ") + detail, inner);
 
+    /// <summary>
+    /// The prints of <paramref name="ranges"/> of the recording, made by <see cref="Main"/> in a
+    /// copy of the program beside the speech runtime, which reports its progress as it goes.
+    /// </summary>
+    internal static async Task<string?[]> PrintsAsync(ModelManager models, string audio, long[][] ranges,
+        CancellationToken token, Action<double>? progress)
+    {
+        var list = Path.Combine(Path.GetTempPath(), "Telranex", $"ranges-{Guid.NewGuid():N}.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(list)!);
+        try
+        {
+            await File.WriteAllTextAsync(list, JsonSerializer.Serialize(ranges), token).ConfigureAwait(false);
+            var start = new System.Diagnostics.ProcessStartInfo(Path.Combine(
+                Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(models.RuntimeDirectory))!, "Telranex.exe"));
+            foreach (var argument in new[] { Argument, models.VoicePrintPath!,
+                ComputeBudget.BatchThreads.ToString(CultureInfo.InvariantCulture), audio, list })
+                start.ArgumentList.Add(argument);
+            string output;
+            try { output = await LocalProcess.RunAsync(start, token, progress).ConfigureAwait(false); }
+            catch (System.ComponentModel.Win32Exception exception) { throw Failure(exception.Message, exception); }
+            var line = output.Split('\n').Select(row => row.Trim()).FirstOrDefault(row => row.StartsWith(Prefix, StringComparison.Ordinal))
+                ?? throw Failure(Localized.T("no answer.", "nessuna risposta."));
+            return JsonSerializer.Deserialize<string?[]>(line[Prefix.Length..]) ?? [];
+        }
+        finally { File.Delete(list); }
+    }
+
     public static int Main(string[] arguments)
     {
         // UTF-8 without a byte-order mark keeps the prefixed line parseable for the parent
