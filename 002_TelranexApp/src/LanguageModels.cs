@@ -22,7 +22,7 @@ public sealed class LanguageModels(ILanguageModel model, Func<AppSettings> setti
         CancellationToken cancellationToken, string? shape = null)
     {
         if (!LanguagePasses.Enabled(purpose, settings()))
-            throw new ProcessingFailure(FailureKind.Operational, purpose == EgressPurpose.Summary
+            throw new ProcessingFailure(FailureKind.Permanent, purpose == EgressPurpose.Summary
                 ? Localized.T("Summaries are turned off in the settings.", "I riassunti sono disattivati nelle impostazioni.")
                 : Localized.T("Speaker naming is turned off in the settings.", "Il riconoscimento dei nomi è disattivato nelle impostazioni."));
         var text = shape is not null && model.AnswersInShape

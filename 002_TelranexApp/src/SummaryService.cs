@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.IO;
 using System.Text.Json;
 using Telranex.Core.Configuration;
 using Telranex.Core.Localization;
