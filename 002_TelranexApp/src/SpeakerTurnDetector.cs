@@ -37,7 +37,10 @@ internal static class SpeakerTurnDetector
         progress?.Invoke(.5);
         var pieces = VoiceRegroup.Pieces(turns, VoicePrinter.MinimumMs, VoicePrinter.MaximumMs, PieceLimit);
         if (!VoicePrinter.Available(models) || pieces.Count == 0)
+        {
+            progress?.Invoke(1);
             return new VoiceRegrouping(turns, new Dictionary<int, VoicePrint>());
+        }
         var prints = await PrintsAsync(models, path, pieces.Select(piece => piece.Range).ToArray(), token,
             progress is null ? null : fraction => progress(.5 + fraction / 2), resident: progress is null).ConfigureAwait(false);
         // Short voices of one block are kept: the voices of a whole call are settled later.
