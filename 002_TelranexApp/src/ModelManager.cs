@@ -62,7 +62,8 @@ public sealed class ModelManager(string runtimeDirectory, string summaryRuntimeD
         foreach (var retired in ModelCatalog.RetiredFiles)
             try { File.Delete(Path.Combine(ModelDirectory, retired)); }
             catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { }
-        DownloadArtifact[] missing = [.. ModelCatalog.Helpers(model).Prepend(ModelCatalog.Models[model])
+        // The model comes last, so a model in place means its helpers came down before it.
+        DownloadArtifact[] missing = [.. ModelCatalog.Helpers(model).Append(ModelCatalog.Models[model])
             .Where(artifact => !File.Exists(Path.Combine(ModelDirectory, artifact.FileName)))];
         if (missing.Length == 0) return;
         var total = missing.Sum(artifact => artifact.Size);
