@@ -1,6 +1,5 @@
 using System.IO;
 using System.Linq;
-using Telranex.Core.Artifacts;
 using Telranex.Core.Configuration;
 using Telranex.Core.Processing;
 using Telranex.Core.Sessions;

@@ -3,7 +3,6 @@ using Telranex.Core.Configuration;
 using Telranex.Core.Processing;
 using Telranex.Core.Services;
 using Telranex.Core.Sessions;
-using Telranex.Core.Storage;
 
 namespace Telranex.App;
 
@@ -115,6 +114,166 @@ sealed partial class LocalTranscriptChunks : IAsyncDisposable
         capture.CaptureStarted -= OnStarted;
         capture.CaptureStopping -= StopAsync;
         await StopAsync().ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// The live loop: while the capture runs, each track's recording is transcribed one block at
+    /// a time, as soon as the block and the context after it are in the file. Each block is heard
+    /// with ContextMs of audio on either side and keeps the words whose centre falls inside it,
+    /// from SharedMs before its start (words said twice across the cut are dropped). Its voices
+    /// are matched to the voices heard so far, and the track's checkpoint is written and
+    /// announced. A block that fails MaximumBlockFailures times is left to the full pass.
+    /// </summary>
+    async Task RunAsync(SessionHandle session, ITranscriptionEngine engine, string? language, bool removeEcho,
+        CancellationToken token)
+    {
+        var directory = session.Directory;
+        var engineKey = CheckpointEngine(engine);
+        Track[] tracks =
+        [
+            new(MicrophoneCache, Path.Combine(directory, SessionAudio.MicrophoneFile), true),
+            new(SystemCache, Path.Combine(directory, SessionAudio.SystemFile), false),
+        ];
+        try
+        {
+            foreach (var track in tracks)
+                track.Checkpoint = await ReadAsync(Path.Combine(directory, track.Cache), engineKey, language,
+                        track.IsMic && removeEcho, track.IsMic, token).ConfigureAwait(false)
+                    ?? EmptyCheckpoint(engine, language ?? "", track.IsMic && removeEcho);
+            var failures = new Dictionary<Track, int>();
+            while (true)
+            {
+                token.ThrowIfCancellationRequested();
+                var advanced = false;
+                foreach (var track in tracks)
+                {
+                    var start = track.Checkpoint.ThroughMs;
+                    if (track.Path is not { } path || WaveMs(path) is not { } available
+                        || available < start + BlockMs + ContextMs) continue;
+                    advanced = true;
+                    try
+                    {
+                        track.Checkpoint = await TranscribeBlockAsync(track, path, engine, start, available, token)
+                            .ConfigureAwait(false);
+                        failures.Remove(track);
+                    }
+                    catch (Exception exception) when (!token.IsCancellationRequested && (SpeakerAnalysisFailed(exception)
+                        || exception is InvalidOperationException))
+                    {
+                        failures[track] = failures.GetValueOrDefault(track) + 1;
+                        if (failures[track] < MaximumBlockFailures) continue;
+                        // The block is given up: the full pass after the recording hears it again.
+                        failures.Remove(track);
+                        track.Checkpoint = track.Checkpoint with
+                        {
+                            ThroughMs = start + BlockMs,
+                            UnverifiedFromMs = track.Checkpoint.UnverifiedFromMs ?? start
+                        };
+                    }
+                    await AtomicFiles.WriteJsonAsync(Path.Combine(directory, track.Cache), track.Checkpoint, token)
+                        .ConfigureAwait(false);
+                    CheckpointCommitted?.Invoke(this, directory);
+                }
+                if (!advanced) await Task.Delay(1000, token).ConfigureAwait(false);
+            }
+        }
+        catch (OperationCanceledException) when (token.IsCancellationRequested) { }
+    }
+
+    async Task<Checkpoint> TranscribeBlockAsync(Track track, string path, ITranscriptionEngine engine, int start,
+        long available, CancellationToken token)
+    {
+        var end = start + BlockMs;
+        var from = Math.Max(0, start - ContextMs);
+        var scratch = Path.Combine(Path.GetTempPath(), $"Telranex-{Guid.NewGuid():N}.wav");
+        try
+        {
+            CopyWave(path, scratch, from, Math.Min(available, end + ContextMs));
+            var audio = track.IsMic ? new SessionAudio(scratch, null, MicrophoneOffsetMs: from)
+                : new SessionAudio(null, scratch, SystemOffsetMs: from);
+            // The block on the scratch file's clock, opening SharedMs early after the first block.
+            var keep = new SpeechRange(start - from - (start > 0 ? SharedMs : 0), end - from);
+            var document = engine is LocalTranscriptionEngine local
+                ? await local.TranscribeBlockAsync(audio, token, keep).ConfigureAwait(false)
+                : await engine.TranscribeAsync(audio, token).ConfigureAwait(false);
+            IReadOnlyList<TranscriptSegment> segments = WithoutRepeats(track.Checkpoint.Segments,
+                [.. document.Segments.Where(segment => segment.StartMs < end)]);
+            if (engine is IRecordingSpeakerEngine speakers && track.Checkpoint.Speakers is { } heard
+                && await speakers.AnalyzeSpeakersAsync(audio, keep, segments, token).ConfigureAwait(false) is { } block)
+                segments = RecordingSpeakers.Attribute(segments, block, track.IsMic, from, heard.Voices);
+            return track.Checkpoint with { ThroughMs = end, Segments = [.. track.Checkpoint.Segments, .. segments] };
+        }
+        finally { DeleteScratch(scratch); }
+    }
+
+    /// <summary>The block's segments without the words at their start that the block before already holds.</summary>
+    static IReadOnlyList<TranscriptSegment> WithoutRepeats(IReadOnlyList<TranscriptSegment> earlier,
+        IReadOnlyList<TranscriptSegment> next)
+    {
+        TimedWord[] heard = [.. earlier.TakeLast(3).SelectMany(segment => segment.Words ?? [])];
+        TimedWord[] words = [.. next.SelectMany(segment => segment.Words ?? [])];
+        var skip = words.Length - LocalCliWords.WithoutRepeatedStart(heard, words).Count;
+        var kept = new List<TranscriptSegment>();
+        foreach (var segment in next)
+        {
+            var count = segment.Words?.Length ?? 0;
+            if (skip >= count && count > 0) { skip -= count; continue; }
+            kept.Add(skip > 0 ? TranscriptSegment.FromWords(segment.Words![skip..], segment.Speaker) : segment);
+            skip = 0;
+        }
+        return kept;
+    }
+
+    /// <summary>How much audio a growing WAV file holds so far, in ms; null while it can't be read.</summary>
+    static long? WaveMs(string path)
+    {
+        try
+        {
+            using var reader = new NAudio.Wave.WaveFileReader(new FileStream(path, FileMode.Open, FileAccess.Read,
+                FileShare.ReadWrite | FileShare.Delete));
+            return (long)reader.TotalTime.TotalMilliseconds;
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or FormatException
+            or InvalidDataException or ArgumentException) { return null; }
+    }
+
+    /// <summary>Copies the audio from fromMs to toMs of a growing WAV file into a WAV file of its own.</summary>
+    static void CopyWave(string source, string target, long fromMs, long toMs)
+    {
+        using var reader = new NAudio.Wave.WaveFileReader(new FileStream(source, FileMode.Open, FileAccess.Read,
+            FileShare.ReadWrite | FileShare.Delete));
+        var format = reader.WaveFormat;
+        long Bytes(long ms) => Math.Min(reader.Length, ms * format.AverageBytesPerSecond / 1000 / format.BlockAlign * format.BlockAlign);
+        reader.Position = Bytes(fromMs);
+        var remaining = Bytes(toMs) - reader.Position;
+        using var writer = new NAudio.Wave.WaveFileWriter(target, format);
+        var buffer = new byte[format.AverageBytesPerSecond];
+        int read;
+        while (remaining > 0 && (read = reader.Read(buffer, 0, (int)Math.Min(buffer.Length, remaining))) > 0)
+        {
+            writer.Write(buffer, 0, read);
+            remaining -= read;
+        }
+    }
+
+    /// <summary>
+    /// A track's checkpoint, when it was written by the same engine for the same language (and,
+    /// for the microphone, the same echo setting); null when it is missing, unreadable or stale.
+    /// </summary>
+    static async Task<Checkpoint?> ReadAsync(string path, string engineKey, string? language, bool removeEcho,
+        bool isMic, CancellationToken token)
+    {
+        if (!File.Exists(path)) return null;
+        try
+        {
+            await using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+            var checkpoint = await System.Text.Json.JsonSerializer.DeserializeAsync<Checkpoint>(stream, AtomicFiles.JsonOptions, token)
+                .ConfigureAwait(false);
+            return checkpoint is not null && checkpoint.Engine == engineKey && checkpoint.Language == (language ?? "")
+                && (!isMic || (checkpoint.RemoveEcho ?? false) == removeEcho) ? checkpoint : null;
+        }
+        catch (Exception exception) when (exception is System.Text.Json.JsonException or IOException
+            or UnauthorizedAccessException) { return null; }
     }
 
     sealed record Checkpoint(

@@ -20,7 +20,9 @@ public static class SessionInventory
         [property: JsonPropertyName("speaker_names")] ProcessingStep? SpeakerNames = null,
         [property: JsonPropertyName("problem")] string? Problem = null,
         [property: JsonPropertyName("summary_problem")] string? SummaryProblem = null,
-        [property: JsonPropertyName("duration_seconds")] double? DurationSeconds = null);
+        [property: JsonPropertyName("duration_seconds")] double? DurationSeconds = null,
+        [property: JsonPropertyName("microphone_offset_ms")] int MicrophoneOffsetMs = 0,
+        [property: JsonPropertyName("system_offset_ms")] int SystemOffsetMs = 0);
 
     public const string InfoFile = "session.json";
 
@@ -33,7 +35,7 @@ public static class SessionInventory
     public static bool IsSession(string directory)
     {
         if (!Directory.Exists(directory)) return false;
-        return new[] { InfoFile, "transcript.json", "transcript.md", "audio.m4a" }
+        return new[] { InfoFile, "transcript.json", "transcript.md", "audio.m4a", SessionAudio.MicrophoneFile, SessionAudio.SystemFile }
                    .Any(name => File.Exists(Path.Combine(directory, name)))
                || Directory.EnumerateFiles(directory, "source.*").Any();
     }
@@ -101,7 +103,8 @@ public static class SessionInventory
             Problem: info.Problem,
             SummaryProblem: info.SummaryProblem,
             Engine: document?.Engine,
-            HasAudio: has("audio.m4a") || Directory.EnumerateFiles(directory, "source.*").Any(),
+            HasAudio: has("audio.m4a") || has(SessionAudio.MicrophoneFile) || has(SessionAudio.SystemFile)
+                      || Directory.EnumerateFiles(directory, "source.*").Any(),
             IsImported: info.IsImported,
             IsReplacingTranscript: transcript == ProcessingStep.Replacing,
             HasUnassignedCallTurns: unassigned,

@@ -66,6 +66,16 @@ public sealed record ProcessingStatus(
 /// </summary>
 public sealed record SessionAudio(string? Microphone, string? System, int MicrophoneOffsetMs = 0, int SystemOffsetMs = 0)
 {
+    /// <summary>The files a recording captures into, in its meeting folder.</summary>
+    public const string MicrophoneFile = "microphone.wav", SystemFile = "system.wav";
+
+    /// <summary>The recorded tracks of a meeting folder that are there, with their offsets.</summary>
+    public static SessionAudio Recorded(string directory, int microphoneOffsetMs, int systemOffsetMs)
+    {
+        string? Existing(string name) => Path.Combine(directory, name) is var path && File.Exists(path) ? path : null;
+        return new SessionAudio(Existing(MicrophoneFile), Existing(SystemFile), microphoneOffsetMs, systemOffsetMs);
+    }
+
     public bool BothSides => Microphone is not null && System is not null;
 
     /// <summary>The single track with its side label: "me" for the microphone, "them" for the rest.</summary>

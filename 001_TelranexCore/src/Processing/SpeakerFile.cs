@@ -112,7 +112,7 @@ public static class SpeakerFile
         return speakers.LastWriteTimeUtc.Ticks.ToString(System.Globalization.CultureInfo.InvariantCulture);
     }
 
-    internal static async Task<TranscriptDocument?> ReadTranscriptAsync(string directory, CancellationToken cancellationToken)
+    public static async Task<TranscriptDocument?> ReadTranscriptAsync(string directory, CancellationToken cancellationToken)
     {
         var path = Path.Combine(directory, "transcript.json");
         if (!File.Exists(path)) return null;
