@@ -17,6 +17,7 @@ using Velopack;
 using Telranex.Core.Configuration;
 using Telranex.Core.Recording;
 using Telranex.Core.Localization;
+using Telranex.Core.Output;
 using Telranex.Core.Models;
 using Telranex.Core.Sessions;
 using Telranex.Core.Transcription;

@@ -154,7 +154,7 @@ internal sealed class MonitoredApps : Controls.StackPanel
         {
             try
             {
-                using var icon = Icon.ExtractAssociatedIcon(path);
+                using var icon = System.Drawing.Icon.ExtractAssociatedIcon(path);
                 if (icon is not null)
                     return IconImage(icon);
             }
@@ -168,7 +168,7 @@ internal sealed class MonitoredApps : Controls.StackPanel
         return IconImage(SystemIcons.Application);
     }
 
-    private static BitmapSource IconImage(Icon icon) => Imaging.CreateBitmapSourceFromHIcon(
+    private static BitmapSource IconImage(System.Drawing.Icon icon) => Imaging.CreateBitmapSourceFromHIcon(
         icon.Handle, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
 
     private void Add()

@@ -40,7 +40,7 @@ internal sealed class SettingsView : UserControl, IDisposable
     public SettingsView(TelranexRuntime runtime, SubscriptionAccess? billingAccess = null)
     {
         this.runtime = runtime;
-        form = new SetupForm(runtime, summaries: false, whatsNew: false);
+        form = new SetupForm(runtime, showsConfigProblems: false, inWizard: false);
         form.Release();
         // A compact settings page has no place for analytics, which the switch above it already controls.
         advanced = new AdvancedSettings(runtime, entry => entry.Path != "analytics");
@@ -360,8 +360,8 @@ internal sealed class SettingsView : UserControl, IDisposable
         missingBanner.Visibility = missing.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
         if (missing.Count > 0)
         {
-            missingText.Text = Localized.T("Still missing: ", "Manca ancora: ") + string.Join(", ", missing.Select(part => part.Name)) + ".";
-            string page = missing[0].Page;
+            missingText.Text = Localized.T("Still missing: ", "Manca ancora: ") + string.Join(", ", missing.Select(part => part.What)) + ".";
+            string page = missing[0].Needs;
             missingAction.Content = Localized.T("Fix", "Sistema");
             // Removing before adding keeps exactly one handler attached, however often the
             // problems are shown again.
@@ -372,7 +372,7 @@ internal sealed class SettingsView : UserControl, IDisposable
             missingAction.Tag = page;
         }
 
-        var attention = missing.Select(part => part.Page).ToHashSet();
+        var attention = missing.Select(part => part.Needs).ToHashSet();
         foreach (ListBoxItem item in nav.Items.OfType<ListBoxItem>())
             if (item.Content is DockPanel line && line.Children[0] is FrameworkElement alert) alert.Visibility = attention.Contains((string)item.Tag) ? Visibility.Visible : Visibility.Collapsed;
     }

@@ -175,7 +175,7 @@ sealed class SetupForm {
       : Ui.Box(RecordingsFolderRow, KeepAudioRow)));
 
     if (!inWizard) {
-      summaryModel = ModelBox(ModelCatalog.SummaryModel, Localized.T(
+      summaryModel = ModelBox(ModelCatalog.Summary, Localized.T(
         "Meeting content stays on this computer.", "Il contenuto delle riunioni resta su questo computer."));
 
       SummariesSection = Ui.Group(10,
@@ -416,8 +416,8 @@ sealed class SetupForm {
   void OnDownloadProgress(object sender, DownloadProgress progress) {
     view.Dispatcher.InvokeAsync(() => {
       // Any progress from a summary model part is shown on the one summary model box, whose key is
-      // ModelCatalog.SummaryModel.
-      var model = ModelCatalog.IsSummaryModel(progress.Model) ? ModelCatalog.SummaryModel : progress.Model;
+      // ModelCatalog.Summary.
+      var model = ModelCatalog.IsSummaryModel(progress.Model) ? ModelCatalog.Summary : progress.Model;
       // A model with no box here, such as any model on the wizard, where ModelBox is never called,
       // gets no update.
       if (!modelControls.ContainsKey(model)) return;

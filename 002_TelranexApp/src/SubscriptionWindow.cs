@@ -27,7 +27,7 @@ internal sealed class SubscriptionWindow : Window
         // Stays false unless the view reports an unlock, so any other close resolves Completion
         // with false.
         var granted = false;
-        var view = new SubscriptionView(access, status, onUnlocked: () =>
+        var view = new SubscriptionView(access, status, unlock: () =>
         {
             granted = true;
             Close();
