@@ -30,13 +30,7 @@ internal sealed class CloseConfirmation : Grid
         message = Ui.Detail("");
         message.Margin = new Thickness(0, 6, 0, 0);
         cancelButton = Ui.Styled(Localized.T("Cancel", "Annulla"), "QuietButton", cancel);
-        quitButton = Ui.Styled(Localized.T("Quit", "Esci"), "AccentButton", async () =>
-        {
-            // Both buttons wait while quitting, so a second click can't start it again.
-            quitButton.IsEnabled = cancelButton.IsEnabled = false;
-            try { await quit(); }
-            finally { quitButton.IsEnabled = cancelButton.IsEnabled = true; }
-        });
+        quitButton = Ui.Styled(Localized.T("Quit", "Esci"), "AccentButton", () => _ = QuitAsync(quit));
         quitButton.Margin = new Thickness(8, 0, 0, 0);
         PreviewKeyDown += (_, args) =>
         {
@@ -63,6 +57,14 @@ internal sealed class CloseConfirmation : Grid
     }
 
     internal bool IsOpen => Visibility == Visibility.Visible;
+
+    private async Task QuitAsync(Func<Task> quit)
+    {
+        // Both buttons wait while quitting, so a second click can't start it again.
+        quitButton.IsEnabled = cancelButton.IsEnabled = false;
+        try { await quit(); }
+        finally { quitButton.IsEnabled = cancelButton.IsEnabled = true; }
+    }
 
     internal void Show(bool recording)
     {

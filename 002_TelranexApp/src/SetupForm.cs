@@ -2,6 +2,8 @@ using Telranex.Core.Configuration;
 using Telranex.Core.Localization;
 using Telranex.Core.Processing;
 
+using System.IO;
+using System.Net.Http;
 using System.Text.Json.Nodes;
 using System.Windows;
 using System.Windows.Automation;

@@ -217,7 +217,7 @@ internal sealed class TranscriptTurnsView : ListBox
                 matches.Add((turn, start));
             }
             // No match clears what an earlier search highlighted.
-            turn.SetSearchMatches(offsets.Count == 0 ? null : offsets, query.Length);
+            turn.SetSearchMatches(offsets.Count == 0 ? null! : offsets, query.Length);
         }
         return matches.Count;
     }
@@ -280,7 +280,7 @@ internal sealed class TranscriptTurnsView : ListBox
     {
         // The edited turn's highlights no longer fit its words; the matches are found again on the
         // next search.
-        if (SelectedItem is TranscriptTurn turn) turn.SetSearchMatches(null, 0);
+        if (SelectedItem is TranscriptTurn turn) turn.SetSearchMatches(null!, 0);
         searchStale = true;
         Edited?.Invoke();
     }
