@@ -26,17 +26,8 @@ public sealed class LanguageModelTests : IAsyncLifetime
 
     public Task InitializeAsync()
     {
-        models = new ModelManager(Path.Combine(root, "runtime"), Path.Combine(root, "summary"), Path.Combine(root, "data", "models"));
-        Directory.CreateDirectory(models.SummaryRuntimeDirectory);
-        Directory.CreateDirectory(models.ModelDirectory);
-        // The stand-in server, started where the model starts llama-server.exe.
-        var build = new DirectoryInfo(AppContext.BaseDirectory);
-        var repository = build;
-        while (!File.Exists(Path.Combine(repository.FullName, "Telranex.sln"))) repository = repository.Parent!;
-        var server = Path.Combine(repository.FullName, "stubs", "llama-server", "bin", build.Parent!.Name, "net10.0", "llama-server.dll");
-        File.WriteAllText(models.SummaryServerPath, $"#!/bin/sh\nexec dotnet \"{server}\" \"$@\"\n");
-        File.SetUnixFileMode(models.SummaryServerPath, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-        File.WriteAllText(models.ModelPath("qwen3.5-4b"), "weights");
+        models = StandIns.Models(root);
+        StandIns.InstallSummary(models);
         local = new LocalSummaryModel(models);
         return Task.CompletedTask;
     }

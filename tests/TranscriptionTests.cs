@@ -13,38 +13,14 @@ public sealed class TranscriptionTests : IDisposable
     private readonly string root = Directory.CreateTempSubdirectory("telranex-transcription-").FullName;
     private readonly ModelManager models;
 
-    public TranscriptionTests()
-    {
-        models = new ModelManager(Path.Combine(root, "runtime"), Path.Combine(root, "summary"), Path.Combine(root, "Models"));
-        Directory.CreateDirectory(models.RuntimeDirectory);
-        Directory.CreateDirectory(models.ModelDirectory);
-    }
+    public TranscriptionTests() => models = StandIns.Models(root);
 
     public void Dispose() => Directory.Delete(root, recursive: true);
 
-    /// <summary>A 16-bit WAV with a sine burst (start s, end s, Hz) per entry; each channel at its own amplitude.</summary>
-    private string Wav(string name, int rate, double seconds, (double From, double To, double Hz)[] bursts, params float[] amplitudes)
-    {
-        var path = Path.Combine(root, name);
-        using var writer = new WaveFileWriter(path, new WaveFormat(rate, 16, amplitudes.Length));
-        for (var index = 0; index < (int)(seconds * rate); index++)
-        {
-            var time = (double)index / rate;
-            var sound = bursts.Where(burst => time >= burst.From && time < burst.To)
-                .Sum(burst => Math.Sin(2 * Math.PI * burst.Hz * time));
-            foreach (var amplitude in amplitudes) writer.WriteSample((float)(sound * amplitude));
-        }
-        return path;
-    }
+    private string Wav(string name, int rate, double seconds, (double From, double To, double Hz)[] bursts, params float[] amplitudes) =>
+        StandIns.Wav(Path.Combine(root, name), rate, seconds, bursts, amplitudes);
 
-    /// <summary>The stand-in CLI from stubs/, put where the engine looks for transcribe-cli.exe, and a model file.</summary>
-    private void InstallStandIn()
-    {
-        var directory = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(directory.FullName, "stubs", "transcribe-cli"))) directory = directory.Parent!;
-        File.CreateSymbolicLink(models.CliPath, Path.Combine(directory.FullName, "stubs", "transcribe-cli"));
-        File.WriteAllText(models.ModelPath(ModelCatalog.Parakeet), "weights");
-    }
+    private void InstallStandIn() => StandIns.InstallSpeech(models);
 
     [Fact]
     public async Task EngineTurnsARecordingIntoTimedSegmentsThroughTheCli()

@@ -1,0 +1,156 @@
+using Telranex.App;
+using Telranex.Core.Configuration;
+using Telranex.Core.Processing;
+using Telranex.Core.Services;
+using Telranex.Core.Sessions;
+using Xunit;
+
+namespace Telranex.Tests;
+
+public sealed class ProcessingTests : IAsyncLifetime
+{
+    private readonly string root = Directory.CreateTempSubdirectory("telranex-processing-").FullName;
+    private readonly AppSettings settings = new() { UserName = "Ann" };
+    private ModelManager models = null!;
+    private LocalSummaryModel summaryModel = null!;
+
+    public Task InitializeAsync()
+    {
+        models = StandIns.Models(root);
+        summaryModel = new LocalSummaryModel(models);
+        settings.RecordingsDirectory = Path.Combine(root, "Recordings");
+        return Task.CompletedTask;
+    }
+
+    public async Task DisposeAsync()
+    {
+        await summaryModel.DisposeAsync();
+        Directory.Delete(root, recursive: true);
+    }
+
+    private ProcessingCoordinator Coordinator(LocalTranscriptChunks? chunks = null)
+    {
+        var language = new LanguageModels(summaryModel, () => settings);
+        return new ProcessingCoordinator(() => settings, current => new LocalTranscriptionEngine(models, current.Transcription.Language ?? ""),
+            new SummaryService(language, () => settings), language, new VoiceLibrary(Path.Combine(root, "data")), chunks);
+    }
+
+    /// <summary>A stopped recording: the user's microphone and the call's sound, as the recorder leaves them.</summary>
+    private async Task<string> RecordingAsync(double seconds = 8)
+    {
+        var directory = Path.Combine(settings.RecordingsDirectory, "2026-12-14 10-00-00");
+        Directory.CreateDirectory(directory);
+        StandIns.Wav(Path.Combine(directory, SessionAudio.MicrophoneFile), 16000, seconds, [(1.0, 1.6, 440), (seconds - 2, seconds - 1.4, 300)], .3f);
+        StandIns.Wav(Path.Combine(directory, SessionAudio.SystemFile), 16000, seconds, [(3.0, 3.8, 880)], .3f);
+        await SessionInventory.WriteInfoAsync(directory, new SessionInventory.Info(StartedAt: DateTimeOffset.Now), default);
+        return directory;
+    }
+
+    [Fact]
+    public async Task StoppedRecordingEndsWithTranscriptNamesSummaryAndTitle()
+    {
+        StandIns.InstallSpeech(models);
+        StandIns.InstallSummary(models);
+        var directory = await RecordingAsync();
+        await using var coordinator = Coordinator();
+        var stages = new List<string>();
+        coordinator.Changed += (_, changed) => { if (coordinator.StatusFor(changed)?.Stage is { } stage && !stages.Contains(stage)) lock (stages) stages.Add(stage); };
+
+        coordinator.Enqueue(directory);
+        await coordinator.IdleAsync();
+
+        Assert.Equal(["queued", "preparing", "transcribing", "transcript-ready", "naming-speakers", "summary", "choosing-title"], stages);
+        var item = Assert.Single(await new SessionStore(settings.RecordingsDirectory).LoadSessionsAsync());
+        Assert.Equal((ProcessingStep.Done, ProcessingStep.Done, ProcessingStep.Done, true),
+            (item.Transcript, item.SpeakerNames, item.Summary, item.HasGeneratedTitle));
+        var markdown = File.ReadAllText(Path.Combine(directory, "transcript.md"));
+        Assert.StartsWith("# " + item.Title + "\n", markdown);
+        Assert.Contains("**[0:01] Ann:** tone440", markdown);
+        Assert.Contains("**[0:03] Other side:** tone880", markdown);
+        Assert.Equal("account", (await SpeakerFile.ReadAsync(directory)).Sources["me"]);
+        Assert.Contains("[0:01]", File.ReadAllText(Path.Combine(directory, "summary.md")));
+    }
+
+    [Fact]
+    public async Task FailingStagesLeaveTheirProblemAndStep()
+    {
+        var directory = await RecordingAsync();
+        await using (var coordinator = Coordinator())
+        {
+            coordinator.Enqueue(directory);
+            await coordinator.IdleAsync();
+        }
+        var failed = await SessionInventory.ItemAsync(directory, default);
+        Assert.Equal((ProcessingStep.Failed, ProcessingStep.Waiting, MeetingNeed.Failed), (failed.Transcript, failed.Summary, MeetingStatus.Need(failed)));
+        Assert.False(string.IsNullOrEmpty(failed.Problem));
+
+        // With the engine back but no summary model, the transcript is written and the summary fails.
+        StandIns.InstallSpeech(models);
+        await using (var coordinator = Coordinator())
+        {
+            coordinator.Enqueue(directory);
+            await coordinator.IdleAsync();
+        }
+        var item = await SessionInventory.ItemAsync(directory, default);
+        Assert.Equal((ProcessingStep.Done, ProcessingStep.Failed, null), (item.Transcript, item.Summary, item.Problem));
+        Assert.Equal(summaryModel.ReadinessProblem, item.SummaryProblem);
+    }
+
+    [Fact]
+    public async Task SummariesOffLeaveTheSummarySkipped()
+    {
+        StandIns.InstallSpeech(models);
+        settings.Summary.Enabled = false;
+        var directory = await RecordingAsync();
+        await using var coordinator = Coordinator();
+
+        coordinator.Enqueue(directory);
+        await coordinator.IdleAsync();
+
+        var item = await SessionInventory.ItemAsync(directory, default);
+        Assert.Equal((ProcessingStep.Done, ProcessingStep.Skipped, false), (item.Transcript, item.Summary, item.HasGeneratedTitle));
+        Assert.False(File.Exists(Path.Combine(directory, "summary.md")));
+    }
+
+    [Fact]
+    public async Task LiveCheckpointsAreReusedByTheFullPass()
+    {
+        StandIns.InstallSpeech(models);
+        settings.Summary.Enabled = false;
+        var directory = await RecordingAsync(seconds: 65);
+        var capture = new Capture(new SessionHandle(directory));
+        await using var chunks = new LocalTranscriptChunks(capture, () => settings, current => new LocalTranscriptionEngine(models, ""));
+        var committed = new TaskCompletionSource();
+        var tracks = 0;
+        chunks.CheckpointCommitted += (_, _) => { if (Interlocked.Increment(ref tracks) == 2) committed.TrySetResult(); };
+
+        await chunks.RefreshAsync();
+        await committed.Task.WaitAsync(TimeSpan.FromMinutes(2));
+        await capture.StopAsync();
+        var draft = await chunks.ReadDraftAsync(directory);
+
+        Assert.Equal(["tone440", "tone880"], draft!.Document.Segments.Select(segment => segment.Text));
+        // The recognizer is gone: the full pass can only finish from the checkpoints.
+        File.Delete(models.CliPath);
+        await using var coordinator = Coordinator(chunks);
+        coordinator.Enqueue(directory);
+        await coordinator.IdleAsync();
+        Assert.Equal(ProcessingStep.Done, (await SessionInventory.ItemAsync(directory, default)).Transcript);
+        Assert.Contains("tone880", File.ReadAllText(Path.Combine(directory, "transcript.md")));
+    }
+
+    private sealed class Capture(SessionHandle session) : IRecordingAudioSource
+    {
+        public event EventHandler? CaptureStarted;
+        public event Func<Task>? CaptureStopping;
+        public bool IsRunning { get; private set; } = true;
+        public SessionHandle? Session => IsRunning ? session : null;
+
+        public async Task StopAsync()
+        {
+            await (CaptureStopping?.Invoke() ?? Task.CompletedTask);
+            IsRunning = false;
+            CaptureStarted?.Invoke(this, EventArgs.Empty);
+        }
+    }
+}
