@@ -54,12 +54,17 @@ public sealed class ProcessingTests : IAsyncLifetime
         var directory = await RecordingAsync();
         await using var coordinator = Coordinator();
         var stages = new List<string>();
-        coordinator.Changed += (_, changed) => { if (coordinator.StatusFor(changed)?.Stage is { } stage && !stages.Contains(stage)) lock (stages) stages.Add(stage); };
+        coordinator.Changed += (_, changed) =>
+        {
+            lock (stages) if (coordinator.StatusFor(changed)?.Stage is { } stage && !stages.Contains(stage)) stages.Add(stage);
+        };
 
         coordinator.Enqueue(directory);
         await coordinator.IdleAsync();
 
-        Assert.Equal(["queued", "preparing", "transcribing", "transcript-ready", "naming-speakers", "summary", "choosing-title"], stages);
+        // "queued" is reported on the caller's thread, and the worker may already have moved on.
+        Assert.Equal(["preparing", "transcribing", "transcript-ready", "naming-speakers", "summary", "choosing-title"],
+            stages.Where(stage => stage != "queued"));
         var item = Assert.Single(await new SessionStore(settings.RecordingsDirectory).LoadSessionsAsync());
         Assert.Equal((ProcessingStep.Done, ProcessingStep.Done, ProcessingStep.Done, true),
             (item.Transcript, item.SpeakerNames, item.Summary, item.HasGeneratedTitle));
