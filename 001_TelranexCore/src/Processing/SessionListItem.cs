@@ -66,6 +66,16 @@ public sealed record ProcessingStatus(
 /// </summary>
 public sealed record SessionAudio(string? Microphone, string? System, int MicrophoneOffsetMs = 0, int SystemOffsetMs = 0)
 {
+    /// <summary>The files a recording captures into, in the meeting folder.</summary>
+    public const string MicrophoneFile = "microphone.wav", SystemFile = "system.wav";
+
+    /// <summary>The audio a recording left in <paramref name="directory"/>: each of its two files that exists.</summary>
+    public static SessionAudio Recorded(string directory, int microphoneOffsetMs, int systemOffsetMs)
+    {
+        string? Existing(string name) => File.Exists(Path.Combine(directory, name)) ? Path.Combine(directory, name) : null;
+        return new(Existing(MicrophoneFile), Existing(SystemFile), microphoneOffsetMs, systemOffsetMs);
+    }
+
     public bool BothSides => Microphone is not null && System is not null;
 
     /// <summary>The single track with its side label: "me" for the microphone, "them" for the rest.</summary>
