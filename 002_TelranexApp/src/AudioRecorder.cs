@@ -144,6 +144,8 @@ internal sealed class AudioRecorder : IRecorder
             {
                 track.Writer = new WaveFileWriter(track.Path, format);
                 track.OffsetMs = (int)clock.ElapsedMilliseconds;
+                // Flushed at once, so a live reader finds the header whole.
+                track.Writer.Flush();
             }
             else FillGap(track, data.Length * 1000L / format.AverageBytesPerSecond);
             track.Writer.Write(data);
