@@ -87,6 +87,7 @@ internal sealed class AudioRecorder : IRecorder
         flusher?.Dispose();
         flusher = null;
         IsRunning = false;
+        lock (gate) clock.Stop();
         microphone.Capture.StopRecording();
         system.Capture.StopRecording();
         try
