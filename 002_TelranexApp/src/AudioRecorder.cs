@@ -87,6 +87,7 @@ internal sealed class AudioRecorder : IRecorder
         flusher?.Dispose();
         flusher = null;
         IsRunning = false;
+        lock (gate) clock.Stop();
         microphone.Capture.StopRecording();
         system.Capture.StopRecording();
         try
@@ -144,6 +145,8 @@ internal sealed class AudioRecorder : IRecorder
             {
                 track.Writer = new WaveFileWriter(track.Path, format);
                 track.OffsetMs = (int)clock.ElapsedMilliseconds;
+                // Flushed at once, so a live reader finds the header whole.
+                track.Writer.Flush();
             }
             else FillGap(track, data.Length * 1000L / format.AverageBytesPerSecond);
             track.Writer.Write(data);
