@@ -1,0 +1,347 @@
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using System.Text.Json.Nodes;
+using Telranex.Core.Configuration;
+using Telranex.Core.Localization;
+using Telranex.Core.Output;
+using Telranex.Core.Processing;
+using Telranex.Core.Recording;
+using Telranex.Core.Sessions;
+using Telranex.Core.Settings;
+using Velopack;
+
+namespace Telranex.App;
+
+/// <summary>
+/// The program's backend, one for the whole run: the settings, the recorder and auto-record,
+/// the meetings and their processing, the models, updates and notifications. It holds no window
+/// of its own, so it runs wherever the recorder it is given runs.
+/// </summary>
+public sealed class TelranexRuntime : IAsyncDisposable
+{
+    /// <summary>Where the program keeps its own data: %LOCALAPPDATA%\Telranex Data.</summary>
+    public static string DefaultDataDirectory =>
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Telranex Data");
+
+    public static string DisplayVersion { get; } =
+        typeof(TelranexRuntime).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion.Split('+')[0]
+        ?? typeof(TelranexRuntime).Assembly.GetName().Version?.ToString(3) ?? "0.0.0";
+
+    /// <summary>Installed from the Microsoft Store, which updates the program itself.</summary>
+    public static bool StoreDistribution { get; } =
+        AppContext.BaseDirectory.Contains(Path.DirectorySeparatorChar + "WindowsApps" + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
+
+    readonly SettingsFile settingsFile;
+    readonly IRecorder recorder;
+    readonly ModelManager models;
+    readonly LocalSummaryModel summaryModel;
+    readonly LocalTranscriptChunks chunks;
+    readonly ProcessingCoordinator coordinator;
+    readonly AutoRecordWatcher autoRecord;
+    readonly ConcurrentDictionary<string, DownloadProgress> downloads = new();
+    readonly SemaphoreSlim recording = new(1, 1);
+    readonly Timer updates;
+    readonly HashSet<string> announcedUpdates = [];
+    SessionStore? repository;
+
+    public string DataDirectory { get; }
+    public string ConfigPath => settingsFile.Path;
+    public RecordingState State { get; private set; } = RecordingState.Ready;
+
+    public event EventHandler<RecordingState>? StateChanged;
+    public event EventHandler? SessionsChanged;
+    public event Action<string, string>? SessionMoved;
+    /// <summary>Raised with a meeting's folder when its live transcript has grown.</summary>
+    public event EventHandler<string>? TranscriptDraftChanged;
+    public event EventHandler<DownloadProgress>? DownloadProgressChanged;
+    public event EventHandler? SettingsChanged;
+    public event EventHandler<UpdateInfo>? UpdateAvailable;
+    /// <summary>A notification to show the user; the tray icon shows it.</summary>
+    public event EventHandler<AppNotification>? Notified;
+
+    /// <param name="programDirectory">The program's folder: the speech runtime is in its runtime folder, the summary server in its llama folder.</param>
+    /// <param name="microphoneUsers">The processes using the microphone now, which auto-record watches.</param>
+    internal TelranexRuntime(string dataDirectory, string programDirectory, IRecorder recorder,
+        Func<IReadOnlyCollection<string>> microphoneUsers)
+    {
+        DataDirectory = dataDirectory;
+        Directory.CreateDirectory(dataDirectory);
+        settingsFile = new SettingsFile(Path.Combine(dataDirectory, "config.json"));
+        settingsFile.SettingsChanged += (_, _) => SettingsChanged?.Invoke(this, EventArgs.Empty);
+        this.recorder = recorder;
+        models = new ModelManager(Path.Combine(programDirectory, "runtime"), Path.Combine(programDirectory, "llama"),
+            Path.Combine(dataDirectory, "Models"));
+        models.DownloadProgressChanged += OnDownloadProgress;
+        summaryModel = new LocalSummaryModel(models);
+        summaryModel.PreparationChanged += (_, _) => SettingsChanged?.Invoke(this, EventArgs.Empty);
+        var languageModels = new LanguageModels(summaryModel, () => Settings);
+        var voices = new VoiceLibrary(dataDirectory);
+        chunks = new LocalTranscriptChunks(recorder, () => Settings, CreateEngine, voices);
+        chunks.CheckpointCommitted += (_, directory) => TranscriptDraftChanged?.Invoke(this, directory);
+        coordinator = new ProcessingCoordinator(() => Settings, CreateEngine, new SummaryService(languageModels, () => Settings),
+            languageModels, voices, chunks);
+        coordinator.Changed += (_, _) => SessionsChanged?.Invoke(this, EventArgs.Empty);
+        autoRecord = new AutoRecordWatcher(() => Settings, microphoneUsers);
+        updates = new Timer(_ => _ = CheckForUpdatesAsync(), null, TimeSpan.FromMinutes(1), TimeSpan.FromHours(6));
+    }
+
+    /// <summary>The program's own runtime: its data folder, its program folder and the computer's audio devices.</summary>
+    public static TelranexRuntime Create() => new(DefaultDataDirectory, AppContext.BaseDirectory, new AudioRecorder(),
+        MicrophoneAccess.ProcessesInUse);
+
+    ITranscriptionEngine CreateEngine(AppSettings settings) => new LocalTranscriptionEngine(models, settings.Transcription.Language ?? "");
+
+    // Settings
+
+    public AppSettings Settings => settingsFile.Settings;
+    public IReadOnlyList<ConfigProblem> ConfigProblems => settingsFile.ConfigProblems;
+    public bool ConfigUnreadable => settingsFile.ConfigUnreadable;
+
+    /// <summary>Changes the settings and saves them; start at login follows its setting.</summary>
+    public void Update(Action<AppSettings> change)
+    {
+        var startAtLogin = Settings.StartAtLogin;
+        settingsFile.Update(change);
+        if (Settings.StartAtLogin != startAtLogin) StartupRegistration.SetEnabled(Settings.StartAtLogin);
+    }
+
+    public void SetValue(string path, JsonNode? value) => settingsFile.SetValue(path, value);
+
+    /// <summary>Setup is complete once the transcription model, and the summary model where summaries are on, are ready.</summary>
+    public bool IsSetupComplete => IsLocalModelReady(ModelCatalog.Parakeet) && (!Settings.Summary.Enabled || SummaryModelReady);
+
+    public bool SetupWindowOpen { get; set; }
+
+    // Recording
+
+    public float TakeMicrophonePeak() => recorder.TakeMicrophonePeak();
+
+    /// <summary>Why a recording can't start now, with the settings page that can fix it; null when it can.</summary>
+    public string? RecordingStartProblem(out string? page, out bool microphoneAccess)
+    {
+        page = null;
+        microphoneAccess = false;
+        if (MicrophoneAccess.RecordingProblem() is { } problem)
+        {
+            (page, microphoneAccess) = ("general", true);
+            return problem;
+        }
+        return null;
+    }
+
+    /// <summary>Why an audio file can't be imported now; null when it can.</summary>
+    public string? ImportProblem() =>
+        !Settings.Transcription.Enabled
+            ? Localized.T("Turn on transcription to import a file.", "Attiva la trascrizione per importare un file.")
+            : !IsLocalModelReady(ModelCatalog.Parakeet)
+                ? Localized.T("Download the transcription model to import a file.", "Scarica il modello di trascrizione per importare un file.")
+                : null;
+
+    public Task StartManualAsync() => StartAsync(SessionTrigger.Manual, null, null);
+
+    public Task StopManualAsync() => StopAsync(discard: false);
+
+    public async Task TogglePauseAsync()
+    {
+        await recording.WaitAsync().ConfigureAwait(false);
+        try
+        {
+            if (!State.IsRecording) return;
+            var now = DateTimeOffset.Now;
+            if (State.IsPaused)
+            {
+                await recorder.ResumeAsync().ConfigureAwait(false);
+                SetState(State with { IsPaused = false, PausedAt = null, PausedFor = State.PausedFor + (now - (State.PausedAt ?? now)) });
+            }
+            else
+            {
+                await recorder.PauseAsync().ConfigureAwait(false);
+                SetState(State with { IsPaused = true, PausedAt = now });
+            }
+        }
+        finally { recording.Release(); }
+    }
+
+    async Task StartAsync(SessionTrigger trigger, string? processFamily, string? appName)
+    {
+        await recording.WaitAsync().ConfigureAwait(false);
+        try
+        {
+            if (State.IsRecording) return;
+            var started = DateTimeOffset.Now;
+            var directory = Path.Combine(Settings.RecordingsDirectory, started.ToString("yyyy-MM-dd HH-mm-ss"));
+            Directory.CreateDirectory(directory);
+            await SessionInventory.WriteInfoAsync(directory, new SessionInventory.Info(StartedAt: started), CancellationToken.None)
+                .ConfigureAwait(false);
+            await recorder.StartAsync(directory, CancellationToken.None).ConfigureAwait(false);
+            SetState(new RecordingState(true, false, started, Path.GetFullPath(directory), trigger, processFamily, appName));
+            SessionsChanged?.Invoke(this, EventArgs.Empty);
+        }
+        finally { recording.Release(); }
+    }
+
+    /// <summary>Stops the recording; a discarded one is removed, a kept one goes to processing.</summary>
+    async Task StopAsync(bool discard)
+    {
+        await recording.WaitAsync().ConfigureAwait(false);
+        try
+        {
+            if (State is not { IsRecording: true, SessionDirectory: { } directory } stopped) return;
+            var offsets = await recorder.StopAsync().ConfigureAwait(false);
+            var seconds = stopped.Elapsed(DateTimeOffset.Now).TotalSeconds;
+            SetState(RecordingState.Ready);
+            if (discard)
+            {
+                await SessionInventory.WriteInfoAsync(directory, SessionInventory.ReadInfo(directory) with { Transcript = ProcessingStep.Cancelled },
+                    CancellationToken.None).ConfigureAwait(false);
+                Directory.Delete(directory, recursive: true);
+            }
+            else
+            {
+                await SessionInventory.WriteInfoAsync(directory, SessionInventory.ReadInfo(directory) with
+                {
+                    MicrophoneOffsetMs = offsets.MicrophoneOffsetMs, SystemOffsetMs = offsets.SystemOffsetMs,
+                    DurationSeconds = seconds, Transcript = Settings.Transcription.Enabled ? ProcessingStep.Waiting : ProcessingStep.Stopped
+                }, CancellationToken.None).ConfigureAwait(false);
+                if (Settings.Transcription.Enabled) coordinator.Enqueue(directory);
+            }
+            SessionsChanged?.Invoke(this, EventArgs.Empty);
+        }
+        finally { recording.Release(); }
+    }
+
+    void SetState(RecordingState state)
+    {
+        State = state;
+        StateChanged?.Invoke(this, state);
+    }
+
+    /// <summary>
+    /// One look at the processes using the microphone: an automatic recording starts or stops as
+    /// the auto-record rules decide. The program calls it every few seconds.
+    /// </summary>
+    internal async Task WatchAutoRecordAsync()
+    {
+        switch (autoRecord.Decide(State, DateTimeOffset.Now))
+        {
+            case AutoRecordWatcher.Start start:
+                await StartAsync(SessionTrigger.Automatic, start.ProcessFamily, start.AppName).ConfigureAwait(false);
+                break;
+            case AutoRecordWatcher.Stop stop:
+                await StopAsync(stop.Discard).ConfigureAwait(false);
+                break;
+        }
+    }
+
+    // Meetings
+
+    /// <summary>The meetings of the recordings folder the settings name.</summary>
+    public SessionStore SelectedRepository =>
+        repository is { } current && current.Root == Settings.RecordingsDirectory ? current : repository = new SessionStore(Settings.RecordingsDirectory);
+
+    /// <summary>The meetings, the one being recorded shown as such.</summary>
+    public async Task<IReadOnlyList<SessionListItem>> LoadSessionsAsync()
+    {
+        var items = await SelectedRepository.LoadSessionsAsync().ConfigureAwait(false);
+        if (State is not { IsRecording: true, SessionDirectory: { } active }) return items;
+        return [.. items.Select(item => string.Equals(item.Directory, active, StringComparison.OrdinalIgnoreCase)
+            ? item with { Transcript = Settings.Transcription.Enabled ? ProcessingStep.Live : ProcessingStep.Recording }
+            : item)];
+    }
+
+    public ProcessingStatus? ProcessingStatusFor(string directory) => coordinator.StatusFor(directory);
+
+    /// <summary>Takes a meeting through whatever processing it still lacks.</summary>
+    public void FinishProcessing(string directory) => coordinator.Enqueue(directory);
+
+    public void Retranscribe(string directory) => coordinator.Enqueue(directory, ProcessingCoordinator.Work.Retranscribe);
+
+    public void RegenerateSummary(string directory) => coordinator.Enqueue(directory, ProcessingCoordinator.Work.Summary);
+
+    /// <summary>Makes an audio or video file a meeting of its own and processes it.</summary>
+    public async Task<string> ImportAsync(string file)
+    {
+        var directory = await coordinator.ImportAsync(file, Settings.RecordingsDirectory, CancellationToken.None).ConfigureAwait(false);
+        SessionsChanged?.Invoke(this, EventArgs.Empty);
+        return directory;
+    }
+
+    public async Task SetSpeakerNameAsync(string directory, string label, string? name, CancellationToken token, string meetingTitle)
+    {
+        await SpeakerFile.SetNameAsync(directory, label, name, "manual", SpeakerNamingService.OwnName(Settings), token).ConfigureAwait(false);
+        SessionsChanged?.Invoke(this, EventArgs.Empty);
+    }
+
+    public async Task MoveSpeakerAsync(string directory, string from, string to, CancellationToken token, string meetingTitle)
+    {
+        await SpeakerFile.MoveAsync(directory, from, to, SpeakerNamingService.OwnName(Settings), token).ConfigureAwait(false);
+        SessionsChanged?.Invoke(this, EventArgs.Empty);
+    }
+
+    public string? SummarySpeakerChangeRevision(string directory) => SpeakerFile.SummaryChangeRevision(directory);
+
+    // Models
+
+    void OnDownloadProgress(object? sender, DownloadProgress progress)
+    {
+        if (progress.IsDownloading) downloads[progress.Model] = progress;
+        else downloads.TryRemove(progress.Model, out _);
+        DownloadProgressChanged?.Invoke(this, progress);
+    }
+
+    public DownloadProgress[] ActiveLocalModelDownloads() => [.. downloads.Values];
+    public bool IsLocalModelReady(string model) => models.HasRuntime(model) && models.IsReady(model);
+    public bool IsLocalModelDownloading(string model) => downloads.ContainsKey(model);
+    public DownloadProgress? LocalModelDownloadProgress(string model) => downloads.GetValueOrDefault(model);
+    public bool CanDownloadLocalModel(string model) => models.HasRuntime(model) && !IsLocalModelDownloading(model);
+
+    /// <summary>Downloads a transcription model, or chooses and prepares the summary model for this computer.</summary>
+    public Task EnsureLocalModelAsync(string model) => ModelCatalog.IsSummaryModel(model)
+        ? summaryModel.ChooseForThisComputerAsync(CancellationToken.None)
+        : models.EnsureReadyAsync(model, CancellationToken.None);
+
+    public bool SummaryModelReady => summaryModel.Ready;
+    public bool IsSummaryModelPreparing => summaryModel.IsPreparing;
+    public DownloadProgress? SummaryModelDownloadProgress => downloads.Values.FirstOrDefault(progress => ModelCatalog.IsSummaryModel(progress.Model));
+
+    /// <summary>What summaries still need, as words that follow "Telranex needs"; null when nothing.</summary>
+    public string? SummaryModelProblem() => SummaryModelReady ? null
+        : !models.HasRuntime("qwen3.5-4b") ? Localized.T("its summary engine, which is missing from this installation", "il motore dei riassunti, assente da questa installazione")
+        : Localized.T("the summary model", "il modello per i riassunti");
+
+    // Windows and the outside
+
+    /// <summary>Opens a folder, a file or an address the way the shell does.</summary>
+    public static void Open(string target)
+    {
+        try { Process.Start(new ProcessStartInfo(target) { UseShellExecute = true })?.Dispose(); }
+        catch (Exception exception) when (exception is System.ComponentModel.Win32Exception or InvalidOperationException or PlatformNotSupportedException) { }
+    }
+
+    public void Notify(string title, string message, NotificationKind kind) => Notified?.Invoke(this, new AppNotification(title, message, kind));
+
+    async Task CheckForUpdatesAsync()
+    {
+        if (!Settings.CheckForUpdates || StoreDistribution || await UpdateService.FindAsync().ConfigureAwait(false) is not { } update) return;
+        var version = UpdateService.VersionOf(update);
+        // A skipped version stays skipped, and each version is offered once a run.
+        if (UpdateService.IsSkipped(DataDirectory, version) || !announcedUpdates.Add(version)) return;
+        UpdateAvailable?.Invoke(this, update);
+    }
+
+    /// <summary>Usage analytics: no service exists for them, so nothing is sent anywhere, whatever the setting.</summary>
+    public void TrackArtifact(string name) { }
+
+    public void TrackSettingsOpened() { }
+
+    public async ValueTask DisposeAsync()
+    {
+        await updates.DisposeAsync().ConfigureAwait(false);
+        if (State.IsRecording) await StopAsync(discard: false).ConfigureAwait(false);
+        await chunks.DisposeAsync().ConfigureAwait(false);
+        await coordinator.DisposeAsync().ConfigureAwait(false);
+        await summaryModel.DisposeAsync().ConfigureAwait(false);
+    }
+}
