@@ -39,7 +39,8 @@ public sealed class TelranexRuntime : IAsyncDisposable
     readonly LocalSummaryModel summaryModel;
     readonly LocalTranscriptChunks chunks;
     readonly ProcessingCoordinator coordinator;
-    readonly AutoRecordWatcher autoRecord;
+    readonly CancellationTokenSource stopping = new();
+    readonly Task watching;
     readonly ConcurrentDictionary<string, DownloadProgress> downloads = new();
     readonly SemaphoreSlim recording = new(1, 1);
     readonly Timer updates;
@@ -63,8 +64,9 @@ public sealed class TelranexRuntime : IAsyncDisposable
 
     /// <param name="programDirectory">The program's folder: the speech runtime is in its runtime folder, the summary server in its llama folder.</param>
     /// <param name="microphoneUsers">The processes using the microphone now, which auto-record watches.</param>
+    /// <param name="customAppName">The name Windows gives an app the catalogue doesn't know.</param>
     internal TelranexRuntime(string dataDirectory, string programDirectory, IRecorder recorder,
-        Func<IReadOnlyCollection<string>> microphoneUsers)
+        Func<IReadOnlyCollection<string>> microphoneUsers, Func<AutoRecordSettings, string, string?>? customAppName = null)
     {
         DataDirectory = dataDirectory;
         Directory.CreateDirectory(dataDirectory);
@@ -83,13 +85,17 @@ public sealed class TelranexRuntime : IAsyncDisposable
         coordinator = new ProcessingCoordinator(() => Settings, CreateEngine, new SummaryService(languageModels, () => Settings),
             languageModels, voices, chunks);
         coordinator.Changed += (_, _) => SessionsChanged?.Invoke(this, EventArgs.Empty);
-        autoRecord = new AutoRecordWatcher(() => Settings, microphoneUsers);
+        // Auto-record looks at the apps using the microphone every two seconds.
+        var autoRecord = new AutoRecordWatcher(() => Settings, () => State, microphoneUsers, () => DateTimeOffset.Now, customAppName);
+        autoRecord.StartRequested += (_, start) => _ = StartAsync(SessionTrigger.Automatic, start.ProcessFamily, start.AppName);
+        autoRecord.StopRequested += (_, stop) => _ = StopAsync(stop.Discard);
+        watching = autoRecord.RunAsync(TimeSpan.FromSeconds(2), stopping.Token);
         updates = new Timer(_ => _ = CheckForUpdatesAsync(), null, TimeSpan.FromMinutes(1), TimeSpan.FromHours(6));
     }
 
     /// <summary>The program's own runtime: its data folder, its program folder and the computer's audio devices.</summary>
     public static TelranexRuntime Create() => new(DefaultDataDirectory, AppContext.BaseDirectory, new AudioRecorder(),
-        MicrophoneAccess.ProcessesInUse);
+        MicrophoneAccess.ProcessesInUse, MonitoredApps.CustomAppName);
 
     ITranscriptionEngine CreateEngine(AppSettings settings) => new LocalTranscriptionEngine(models, settings.Transcription.Language ?? "");
 
@@ -218,23 +224,6 @@ public sealed class TelranexRuntime : IAsyncDisposable
         StateChanged?.Invoke(this, state);
     }
 
-    /// <summary>
-    /// One look at the processes using the microphone: an automatic recording starts or stops as
-    /// the auto-record rules decide. The program calls it every few seconds.
-    /// </summary>
-    internal async Task WatchAutoRecordAsync()
-    {
-        switch (autoRecord.Decide(State, DateTimeOffset.Now))
-        {
-            case AutoRecordWatcher.Start start:
-                await StartAsync(SessionTrigger.Automatic, start.ProcessFamily, start.AppName).ConfigureAwait(false);
-                break;
-            case AutoRecordWatcher.Stop stop:
-                await StopAsync(stop.Discard).ConfigureAwait(false);
-                break;
-        }
-    }
-
     // Meetings
 
     /// <summary>The meetings of the recordings folder the settings name.</summary>
@@ -339,6 +328,8 @@ public sealed class TelranexRuntime : IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         await updates.DisposeAsync().ConfigureAwait(false);
+        await stopping.CancelAsync().ConfigureAwait(false);
+        await watching.ConfigureAwait(false);
         if (State.IsRecording) await StopAsync(discard: false).ConfigureAwait(false);
         await chunks.DisposeAsync().ConfigureAwait(false);
         await coordinator.DisposeAsync().ConfigureAwait(false);
