@@ -4,6 +4,7 @@ using System.Text.Json.Nodes;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using Telranex.Core.Configuration;
 using Telranex.Core.Localization;
 
 namespace Telranex.App;
@@ -22,7 +23,7 @@ internal sealed class AdvancedSettings : StackPanel
     internal AdvancedSettings(TelranexRuntime runtime, Func<SettingEntry, bool> filter)
     {
         this.runtime = runtime;
-        foreach (var entry in SettingsSchema.Advanced.Where(filter))
+        foreach (var entry in SettingsSchema.Entries.Where(filter))
             rows.Add(RowFor(entry));
         Children.Add(Ui.Cards([.. rows.Select(row => row.Row)]));
         runtime.SettingsChanged += OnSettingsChanged;

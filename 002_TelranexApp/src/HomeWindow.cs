@@ -18,9 +18,7 @@ using Telranex.Core.Configuration;
 using Telranex.Core.Recording;
 using Telranex.Core.Localization;
 using Telranex.Core.Output;
-using Telranex.Core.Models;
 using Telranex.Core.Sessions;
-using Telranex.Core.Transcription;
 
 namespace Telranex.App;
 

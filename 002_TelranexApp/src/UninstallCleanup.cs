@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.IO;
 using Telranex.Core.Localization;
-using Telranex.Core.Models;
 using Telranex.Core.Processing;
 using Velopack.Locators;
 
