@@ -197,7 +197,6 @@ public sealed class TelranexRuntime : IAsyncDisposable
             if (State is not { IsRecording: true, SessionDirectory: { } directory } stopped) return;
             var offsets = await recorder.StopAsync().ConfigureAwait(false);
             var seconds = stopped.Elapsed(DateTimeOffset.Now).TotalSeconds;
-            SetState(RecordingState.Ready);
             if (discard)
             {
                 await SessionInventory.WriteInfoAsync(directory, SessionInventory.ReadInfo(directory) with { Transcript = ProcessingStep.Cancelled },
@@ -213,6 +212,7 @@ public sealed class TelranexRuntime : IAsyncDisposable
                 }, CancellationToken.None).ConfigureAwait(false);
                 if (Settings.Transcription.Enabled) coordinator.Enqueue(directory);
             }
+            SetState(RecordingState.Ready);
             SessionsChanged?.Invoke(this, EventArgs.Empty);
         }
         finally { recording.Release(); }
