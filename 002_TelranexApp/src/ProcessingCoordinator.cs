@@ -35,6 +35,9 @@ internal sealed class ProcessingCoordinator : IAsyncDisposable
     /// <summary>Raised with the meeting's folder whenever its status or its files change.</summary>
     internal event EventHandler<string>? Changed;
 
+    /// <summary>Raised with the meeting's folder when its processing has ended, however it ended.</summary>
+    internal event EventHandler<string>? Finished;
+
     internal ProcessingCoordinator(Func<AppSettings> settings, Func<AppSettings, ITranscriptionEngine> createEngine,
         SummaryService summaries, LanguageModels languageModels, VoiceLibrary? voices = null, LocalTranscriptChunks? chunks = null)
     {
@@ -81,6 +84,7 @@ internal sealed class ProcessingCoordinator : IAsyncDisposable
                 {
                     statuses.TryRemove(directory, out _);
                     Changed?.Invoke(this, directory);
+                    Finished?.Invoke(this, directory);
                 }
             }
         }

@@ -85,6 +85,7 @@ public sealed class TelranexRuntime : IAsyncDisposable
         coordinator = new ProcessingCoordinator(() => Settings, CreateEngine, new SummaryService(languageModels, () => Settings),
             languageModels, voices, chunks);
         coordinator.Changed += (_, _) => SessionsChanged?.Invoke(this, EventArgs.Empty);
+        coordinator.Finished += (_, directory) => _ = NotifyProcessedAsync(directory);
         // Auto-record looks at the apps using the microphone every two seconds.
         var autoRecord = new AutoRecordWatcher(() => Settings, () => State, microphoneUsers, () => DateTimeOffset.Now, customAppName);
         autoRecord.StartRequested += (_, start) => _ = StartAsync(SessionTrigger.Automatic, start.ProcessFamily, start.AppName);
@@ -310,6 +311,18 @@ public sealed class TelranexRuntime : IAsyncDisposable
     }
 
     public void Notify(string title, string message, NotificationKind kind) => Notified?.Invoke(this, new AppNotification(title, message, kind));
+
+    /// <summary>Tells the user that a meeting's transcript is ready, or why it isn't; the notice opens the meeting.</summary>
+    async Task NotifyProcessedAsync(string directory)
+    {
+        if (!Directory.Exists(directory)) return;
+        var item = await SessionInventory.ItemAsync(directory, CancellationToken.None).ConfigureAwait(false);
+        if (item.Transcript == ProcessingStep.Done)
+            Notified?.Invoke(this, new AppNotification(item.Title, Localized.T("The transcript is ready.", "La trascrizione è pronta."),
+                NotificationKind.Information, directory, ShowTranscript: true));
+        else if (item.Transcript == ProcessingStep.Failed)
+            Notified?.Invoke(this, new AppNotification(item.Title, MeetingStatus.Problem(item.Problem) ?? "", NotificationKind.Warning, directory));
+    }
 
     async Task CheckForUpdatesAsync()
     {
