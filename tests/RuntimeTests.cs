@@ -64,7 +64,7 @@ public sealed class RuntimeTests : IAsyncLifetime
         await Task.Delay(400);
         await runtime.StopManualAsync();
 
-        Assert.Equal(ProcessingStep.Live, recording.Transcript);
+        Assert.Equal((ProcessingStep.Live, MeetingNeed.Recording), (recording.Transcript, MeetingStatus.Need(recording)));
         Assert.Equal([(true, false, SessionTrigger.Manual), (true, true, SessionTrigger.Manual), (true, false, SessionTrigger.Manual), (false, false, null)],
             states.Select(state => (state.IsRecording, state.IsPaused, state.Trigger)));
         var item = await WaitForAsync(item => item.Summary is ProcessingStep.Done or ProcessingStep.Failed);

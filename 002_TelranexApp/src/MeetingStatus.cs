@@ -12,7 +12,7 @@ internal static class MeetingStatus
     /// </summary>
     public static MeetingNeed Need(SessionListItem item)
     {
-        if (item.Transcript == ProcessingStep.Recording) return MeetingNeed.Recording;
+        if (item.Transcript is ProcessingStep.Recording or ProcessingStep.Live) return MeetingNeed.Recording;
         if (item.Transcript == ProcessingStep.Failed
             || item.Summary == ProcessingStep.Failed
             || item.SpeakerNames == ProcessingStep.Failed) return MeetingNeed.Failed;
