@@ -75,6 +75,24 @@ public sealed class RuntimeTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task ImportedFileBecomesAMeetingTranscribedBlockByBlock()
+    {
+        runtime.Update(settings => settings.Summary.Enabled = false);
+        var drafts = 0;
+        runtime.TranscriptDraftChanged += (_, _) => Interlocked.Increment(ref drafts);
+        var file = StandIns.Wav(Path.Combine(root, "interview.wav"), 16000, 70, [(1.0, 1.5, 440), (65.0, 65.5, 880)], .3f, .3f);
+
+        var directory = await runtime.ImportAsync(file);
+        var item = await WaitForAsync(item => item.Transcript is ProcessingStep.Done or ProcessingStep.Failed);
+
+        Assert.Equal((directory, true, "interview", ProcessingStep.Done), (item.Directory, item.IsImported, item.Title, item.Transcript));
+        Assert.Equal(2, drafts);
+        var document = await runtime.SelectedRepository.LoadMeetingTranscriptAsync(directory);
+        Assert.Equal(["tone440", "tone880"], document!.Segments.Select(segment => segment.Text));
+        Assert.Empty(Directory.GetFiles(directory, ".live-*"));
+    }
+
+    [Fact]
     public async Task AutoRecordStartsForACallAppAndDiscardsAShortCall()
     {
         runtime.Update(settings => settings.AutoRecord.Enabled = true);

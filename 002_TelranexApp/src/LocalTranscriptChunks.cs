@@ -180,10 +180,46 @@ sealed partial class LocalTranscriptChunks : IAsyncDisposable
         catch (OperationCanceledException) when (token.IsCancellationRequested) { }
     }
 
+    /// <summary>
+    /// An imported file transcribed block by block into its own checkpoint, so its transcript
+    /// shows as it grows and a stopped import resumes where it was. The voices of the whole file
+    /// are told apart alongside and kept with the checkpoint.
+    /// </summary>
+    internal async Task TranscribeImportAsync(string directory, string source, ITranscriptionEngine engine, string? language,
+        Action<double>? progress, CancellationToken token)
+    {
+        var wave = Path.Combine(directory, SingleWave);
+        var cache = Path.Combine(directory, SingleCache);
+        var engineKey = CheckpointEngine(engine);
+        var track = new Track(SingleCache, wave, false);
+        try
+        {
+            AudioPreprocessor.ConvertForRecognition(source, wave, token);
+            var durationMs = WaveMs(wave) ?? 0;
+            track.Checkpoint = await ReadAsync(cache, engineKey, language, false, false, token).ConfigureAwait(false)
+                ?? EmptyCheckpoint(engine, language ?? "", false) with { Speakers = null };
+            var analysis = track.Checkpoint.ImportSpeakers is null && engine is IRecordingSpeakerEngine speakers
+                && speakers.AnalyzeImportSpeakersAsync(wave, token, null) is { } pending
+                ? ReadImportAnalysisAsync(pending!, engineKey, token) : null;
+            while (track.Checkpoint.ThroughMs < durationMs)
+            {
+                track.Checkpoint = await TranscribeBlockAsync(track, wave, engine, track.Checkpoint.ThroughMs, durationMs, token)
+                    .ConfigureAwait(false);
+                await AtomicFiles.WriteJsonAsync(cache, track.Checkpoint, token).ConfigureAwait(false);
+                CheckpointCommitted?.Invoke(this, directory);
+                progress?.Invoke(Math.Min(1, (double)track.Checkpoint.ThroughMs / durationMs));
+            }
+            if (analysis is not null && await analysis.ConfigureAwait(false) is { } found)
+                await AtomicFiles.WriteJsonAsync(cache, track.Checkpoint with { ImportSpeakers = found }, token).ConfigureAwait(false);
+        }
+        finally { DeleteScratch(wave); }
+    }
+
     async Task<Checkpoint> TranscribeBlockAsync(Track track, string path, ITranscriptionEngine engine, int start,
         long available, CancellationToken token)
     {
-        var end = start + BlockMs;
+        // The last block of a file that no longer grows ends where the file does.
+        var end = (int)Math.Min(start + BlockMs, available);
         var from = Math.Max(0, start - ContextMs);
         var scratch = Path.Combine(Path.GetTempPath(), $"Telranex-{Guid.NewGuid():N}.wav");
         try
@@ -294,7 +330,7 @@ sealed partial class LocalTranscriptChunks : IAsyncDisposable
         IReadOnlyList<VoiceTurn> Turns,
         IReadOnlyDictionary<int, VoicePrint> Voices);
 
-    static string? LanguageKey(string? language) => string.IsNullOrWhiteSpace(language)
+    internal static string? LanguageKey(string? language) => string.IsNullOrWhiteSpace(language)
         ? null : language.Trim().ToLowerInvariant();
 
     /// <summary>

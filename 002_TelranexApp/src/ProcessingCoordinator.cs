@@ -143,7 +143,10 @@ internal sealed class ProcessingCoordinator : IAsyncDisposable
         try
         {
             SessionAudio audio;
-            if (Directory.EnumerateFiles(directory, "source.*").FirstOrDefault() is { } source)
+            var source = Directory.EnumerateFiles(directory, "source.*").FirstOrDefault();
+            if (source is not null && chunks is not null)
+                audio = new SessionAudio(null, source);
+            else if (source is not null)
             {
                 AudioPreprocessor.ConvertForRecognition(source, scratch, token);
                 audio = new SessionAudio(null, scratch);
@@ -157,7 +160,9 @@ internal sealed class ProcessingCoordinator : IAsyncDisposable
             {
                 try
                 {
-                    document = await RecognizeAsync(directory, engine, audio, retranscribe, token).ConfigureAwait(false);
+                    document = source is not null && chunks is not null
+                        ? await ImportAsync(directory, source, engine, current, retranscribe, token).ConfigureAwait(false)
+                        : await RecognizeAsync(directory, engine, audio, retranscribe, token).ConfigureAwait(false);
                     break;
                 }
                 // A transient failure is tried once more.
@@ -229,6 +234,19 @@ internal sealed class ProcessingCoordinator : IAsyncDisposable
             local.SpeakerRecognitionStarted -= Started;
             local.SpeakerRecognitionProgressed -= Progressed;
         }
+    }
+
+    /// <summary>An imported file through the live loop's blocks, which keep its draft and let a stopped import resume.</summary>
+    async Task<TranscriptDocument> ImportAsync(string directory, string source, ITranscriptionEngine engine, AppSettings current,
+        bool retranscribe, CancellationToken token)
+    {
+        if (retranscribe) LocalTranscriptChunks.RemoveCheckpoints(directory);
+        var transcribing = Localized.T("Transcribing…", "Trascrizione in corso…");
+        Report(directory, "transcribing", transcribing, retranscribe);
+        await chunks!.TranscribeImportAsync(directory, source, engine, LocalTranscriptChunks.LanguageKey(current.Transcription.Language),
+            progress => Report(directory, "transcribing", transcribing, retranscribe, progress), token).ConfigureAwait(false);
+        return (await chunks.ReadDraftAsync(directory, token).ConfigureAwait(false))?.Document
+            ?? new TranscriptDocument(engine.Name, engine.Name, DateTimeOffset.UtcNow, []);
     }
 
     /// <summary>
