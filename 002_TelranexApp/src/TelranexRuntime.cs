@@ -335,4 +335,57 @@ public sealed class TelranexRuntime : IAsyncDisposable
         await coordinator.DisposeAsync().ConfigureAwait(false);
         await summaryModel.DisposeAsync().ConfigureAwait(false);
     }
+
+    // What the recordings view does to a meeting
+
+    /// <summary>The draft transcript of a meeting being recorded; null when there is none.</summary>
+    internal Task<RecordingTranscriptDraft?> ReadDraftAsync(string directory) => chunks.ReadDraftAsync(directory);
+
+    public async Task RenameAsync(string directory, string title)
+    {
+        await SessionStore.RenameAsync(directory, title).ConfigureAwait(false);
+        SessionsChanged?.Invoke(this, EventArgs.Empty);
+    }
+
+    /// <summary>Sends a folder to the Windows Recycle Bin; the tests put a stand-in in its place.</summary>
+    internal Action<string> RecycleBin { get; init; } = directory => Microsoft.VisualBasic.FileIO.FileSystem.DeleteDirectory(directory,
+        Microsoft.VisualBasic.FileIO.UIOption.OnlyErrorDialogs, Microsoft.VisualBasic.FileIO.RecycleOption.SendToRecycleBin);
+
+    public async Task MoveToRecycleBinAsync(string directory)
+    {
+        await Task.Run(() => RecycleBin(directory)).ConfigureAwait(false);
+        SessionsChanged?.Invoke(this, EventArgs.Empty);
+    }
+
+    public async Task SaveSummaryAsync(string directory, string markdown)
+    {
+        await SessionStore.WriteSummaryAsync(directory, markdown).ConfigureAwait(false);
+        SessionsChanged?.Invoke(this, EventArgs.Empty);
+    }
+
+    /// <summary>Saves the transcript's segments edited by hand, by their index.</summary>
+    public async Task SaveTranscriptEditsAsync(string directory, IReadOnlyDictionary<int, string> texts, string title)
+    {
+        await SelectedRepository.SaveTranscriptEditsAsync(directory, texts, title, SpeakerNamingService.OwnName(Settings)).ConfigureAwait(false);
+        SessionsChanged?.Invoke(this, EventArgs.Empty);
+    }
+
+    // The meeting's files before its last change of speakers, and its transcript's write time after it.
+    readonly ConcurrentDictionary<string, (IReadOnlyDictionary<string, byte[]?> Files, DateTime Written)> speakerUndo =
+        new(StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>Keeps the files as they were before a change of speakers just made, to undo it.</summary>
+    public void KeepSpeakerUndo(string directory, IReadOnlyDictionary<string, byte[]?> before) =>
+        speakerUndo[directory] = (before, File.GetLastWriteTimeUtc(Path.Combine(directory, "transcript.json")));
+
+    /// <summary>Whether the last change of speakers can be undone: nothing has written the transcript since.</summary>
+    public bool CanUndoSpeakerChange(string directory) => speakerUndo.TryGetValue(directory, out var undo)
+        && undo.Written == File.GetLastWriteTimeUtc(Path.Combine(directory, "transcript.json"));
+
+    public async Task UndoSpeakerChangeAsync(string directory)
+    {
+        if (!CanUndoSpeakerChange(directory) || !speakerUndo.TryRemove(directory, out var undo)) return;
+        await SessionStore.RestoreFilesAsync(directory, undo.Files).ConfigureAwait(false);
+        SessionsChanged?.Invoke(this, EventArgs.Empty);
+    }
 }

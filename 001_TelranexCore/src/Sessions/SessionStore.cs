@@ -58,4 +58,49 @@ public sealed class SessionStore(string root)
             CancellationToken.None).GetAwaiter().GetResult();
         return ordered;
     }
+
+    /// <summary>Gives the meeting the title the user chose, which no generated title replaces.</summary>
+    public static Task RenameAsync(string directory, string title) =>
+        SessionInventory.WriteInfoAsync(directory, SessionInventory.ReadInfo(directory) with { Title = title, HasGeneratedTitle = false },
+            CancellationToken.None);
+
+    /// <summary>Writes the summary as edited by hand.</summary>
+    public static Task WriteSummaryAsync(string directory, string markdown) =>
+        DurableFile.WriteAsync(Path.Combine(directory, "summary.md"), System.Text.Encoding.UTF8.GetBytes(markdown), CancellationToken.None);
+
+    /// <summary>
+    /// Gives the transcript's segments, by their index, the words written by hand: transcript.json
+    /// and transcript.md are written again, and a summary is marked stale as `edited`.
+    /// </summary>
+    public async Task SaveTranscriptEditsAsync(string directory, IReadOnlyDictionary<int, string> texts, string title, string? ownName)
+    {
+        if (await LoadMeetingTranscriptAsync(directory).ConfigureAwait(false) is not { } document) return;
+        // An edited segment's word timings no longer match its words.
+        var segments = document.Segments.Select((segment, index) =>
+            texts.TryGetValue(index, out var text) ? segment with { Text = text, Words = null } : segment).ToArray();
+        var names = (await SpeakerFile.ReadAsync(directory).ConfigureAwait(false)).Names;
+        await TranscriptWriter.WriteAsync(directory, document with { Segments = segments }, title, names, ownName, CancellationToken.None)
+            .ConfigureAwait(false);
+        if (File.Exists(Path.Combine(directory, "summary.md")))
+            await DurableFile.WriteAsync(Path.Combine(directory, "summary.stale"), "edited"u8.ToArray(), CancellationToken.None).ConfigureAwait(false);
+    }
+
+    private static readonly string[] SpeakerChangeFiles = ["speakers.json", "transcript.json", "transcript.md", "summary.stale"];
+
+    /// <summary>The files a change of speakers writes, as they are now; null for one that is missing.</summary>
+    public static async Task<IReadOnlyDictionary<string, byte[]?>> ReadSpeakerFilesAsync(string directory)
+    {
+        var files = new Dictionary<string, byte[]?>();
+        foreach (var name in SpeakerChangeFiles)
+            files[name] = File.Exists(Path.Combine(directory, name)) ? await File.ReadAllBytesAsync(Path.Combine(directory, name)).ConfigureAwait(false) : null;
+        return files;
+    }
+
+    /// <summary>Puts back the files as ReadSpeakerFilesAsync read them.</summary>
+    public static async Task RestoreFilesAsync(string directory, IReadOnlyDictionary<string, byte[]?> files)
+    {
+        foreach (var (name, content) in files)
+            if (content is null) File.Delete(Path.Combine(directory, name));
+            else await DurableFile.WriteAsync(Path.Combine(directory, name), content, CancellationToken.None).ConfigureAwait(false);
+    }
 }
