@@ -2001,7 +2001,7 @@ internal sealed partial class RecordingsView : UserControl, IDisposable {
             };
             TextBlock heading = new()
             {
-                Text = pane.NameOf(label) + Localized.T($" · {lines.Length} turns", $" · {lines.Length} interventi") + source,
+                Text = pane.HeadingOf(label) + Localized.T($" · {lines.Length} turns", $" · {lines.Length} interventi") + source,
                 FontSize = 12
             };
             heading.SetResourceReference(TextBlock.ForegroundProperty, "TelranexMuted");
@@ -2530,7 +2530,7 @@ internal sealed partial class RecordingsView : UserControl, IDisposable {
     }
 
     /// <summary>The button that plays a short excerpt of a speaker's audio, or stops it while it plays.</summary>
-    private sealed partial class ExcerptPlayback {
+    private sealed class ExcerptPlayback {
         public Button button = null!;
         public bool listening;
         public RecordingsView view = null!;
@@ -2556,10 +2556,7 @@ internal sealed partial class RecordingsView : UserControl, IDisposable {
         internal void OnEnded() {
             SetListening(false);
         }
-    }
 
-    private sealed partial class ExcerptPlayback
-    {
         internal void SetListening(bool active)
         {
             listening = active;
