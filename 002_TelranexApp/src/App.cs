@@ -26,8 +26,11 @@ public sealed class App : Application
     /// <summary>The billing service while the trial applies; null otherwise.</summary>
     internal static SubscriptionAccess? BillingAccess { get; private set; }
 
-    internal static ImageSource WindowIcon { get; } =
-        BitmapFrame.Create(new Uri("pack://application:,,,/Telranex;component/Assets/Telranex.ico"));
+    static ImageSource? windowIcon;
+
+    /// <summary>The program's icon, loaded once the application runs.</summary>
+    internal static ImageSource WindowIcon =>
+        windowIcon ??= BitmapFrame.Create(new Uri("pack://application:,,,/Telranex;component/Assets/Telranex.ico"));
 
     [STAThread]
     public static int Main(string[] args)
