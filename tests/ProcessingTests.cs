@@ -102,10 +102,11 @@ public sealed class ProcessingTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task SummariesOffLeaveTheSummarySkipped()
+    public async Task SummariesOffLeaveTheSummarySkippedAndAudioOffDeletesTheRecording()
     {
         StandIns.InstallSpeech(models);
         settings.Summary.Enabled = false;
+        settings.KeepAudio = false;
         var directory = await RecordingAsync();
         await using var coordinator = Coordinator();
 
@@ -115,6 +116,7 @@ public sealed class ProcessingTests : IAsyncLifetime
         var item = await SessionInventory.ItemAsync(directory, default);
         Assert.Equal((ProcessingStep.Done, ProcessingStep.Skipped, false), (item.Transcript, item.Summary, item.HasGeneratedTitle));
         Assert.False(File.Exists(Path.Combine(directory, "summary.md")));
+        Assert.Equal((false, false), (item.HasAudio, File.Exists(Path.Combine(directory, SessionAudio.SystemFile))));
     }
 
     [Fact]

@@ -143,7 +143,10 @@ internal sealed class ProcessingCoordinator : IAsyncDisposable
         try
         {
             SessionAudio audio;
-            var source = Directory.EnumerateFiles(directory, "source.*").FirstOrDefault();
+            // A meeting whose audio was kept as audio.m4a is heard again from it.
+            var source = Directory.EnumerateFiles(directory, "source.*").FirstOrDefault()
+                ?? (SessionAudio.Recorded(directory, 0, 0) is { Microphone: null, System: null }
+                    && Path.Combine(directory, "audio.m4a") is var archive && File.Exists(archive) ? archive : null);
             if (source is not null && chunks is not null)
                 audio = new SessionAudio(null, source);
             else if (source is not null)
@@ -187,9 +190,7 @@ internal sealed class ProcessingCoordinator : IAsyncDisposable
                 DurationSeconds = document.Segments.Max(segment => segment.EndMs) / 1000.0
             }).ConfigureAwait(false);
             LocalTranscriptChunks.RemoveCheckpoints(directory);
-            if (!current.KeepAudio)
-                foreach (var file in new[] { SessionAudio.MicrophoneFile, SessionAudio.SystemFile })
-                    File.Delete(Path.Combine(directory, file));
+            SettleAudio(directory, current.KeepAudio, info.MicrophoneOffsetMs, info.SystemOffsetMs);
             return true;
         }
         catch (ProcessingFailure failure)
@@ -203,6 +204,47 @@ internal sealed class ProcessingCoordinator : IAsyncDisposable
             throw;
         }
         finally { File.Delete(scratch); }
+    }
+
+    /// <summary>
+    /// The meeting's audio once it is transcribed: with keep_audio on, the recorded tracks (or the
+    /// imported source) become one audio.m4a, on the meeting's clock, and the originals stay only
+    /// where it can't be written; with keep_audio off, the audio is deleted.
+    /// </summary>
+    static void SettleAudio(string directory, bool keep, int microphoneOffsetMs, int systemOffsetMs)
+    {
+        var recorded = SessionAudio.Recorded(directory, microphoneOffsetMs, systemOffsetMs);
+        (string Path, int OffsetMs)[] tracks = recorded.Microphone is null && recorded.System is null
+            ? [.. Directory.EnumerateFiles(directory, "source.*").Select(path => (path, 0))]
+            : [.. new[] { (recorded.Microphone, microphoneOffsetMs), (recorded.System, systemOffsetMs) }
+                .Where(track => track.Item1 is not null).Select(track => (track.Item1!, track.Item2))];
+        var archive = Path.Combine(directory, "audio.m4a");
+        if (keep && tracks.Length > 0 && !File.Exists(archive))
+        {
+            var readers = tracks.Select(track => new NAudio.Wave.AudioFileReader(track.Path)).ToArray();
+            try
+            {
+                var mix = new NAudio.Wave.SampleProviders.MixingSampleProvider(readers.Zip(tracks, (reader, track) =>
+                    new NAudio.Wave.SampleProviders.OffsetSampleProvider(new NAudio.Wave.SampleProviders.WdlResamplingSampleProvider(
+                        reader.WaveFormat.Channels == 1 ? reader : new NAudio.Wave.SampleProviders.StereoToMonoSampleProvider(reader), 48000))
+                    { DelayBy = TimeSpan.FromMilliseconds(track.OffsetMs) }));
+                NAudio.Wave.MediaFoundationEncoder.EncodeToAac(new NAudio.Wave.SampleProviders.SampleToWaveProvider16(mix), archive, 96000);
+            }
+            catch (Exception failure) when (failure is System.Runtime.InteropServices.COMException or DllNotFoundException
+                or EntryPointNotFoundException or TypeInitializationException or PlatformNotSupportedException
+                or InvalidOperationException or ArgumentException or IOException)
+            {
+                // Where the audio can't be compressed (no Media Foundation), the originals are kept.
+                File.Delete(archive);
+            }
+            finally
+            {
+                foreach (var reader in readers) reader.Dispose();
+            }
+            if (!File.Exists(archive)) return;
+        }
+        foreach (var (path, _) in tracks) File.Delete(path);
+        if (!keep) File.Delete(archive);
     }
 
     /// <summary>
