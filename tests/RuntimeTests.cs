@@ -56,6 +56,8 @@ public sealed class RuntimeTests : IAsyncLifetime
         var changes = 0;
         runtime.StateChanged += (_, state) => { lock (states) states.Add(state); };
         runtime.SessionsChanged += (_, _) => Interlocked.Increment(ref changes);
+        var moved = new TaskCompletionSource<(string From, string To)>();
+        runtime.SessionMoved += (from, to) => moved.TrySetResult((from, to));
 
         await runtime.StartManualAsync();
         var recording = Assert.Single(await runtime.LoadSessionsAsync());
@@ -67,8 +69,11 @@ public sealed class RuntimeTests : IAsyncLifetime
         Assert.Equal((ProcessingStep.Live, MeetingNeed.Recording), (recording.Transcript, MeetingStatus.Need(recording)));
         Assert.Equal([(true, false, SessionTrigger.Manual), (true, true, SessionTrigger.Manual), (true, false, SessionTrigger.Manual), (false, false, null)],
             states.Select(state => (state.IsRecording, state.IsPaused, state.Trigger)));
-        var item = await WaitForAsync(item => item.Summary is ProcessingStep.Done or ProcessingStep.Failed);
-        Assert.Equal((ProcessingStep.Done, ProcessingStep.Done, recording.Directory), (item.Transcript, item.Summary, item.Directory));
+        // Processed, the recording's folder takes the title it was given.
+        var (from, to) = await moved.Task.WaitAsync(TimeSpan.FromMinutes(1));
+        var item = Assert.Single(await runtime.LoadSessionsAsync());
+        Assert.Equal((ProcessingStep.Done, ProcessingStep.Done, recording.Directory, to), (item.Transcript, item.Summary, from, item.Directory));
+        Assert.Equal(Path.GetFileName(from) + " " + item.Title, Path.GetFileName(to));
         Assert.Contains("**[0:00] Ann:** tone440", File.ReadAllText(Path.Combine(item.Directory, "transcript.md")));
         Assert.True(File.Exists(Path.Combine(item.Directory, "summary.md")));
         Assert.True(changes >= 3);

@@ -312,11 +312,28 @@ public sealed class TelranexRuntime : IAsyncDisposable
 
     public void Notify(string title, string message, NotificationKind kind) => Notified?.Invoke(this, new AppNotification(title, message, kind));
 
-    /// <summary>Tells the user that a meeting's transcript is ready, or why it isn't; the notice opens the meeting.</summary>
+    /// <summary>
+    /// Tells the user that a meeting's transcript is ready, or why it isn't; the notice opens the
+    /// meeting. A recording's folder, named by its start, takes the title the meeting was given.
+    /// </summary>
     async Task NotifyProcessedAsync(string directory)
     {
         if (!Directory.Exists(directory)) return;
         var item = await SessionInventory.ItemAsync(directory, CancellationToken.None).ConfigureAwait(false);
+        var named = Path.Combine(Path.GetDirectoryName(directory)!,
+            Path.GetFileName(directory) + " " + string.Concat(item.Title.Split("\\/:*?\"<>|".ToCharArray())).Trim());
+        if (item.HasGeneratedTitle && Path.GetFileName(directory) == item.StartedAt.ToLocalTime().ToString("yyyy-MM-dd HH-mm-ss")
+            && !Directory.Exists(named))
+        {
+            try
+            {
+                Directory.Move(directory, named);
+                SessionMoved?.Invoke(directory, named);
+                (directory, item) = (named, item with { Directory = named });
+                SessionsChanged?.Invoke(this, EventArgs.Empty);
+            }
+            catch (Exception error) when (error is IOException or UnauthorizedAccessException) { }
+        }
         if (item.Transcript == ProcessingStep.Done)
             Notified?.Invoke(this, new AppNotification(item.Title, Localized.T("The transcript is ready.", "La trascrizione è pronta."),
                 NotificationKind.Information, directory, ShowTranscript: true));
