@@ -64,8 +64,12 @@ public sealed class App : Application
         }
         runtime = TelranexRuntime.Create();
         home = new HomeWindow(runtime);
-        tray = new TrayIcon(runtime, () => home.Reveal(), (directory, transcript) => { home.Reveal(); home.OpenRecordings(directory, transcript); }, QuitAsync);
-        home.Closed += async (_, _) => await QuitAsync();
+        tray = new TrayIcon(runtime, () => home?.Reveal(), (directory, transcript) => { home?.Reveal(); home?.OpenRecordings(directory, transcript); }, QuitAsync);
+        home.Closed += async (_, _) =>
+        {
+            home = null;
+            await QuitAsync();
+        };
         home.Show();
         if (days > 0) home.ShowTrialDays(days);
         if (TrialAccess.Enabled)
@@ -77,7 +81,7 @@ public sealed class App : Application
         }
         OfferSetupDownloads();
         if (await LiteModeProbe.HasUsableGpuAsync(Path.Combine(AppContext.BaseDirectory, "runtime"), CancellationToken.None) == false)
-            home.ShowLiteModeNotice();
+            home?.ShowLiteModeNotice();
     }
 
     /// <summary>
@@ -135,9 +139,13 @@ public sealed class App : Application
 
     internal static async Task QuitAsync()
     {
-        home?.AllowClose();
-        home?.Close();
         trialCheck?.Stop();
+        if (home is { } window)
+        {
+            home = null;
+            window.AllowClose();
+            window.Close();
+        }
         tray?.Dispose();
         tray = null;
         if (runtime is { } stopping)
