@@ -82,6 +82,8 @@ public sealed class TelranexRuntime : IAsyncDisposable
         var voices = new VoiceLibrary(dataDirectory);
         chunks = new LocalTranscriptChunks(recorder, () => Settings, CreateEngine, voices);
         chunks.CheckpointCommitted += (_, directory) => TranscriptDraftChanged?.Invoke(this, directory);
+        // A change of transcription settings during a recording restarts the live transcription with them.
+        settingsFile.SettingsChanged += (_, _) => _ = chunks.RefreshAsync();
         coordinator = new ProcessingCoordinator(() => Settings, CreateEngine, new SummaryService(languageModels, () => Settings),
             languageModels, voices, chunks);
         coordinator.Changed += (_, _) => SessionsChanged?.Invoke(this, EventArgs.Empty);
