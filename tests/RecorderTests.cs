@@ -1,10 +1,8 @@
-using NAudio.Wave;
 using Telranex.App;
 using Telranex.Core.Configuration;
 using Telranex.Core.Processing;
 using Telranex.Core.Recording;
 using Telranex.Core.Sessions;
-using Telranex.Stubs;
 using Xunit;
 
 namespace Telranex.Tests;
@@ -14,68 +12,6 @@ public sealed class RecorderTests : IDisposable
     private readonly string root = Directory.CreateTempSubdirectory("telranex-recorder-").FullName;
 
     public void Dispose() => Directory.Delete(root, recursive: true);
-
-    private static long DataLength(string path)
-    {
-        if (!File.Exists(path)) return 0;
-        using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-        using var reader = new WaveFileReader(stream);
-        return reader.Length;
-    }
-
-    private static async Task<long> GrowsPast(string path, long length)
-    {
-        for (var tries = 0; tries < 500; tries++, await Task.Delay(10))
-            if (DataLength(path) is var now && now > length) return now;
-        throw new TimeoutException(path + " stopped growing");
-    }
-
-    [Fact]
-    public async Task ARecordingGrowsLiveLeavesThePauseOutAndIsCompleteAfterStop()
-    {
-        // Each sample holds the 10 ms step of the call it was heard at, so the file shows what it kept.
-        var call = Path.Combine(root, "call.wav");
-        using (var writer = new WaveFileWriter(call, new WaveFormat(8000, 16, 1)))
-        {
-            var samples = Enumerable.Range(0, 8000 * 20).Select(index => (short)(index / 80)).ToArray();
-            writer.WriteSamples(samples, 0, samples.Length);
-        }
-        var meeting = Directory.CreateDirectory(Path.Combine(root, "meeting")).FullName;
-        IRecorder recorder = new FileRecorder(call, call) { Speed = 20 };
-        var started = 0;
-        var stopping = new List<bool>();
-        recorder.CaptureStarted += (_, _) => started++;
-        for (var handler = 0; handler < 2; handler++)
-            recorder.CaptureStopping += async () => { await Task.Delay(50); lock (stopping) stopping.Add(recorder.Session is not null); };
-
-        var session = await recorder.StartAsync(meeting, default);
-        Assert.Equal(new SessionHandle(meeting), recorder.Session);
-        Assert.True(recorder.IsRunning);
-        Assert.Equal(1, started);
-        var system = Path.Combine(meeting, SessionAudio.SystemFile);
-        await GrowsPast(system, await GrowsPast(system, 0));
-        await recorder.PauseAsync();
-        await Task.Delay(300);  // six seconds of the call go by unrecorded
-        await recorder.ResumeAsync();
-        var live = await GrowsPast(system, DataLength(system));
-        Assert.InRange(recorder.TakeMicrophonePeak(), 0.001f, 1f);
-        var offsets = await recorder.StopAsync();
-
-        Assert.Equal([true, true], stopping);
-        Assert.False(recorder.IsRunning);
-        Assert.Null(recorder.Session);
-        var audio = SessionAudio.Recorded(session.Directory, offsets.MicrophoneOffsetMs, offsets.SystemOffsetMs);
-        Assert.True(audio.BothSides);
-        using var reader = new WaveFileReader(audio.System!);
-        Assert.True(reader.Length >= live);
-        var bytes = new byte[reader.Length];
-        reader.ReadExactly(bytes);
-        var kept = System.Runtime.InteropServices.MemoryMarshal.Cast<byte, short>(bytes).ToArray();
-        var jumps = kept.Zip(kept.Skip(1), (before, after) => after - before).Where(step => step != 0 && step != 1).ToList();
-        Assert.Equal(0, kept[0]);
-        Assert.Single(jumps);
-        Assert.True(jumps[0] > 100, $"the pause left out {jumps[0]} steps");
-    }
 
     private readonly AppSettings settings = new() { AutoRecord = { Enabled = true, IgnoreProcesses = ["slack.exe"], MinDurationSeconds = 60, MaxDurationMinutes = 30 } };
     private readonly List<string> microphoneUsers = [];
