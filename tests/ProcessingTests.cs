@@ -74,6 +74,18 @@ public sealed class ProcessingTests : IAsyncLifetime
         Assert.Contains("**[0:03] Other side:** tone880", markdown);
         Assert.Equal("account", (await SpeakerFile.ReadAsync(directory)).Sources["me"]);
         Assert.Contains("[0:01]", File.ReadAllText(Path.Combine(directory, "summary.md")));
+
+        // Asked again, the summary is written anew and no longer stale; a retranscription replaces the transcript.
+        File.WriteAllText(Path.Combine(directory, "summary.stale"), "edited");
+        coordinator.Enqueue(directory, ProcessingCoordinator.Work.Summary);
+        await coordinator.IdleAsync();
+        Assert.Equal(ProcessingStep.Done, (await SessionInventory.ItemAsync(directory, default)).Summary);
+        var replacing = false;
+        coordinator.Changed += (_, _) => replacing |= SessionInventory.ReadInfo(directory).Transcript == ProcessingStep.Replacing;
+        coordinator.Enqueue(directory, ProcessingCoordinator.Work.Retranscribe);
+        await coordinator.IdleAsync();
+        Assert.True(replacing);
+        Assert.Equal(ProcessingStep.Done, (await SessionInventory.ItemAsync(directory, default)).Transcript);
     }
 
     [Fact]
