@@ -291,20 +291,6 @@ internal sealed class AudioPlayerBar : Border, IDisposable
 		if (playback is not null) Start();
 	}
 
-	/// <summary>Plays the stretch [startMs, endMs) as an excerpt, answering why it can't be played, or
-	/// null once it plays.</summary>
-	public async Task<string?> PlayExcerptAsync(long startMs, long endMs)
-	{
-		var from = TimeSpan.FromMilliseconds(startMs);
-		var unplayable = Telranex.Core.Localization.Localized.T("This audio can't be played here.", "Non è possibile riprodurre questo audio.");
-		if (!await OpenAsync()) return unplayable;
-		if (from >= length) return Telranex.Core.Localization.Localized.T("This part is past the end of the audio.", "Questo punto è oltre la fine dell’audio.");
-		// The playback is open, so the excerpt starts before this returns; a failure to start
-		// releases it.
-		PlayExcerpt(from, TimeSpan.FromMilliseconds(endMs), () => { });
-		return playback is null ? unplayable : null;
-	}
-
 	/// <summary>Stops a transcript-turn excerpt without touching ordinary source playback.</summary>
 	public void StopExcerpt()
 	{
