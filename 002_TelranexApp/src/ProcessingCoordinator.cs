@@ -178,8 +178,7 @@ internal sealed class ProcessingCoordinator : IAsyncDisposable
             }
             Report(directory, "transcript-ready", Localized.T("Transcript ready", "Trascrizione pronta"), retranscribe);
             var names = (await SpeakerFile.ReadAsync(directory, token).ConfigureAwait(false)).Names;
-            var title = string.IsNullOrWhiteSpace(info.Title) ? Path.GetFileName(directory) : info.Title;
-            await TranscriptWriter.WriteAsync(directory, document, title, names, SpeakerNamingService.OwnName(current), token)
+            await TranscriptWriter.WriteAsync(directory, document, SessionInventory.TitleOf(directory, info), names, SpeakerNamingService.OwnName(current), token)
                 .ConfigureAwait(false);
             if (engine is LocalTranscriptionEngine local && voices is not null && local.Voices.Count > 0)
                 await AtomicFiles.WriteJsonAsync(Path.Combine(directory, "voices.json"), local.Voices, token).ConfigureAwait(false);
@@ -329,7 +328,7 @@ internal sealed class ProcessingCoordinator : IAsyncDisposable
         }
         await SpeakerFile.WriteAsync(directory, new SpeakerFile.Contents(names, sources), token).ConfigureAwait(false);
         var info = SessionInventory.ReadInfo(directory);
-        await TranscriptWriter.WriteAsync(directory, document, string.IsNullOrWhiteSpace(info.Title) ? Path.GetFileName(directory) : info.Title,
+        await TranscriptWriter.WriteAsync(directory, document, SessionInventory.TitleOf(directory, info),
             names, SpeakerNamingService.OwnName(current), token).ConfigureAwait(false);
         await UpdateAsync(directory, info => info with { SpeakerNames = step }).ConfigureAwait(false);
     }

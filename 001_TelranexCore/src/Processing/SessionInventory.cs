@@ -53,6 +53,10 @@ public static class SessionInventory
         }
     }
 
+    /// <summary>A meeting's title: the one session.json holds, else its folder's name.</summary>
+    public static string TitleOf(string directory, Info info) =>
+        string.IsNullOrWhiteSpace(info.Title) ? Path.GetFileName(directory) : info.Title;
+
     public static Task WriteInfoAsync(string directory, Info info, CancellationToken cancellationToken) =>
         DurableFile.WriteAsync(Path.Combine(directory, InfoFile), JsonSerializer.SerializeToUtf8Bytes(info, Options),
             cancellationToken);
@@ -95,7 +99,7 @@ public static class SessionInventory
         var speakers = labels.Where(label => label is not ("me" or "unknown") && !(unassigned && label == "them")).ToArray();
         return new SessionListItem(
             Directory: Path.GetFullPath(directory),
-            Title: string.IsNullOrWhiteSpace(info.Title) ? Path.GetFileName(directory) : info.Title,
+            Title: TitleOf(directory, info),
             StartedAt: info.StartedAt ?? new DateTimeOffset(Directory.GetCreationTimeUtc(directory), TimeSpan.Zero),
             Transcript: transcript,
             Summary: summary,

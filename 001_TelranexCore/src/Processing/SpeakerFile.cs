@@ -128,13 +128,9 @@ public static class SpeakerFile
         }
     }
 
-    /// <summary>Writes transcript.json and transcript.md again, keeping the title transcript.md has.</summary>
-    private static async Task RewriteAsync(string directory, TranscriptDocument document,
-        IReadOnlyDictionary<string, string> names, string? ownName, CancellationToken cancellationToken)
-    {
-        var markdown = Path.Combine(directory, "transcript.md");
-        var first = File.Exists(markdown) ? File.ReadLines(markdown).FirstOrDefault() : null;
-        var title = first is not null && first.StartsWith("# ", StringComparison.Ordinal) ? first[2..] : Path.GetFileName(directory);
-        await TranscriptWriter.WriteAsync(directory, document, title, names, ownName, cancellationToken).ConfigureAwait(false);
-    }
+    /// <summary>Writes transcript.json and transcript.md again, under the meeting's title.</summary>
+    private static Task RewriteAsync(string directory, TranscriptDocument document,
+        IReadOnlyDictionary<string, string> names, string? ownName, CancellationToken cancellationToken) =>
+        TranscriptWriter.WriteAsync(directory, document, SessionInventory.TitleOf(directory, SessionInventory.ReadInfo(directory)),
+            names, ownName, cancellationToken);
 }
