@@ -200,12 +200,7 @@ public sealed class TelranexRuntime : IAsyncDisposable
             if (State is not { IsRecording: true, SessionDirectory: { } directory } stopped) return;
             var offsets = await recorder.StopAsync().ConfigureAwait(false);
             var seconds = stopped.Elapsed(DateTimeOffset.Now).TotalSeconds;
-            if (discard)
-            {
-                await SessionInventory.WriteInfoAsync(directory, SessionInventory.ReadInfo(directory) with { Transcript = ProcessingStep.Cancelled },
-                    CancellationToken.None).ConfigureAwait(false);
-                Directory.Delete(directory, recursive: true);
-            }
+            if (discard) Directory.Delete(directory, recursive: true);
             else
             {
                 await SessionInventory.WriteInfoAsync(directory, SessionInventory.ReadInfo(directory) with
