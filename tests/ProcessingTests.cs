@@ -35,12 +35,12 @@ public sealed class ProcessingTests : IAsyncLifetime
             new SummaryService(language, () => settings), language, new VoiceLibrary(Path.Combine(root, "data")), chunks);
     }
 
-    /// <summary>A stopped recording: the user's microphone and the call's sound, as the recorder leaves them.</summary>
+    /// <summary>A stopped recording: the user's microphone (with the call's echo at 0:03) and the call's sound, as the recorder leaves them.</summary>
     private async Task<string> RecordingAsync(double seconds = 8)
     {
         var directory = Path.Combine(settings.RecordingsDirectory, "2026-12-14 10-00-00");
         Directory.CreateDirectory(directory);
-        StandIns.Wav(Path.Combine(directory, SessionAudio.MicrophoneFile), 16000, seconds, [(1.0, 1.6, 440), (seconds - 2, seconds - 1.4, 300)], .3f);
+        StandIns.Wav(Path.Combine(directory, SessionAudio.MicrophoneFile), 16000, seconds, [(1.0, 1.6, 440), (3.0, 3.8, 880), (seconds - 2, seconds - 1.4, 300)], .3f);
         StandIns.Wav(Path.Combine(directory, SessionAudio.SystemFile), 16000, seconds, [(3.0, 3.8, 880)], .3f);
         await SessionInventory.WriteInfoAsync(directory, new SessionInventory.Info(StartedAt: DateTimeOffset.Now), default);
         return directory;
@@ -72,6 +72,8 @@ public sealed class ProcessingTests : IAsyncLifetime
         Assert.StartsWith("# " + item.Title + "\n", markdown);
         Assert.Contains("**[0:01] Ann:** tone440", markdown);
         Assert.Contains("**[0:03] Other side:** tone880", markdown);
+        // The microphone's echo of the call is left out.
+        Assert.Equal(["tone440", "tone880", "tone300"], (await SpeakerFile.ReadTranscriptAsync(directory, default))!.Segments.Select(segment => segment.Text));
         Assert.Equal("account", (await SpeakerFile.ReadAsync(directory)).Sources["me"]);
         Assert.Contains("[0:01]", File.ReadAllText(Path.Combine(directory, "summary.md")));
 
@@ -149,13 +151,16 @@ public sealed class ProcessingTests : IAsyncLifetime
         var draft = await chunks.ReadDraftAsync(directory);
 
         Assert.Equal(["tone440", "tone880"], draft!.Document.Segments.Select(segment => segment.Text));
-        // The recognizer is gone: the full pass can only finish from the checkpoints.
-        File.Delete(models.CliPath);
+        // A voice told apart live keeps its words; the microphone's first minute can only come from
+        // its checkpoint now, and the end of the recording, after the last block, is decoded.
+        var system = Path.Combine(directory, ".live-system.json");
+        File.WriteAllText(system, File.ReadAllText(system).Replace("\"speaker\": \"them\"", "\"speaker\": \"them 1\""));
+        StandIns.Wav(Path.Combine(directory, SessionAudio.MicrophoneFile), 16000, 65, [(63, 63.6, 300)], .3f);
         await using var coordinator = Coordinator(chunks);
         coordinator.Enqueue(directory);
         await coordinator.IdleAsync();
-        Assert.Equal(ProcessingStep.Done, (await SessionInventory.ItemAsync(directory, default)).Transcript);
-        Assert.Contains("tone880", File.ReadAllText(Path.Combine(directory, "transcript.md")));
+        Assert.Equal(["me tone440", "them 1 tone880", "me tone300"], (await SpeakerFile.ReadTranscriptAsync(directory, default))!
+            .Segments.Select(segment => $"{segment.Speaker} {segment.Text}"));
     }
 
     private sealed class Capture(SessionHandle session) : IRecordingAudioSource

@@ -93,12 +93,28 @@ internal static class LocalCliWords
         bool Repeated(TimedWord word)
         {
             for (var index = earlier.Count - 1; index >= 0 && earlier[index].EndMs > word.StartMs - PauseMs; index--)
-                if (earlier[index].EndMs > word.StartMs && earlier[index].StartMs < word.EndMs
-                    && string.Equals(Bare(earlier[index].Text), Bare(word.Text), StringComparison.OrdinalIgnoreCase))
+                if (Same(earlier[index], word))
                     return true;
             return false;
         }
-
-        static string Bare(string text) => text.Trim().Trim('.', ',', '?', '!', '…', ';', ':', '"', '\'');
     }
+
+    /// <summary>
+    /// The transcript without the microphone's words that are the call's words heard again: a
+    /// word of "me" is left out where the call has a word of the same text at an overlapping time.
+    /// </summary>
+    internal static IReadOnlyList<TranscriptSegment> WithoutEcho(IReadOnlyList<TranscriptSegment> segments)
+    {
+        TimedWord[] call = [.. segments.Where(segment => segment.Speaker != "me").SelectMany(segment => segment.Words ?? [])];
+        return [.. segments.Select(segment => segment.Speaker != "me" || segment.Words is not { Length: > 0 } words ? segment
+                : words.Where(word => !call.Any(heard => Same(heard, word))).ToArray() is { Length: > 0 } kept
+                    ? kept.Length == words.Length ? segment : TranscriptSegment.FromWords(kept, segment.Speaker) : null)
+            .OfType<TranscriptSegment>()];
+    }
+
+    /// <summary>Two words of the same text, overlapping in time.</summary>
+    static bool Same(TimedWord one, TimedWord other) => one.EndMs > other.StartMs && one.StartMs < other.EndMs
+        && string.Equals(Bare(one.Text), Bare(other.Text), StringComparison.OrdinalIgnoreCase);
+
+    static string Bare(string text) => text.Trim().Trim('.', ',', '?', '!', '…', ';', ':', '"', '\'');
 }

@@ -40,6 +40,7 @@ sealed partial class LocalTranscriptChunks
         IReadOnlyList<TranscriptSegment> segments = snapshots.OfType<Checkpoint>()
             .SelectMany(checkpoint => checkpoint.Segments).Where(segment => segment.StartMs < throughMs)
             .OrderBy(segment => segment.StartMs).ToArray();
+        if (settings.TranscriptEchoFilter) segments = LocalCliWords.WithoutEcho(segments);
         if (segments.Count == 0) return null;
         Dictionary<string, VoicePrint> speakers;
         // Stored import analysis is used when present. Otherwise speakers are settled from the
@@ -72,7 +73,8 @@ sealed partial class LocalTranscriptChunks
                 names[label] = name;
         }
         return new RecordingTranscriptDraft(new TranscriptDocument(
-            engine.Name, engine.Name, DateTimeOffset.UtcNow, segments), names);
+            engine.Name, engine.Name, DateTimeOffset.UtcNow, segments), names,
+            snapshots.Min(checkpoint => checkpoint?.UnverifiedFromMs ?? checkpoint?.ThroughMs ?? 0));
     }
 
     /// <summary>

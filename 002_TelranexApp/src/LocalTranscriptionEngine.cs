@@ -99,14 +99,15 @@ public sealed class LocalTranscriptionEngine : ITranscriptionEngine, IRecordingS
 
     /// <summary>
     /// The two tracks of a stored recording read again, for the voices that were not on it when
-    /// the call ended. Words already recognized in the checkpoint are reused rather than decoded again.
+    /// the call ended. Words the checkpoint recognized before verifiedMs are reused rather than
+    /// decoded again; the rest of each track is decoded.
     /// </summary>
     internal Task<TranscriptDocument> CompleteSpeakerLabelsAsync(SessionAudio audio,
-        TranscriptDocument checkpoint, CancellationToken cancellationToken)
-        => TranscribeWithProgressAsync(audio, cancellationToken, reportProgress: null, checkpoint);
+        TranscriptDocument checkpoint, long verifiedMs, CancellationToken cancellationToken)
+        => TranscribeWithProgressAsync(audio, cancellationToken, reportProgress: null, checkpoint, verifiedMs);
 
     async Task<TranscriptDocument> TranscribeWithProgressAsync(SessionAudio audio, CancellationToken cancellationToken,
-        Action<double?>? reportProgress, TranscriptDocument? checkpoint = null)
+        Action<double?>? reportProgress, TranscriptDocument? checkpoint = null, long verifiedMs = 0)
     {
         // Each speaker is heard once, and nobody is called a different name for the two tracks
         // they were recorded on, so one clustering chain spans both of them. It must reset here,
@@ -119,9 +120,9 @@ public sealed class LocalTranscriptionEngine : ITranscriptionEngine, IRecordingS
             double start, double share, bool identify, double voicesShare = 1)
         {
             var publish = reportProgress;
-            var track = await TranscribeFileAsync(path, side, offset, identify, Reusable(checkpoint, side),
+            var track = await TranscribeFileAsync(path, side, offset, identify, Reusable(checkpoint, side, verifiedMs),
                 cancellationToken, publish == null ? null : fraction => publish(start + share * fraction),
-                SpeakerProgress(0, voicesShare));
+                SpeakerProgress(0, voicesShare), checkpoint is null ? null : verifiedMs);
             segments.AddRange(track);
             return track;
         }
@@ -201,11 +202,13 @@ public sealed class LocalTranscriptionEngine : ITranscriptionEngine, IRecordingS
 
     async Task<IReadOnlyList<TranscriptSegment>> TranscribeFileAsync(string source, string side, int offsetMs,
         bool identifySpeakers, IReadOnlyList<TranscriptSegment>? recognized, CancellationToken cancellationToken,
-        Action<double?>? reportProgress, Action<double>? reportSpeakers = null)
+        Action<double?>? reportProgress, Action<double>? reportSpeakers = null, long? decodeFromMs = null)
     {
         using var cpu = await models.CpuTranscription.EnterBatchAsync(cancellationToken).ConfigureAwait(false);
-        var segments = recognized ?? await RecognizeFileAsync(source, side, offsetMs, cancellationToken, reportProgress)
-            .ConfigureAwait(false);
+        // Recognized words are taken as they are; from decodeFromMs on (the file's clock), the track is decoded.
+        IReadOnlyList<TranscriptSegment> segments = recognized is not null && decodeFromMs is null ? recognized
+            : [.. recognized ?? [], .. await RecognizeFileAsync(source, side, offsetMs, cancellationToken, reportProgress,
+                decodeFromMs is { } from ? new SpeechRange(from, long.MaxValue) : null).ConfigureAwait(false)];
         // Without speaker identification, or with no words to label, the segments come back with
         // their raw side label.
         if (!identifySpeakers || segments.Count == 0 || !SpeakerTurnDetector.Available(models)) return segments;
@@ -220,14 +223,16 @@ public sealed class LocalTranscriptionEngine : ITranscriptionEngine, IRecordingS
     }
 
     /// <summary>
-    /// The words of a checkpoint's <paramref name="side"/> that were already recognized, so a
-    /// speaker probe can resume without decoding them again. Null when there is no checkpoint.
+    /// The words of a checkpoint's <paramref name="side"/> recognized before verifiedMs, whatever
+    /// voice of that side they were given, so a speaker probe can resume without decoding them
+    /// again. Null when there is no checkpoint.
     /// </summary>
-    static IReadOnlyList<TranscriptSegment>? Reusable(TranscriptDocument? checkpoint, string side)
+    static IReadOnlyList<TranscriptSegment>? Reusable(TranscriptDocument? checkpoint, string side, long verifiedMs)
     {
-        // A non-null result, even an empty one, is passed on as already recognized, and no
-        // decoding is done for that side. Null happens only when there is no checkpoint.
-        var words = checkpoint?.Segments.Where(segment => segment.Speaker == side).ToArray();
+        // A non-null result, even an empty one, is passed on as already recognized, and only the
+        // track from verifiedMs on is decoded. Null happens only when there is no checkpoint.
+        var words = checkpoint?.Segments.Where(segment => (segment.Speaker == "me") == (side == "me")
+            && segment.StartMs < verifiedMs).ToArray();
         return words;
     }
 
@@ -269,6 +274,7 @@ public sealed class LocalTranscriptionEngine : ITranscriptionEngine, IRecordingS
             foreach (var chunk in chunks)
             {
                 cancellationToken.ThrowIfCancellationRequested();
+                if (keep.HasValue && (chunk.EndMs <= keep.Value.StartMs || chunk.StartMs >= keep.Value.EndMs)) continue;
                 var arguments = new List<string>
                 {
                     "-m", modelPath, "--backend", "cpu", "-q", "--timestamps", "word"

@@ -171,6 +171,7 @@ internal sealed class ProcessingCoordinator : IAsyncDisposable
                 // A transient failure is tried once more.
                 catch (ProcessingFailure failure) when (failure.Kind == FailureKind.Transient && attempt == 1) { }
             }
+            if (current.TranscriptEchoFilter) document = document with { Segments = LocalCliWords.WithoutEcho(document.Segments) };
             if (document.Segments.All(segment => string.IsNullOrWhiteSpace(segment.Text)))
             {
                 await UpdateAsync(directory, info => info with { Transcript = ProcessingStep.Failed, Problem = "no-speech" }).ConfigureAwait(false);
@@ -266,7 +267,7 @@ internal sealed class ProcessingCoordinator : IAsyncDisposable
         {
             var draft = retranscribe || chunks is null ? null : await chunks.ReadDraftAsync(directory, token).ConfigureAwait(false);
             return draft is not null && audio.BothSides
-                ? await local.CompleteSpeakerLabelsAsync(audio, draft.Document, token).ConfigureAwait(false)
+                ? await local.CompleteSpeakerLabelsAsync(audio, draft.Document, draft.VerifiedMs, token).ConfigureAwait(false)
                 : await local.TranscribeAsync(audio, token, progress => Report(directory, "transcribing", transcribing, retranscribe, progress))
                     .ConfigureAwait(false);
         }

@@ -24,8 +24,11 @@ public sealed record TranscriptBookmark(
 /// <summary>A passage of the transcript as the player's timeline previews it; WordStart is -1 when no word is highlighted.</summary>
 public sealed record TimelinePassage(string? Topic, string? Speaker, string Text, int WordStart, int WordLength, bool IsMe);
 
-/// <summary>The transcript so far of a recording still running, with the names found for its speakers.</summary>
-public sealed record RecordingTranscriptDraft(TranscriptDocument Document, IReadOnlyDictionary<string, string> Names);
+/// <summary>
+/// The transcript so far of a recording still running, with the names found for its speakers;
+/// its words before VerifiedMs were heard by every block, and the rest is left to the full pass.
+/// </summary>
+public sealed record RecordingTranscriptDraft(TranscriptDocument Document, IReadOnlyDictionary<string, string> Names, long VerifiedMs = 0);
 
 /// <summary>The meetings of one recordings folder, and the files of each.</summary>
 public sealed class SessionStore(string root)
