@@ -90,9 +90,9 @@ public sealed class TranscriptionTests : IDisposable
         var hash = Convert.ToHexStringLower(SHA256.HashData(bytes));
         var target = Path.Combine(models.ModelDirectory, "helper.bin");
 
-        await Assert.ThrowsAsync<ProcessingFailure>(() =>
+        await Assert.ThrowsAsync<InvalidDataException>(() =>
             models.DownloadAsync(new DownloadArtifact(url, new string('0', 64), bytes.Length, "helper.bin"), null, default));
-        await Assert.ThrowsAsync<ProcessingFailure>(() =>
+        await Assert.ThrowsAsync<InvalidDataException>(() =>
             models.DownloadAsync(new DownloadArtifact(url, hash, bytes.Length - 1, "helper.bin"), null, default));
         Assert.Empty(Directory.GetFiles(models.ModelDirectory));
 

@@ -121,7 +121,7 @@ public sealed class ModelManager(string runtimeDirectory, string summaryRuntimeD
             }
             if (length != artifact.Size
                 || !Convert.ToHexString(hash.GetHashAndReset()).Equals(artifact.Sha256, StringComparison.OrdinalIgnoreCase))
-                throw new ProcessingFailure(FailureKind.Transient, Localized.T(
+                throw new InvalidDataException(Localized.T(
                     $"The download of {artifact.FileName} did not match its expected contents. Try again.",
                     $"Il download di {artifact.FileName} non corrisponde al contenuto atteso. Riprova."));
             File.Move(partial, target, overwrite: true);
