@@ -130,8 +130,8 @@ public class SummaryTests
     {
         var facts = Facts(actions: [new("Marco", "Send the slides", "", "01:00", "send the slides")]);
         const string transcript = "[01:00] Marco: I'll send the slides tonight. We will call the bank on Monday. Do you think I will send it?\n"
-            + "no time: I will send it\n[01:30] Non mancherò certo di scriverti domani.\n"
-            + "[02:00] Anna: Mi impegno adesso a niente.\n[02:10] Bea: I will sending nothing.\n[02:20] Carlo: Gli manderò il file.";
+            + "no time: I will send it\n**[01:30]** Non mancherò certo di scriverti domani.\n"
+            + "[02:00] Anna: Mi impegno adesso a niente.\n[02:10] Bea: I will sending nothing.\n**[02:20] Carlo:** Gli manderò il file.";
         var result = SummaryExtraction.WithSpokenPromises(facts, transcript);
         Assert.Equal(
             [("Marco", "Send the slides", "", "01:00"), ("Marco", "«We will call the bank on Monday.»", null, "01:00"),

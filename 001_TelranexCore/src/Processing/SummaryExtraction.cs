@@ -118,11 +118,11 @@ public static partial class SummaryExtraction
 			var time = LineTime().Match(line);
 			if (!time.Success) continue;
 			var said = line[time.Length..].Trim();
-			// The speaker is what comes before the first ": ". A line with no such separator gives
-			// an empty owner and keeps all its text as what was said.
-			var index = said.IndexOf(": ", StringComparison.Ordinal);
-			var who = index < 0 ? "" : said[..index];
-			if (index >= 0) said = said[(index + 2)..];
+			// The speaker is the name in the turn's heading, else what comes before the first ": ".
+			// A line with neither gives an empty owner and keeps all its text as what was said.
+			var speaker = Speaker().Match(said);
+			var who = speaker.Groups["who"].Value;
+			said = said[speaker.Length..];
 			// Sentences are split after '.', '!' or '?' followed by whitespace, so one line can
 			// yield several promises.
 			foreach (var sentence in Sentences().Split(said))
@@ -321,8 +321,7 @@ public static partial class SummaryExtraction
 		var spoken = lines.Select(line =>
 		{
 			var rest = LineTime().Replace(line, "").Trim();
-			var index = rest.IndexOf(": ", StringComparison.Ordinal);
-			return TranscriptEvidence.Plain(index < 0 ? rest : rest[(index + 2)..]);
+			return TranscriptEvidence.Plain(rest[Speaker().Match(rest).Length..]);
 		}).ToArray();
 		// The time each line opens with, or none for any other line:
 		// the checks below use it to tell where a quote was said.
@@ -728,6 +727,13 @@ public static partial class SummaryExtraction
 	/// </summary>
 	[System.Text.RegularExpressions.GeneratedRegex(@"^\*{0,2}\[(\d{1,3}:\d\d(?::\d\d)?)\]")]
 	private static partial System.Text.RegularExpressions.Regex LineTime();
+
+	/// <summary>
+	/// What follows a line's time up to what was said: the end of transcript.md's turn heading,
+	/// "Marco:** " or "** ", or a plain "Marco: ". Group "who" is the speaker, if named.
+	/// </summary>
+	[System.Text.RegularExpressions.GeneratedRegex(@"^(?:(?<who>.*?):)?\*\* |^(?<who>.*?): ")]
+	private static partial System.Text.RegularExpressions.Regex Speaker();
 
 	[System.Text.RegularExpressions.GeneratedRegex(@"\d{1,3}:\d\d(?::\d\d)?")]
 	private static partial System.Text.RegularExpressions.Regex AnyTime();
