@@ -68,6 +68,9 @@ public sealed class SessionTests : IDisposable
         var item = Assert.Single(await new SessionStore(root).LoadSessionsAsync());
 
         Assert.Equal(("meeting", ProcessingStep.Stale), (item.Title, item.Summary));
+        // A summary that failed to be written again reads as failed, whatever summary.md is left.
+        await SessionInventory.WriteInfoAsync(directory, new SessionInventory.Info(Summary: ProcessingStep.Failed), default);
+        Assert.Equal(ProcessingStep.Failed, (await SessionInventory.ItemAsync(directory, default)).Summary);
         await Assert.ThrowsAsync<InvalidOperationException>(() => SpeakerFile.ReadAsync(directory));
         Assert.Empty(await MeetingFiles.SpeakerNamesAsync(directory, default));
     }

@@ -90,7 +90,9 @@ public static class SessionInventory
 
         var has = (string name) => File.Exists(Path.Combine(directory, name));
         var transcript = info.Transcript ?? (document is not null || has("transcript.md") ? ProcessingStep.Done : ProcessingStep.Waiting);
-        var summary = has("summary.md")
+        // A summary being written again, or one that failed, stands over the summary.md left.
+        var summary = info.Summary is ProcessingStep.Running or ProcessingStep.Failed ? info.Summary.Value
+            : has("summary.md")
             ? has("summary.stale") ? ProcessingStep.Stale : ProcessingStep.Done
             : info.Summary ?? ProcessingStep.Waiting;
         var labels = document?.Segments.Select(segment => segment.Speaker).OfType<string>().Distinct(StringComparer.Ordinal).ToArray() ?? [];
