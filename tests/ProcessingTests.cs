@@ -42,7 +42,7 @@ public sealed class ProcessingTests : IAsyncLifetime
         Directory.CreateDirectory(directory);
         StandIns.Wav(Path.Combine(directory, SessionAudio.MicrophoneFile), 16000, seconds, [(1.0, 1.6, 440), (seconds - 2, seconds - 1.4, 300)], .3f);
         StandIns.Wav(Path.Combine(directory, SessionAudio.SystemFile), 16000, seconds, [(3.0, 3.8, 880)], .3f);
-        await SessionInventory.WriteInfoAsync(directory, new SessionInventory.Info(StartedAt: DateTimeOffset.Now), default);
+        await SessionInventory.WriteInfoAsync(directory, new SessionInventory.Info(StartedAt: DateTimeOffset.Now, DurationSeconds: seconds), default);
         return directory;
     }
 
@@ -66,8 +66,8 @@ public sealed class ProcessingTests : IAsyncLifetime
         Assert.Equal(["preparing", "transcribing", "transcript-ready", "naming-speakers", "summary", "choosing-title"],
             stages.Where(stage => stage != "queued"));
         var item = Assert.Single(await new SessionStore(settings.RecordingsDirectory).LoadSessionsAsync());
-        Assert.Equal((ProcessingStep.Done, ProcessingStep.Done, ProcessingStep.Done, true),
-            (item.Transcript, item.SpeakerNames, item.Summary, item.HasGeneratedTitle));
+        Assert.Equal((ProcessingStep.Done, ProcessingStep.Done, ProcessingStep.Done, true, 8.0),
+            (item.Transcript, item.SpeakerNames, item.Summary, item.HasGeneratedTitle, item.DurationSeconds));
         var markdown = File.ReadAllText(Path.Combine(directory, "transcript.md"));
         Assert.StartsWith("# " + item.Title + "\n", markdown);
         Assert.Contains("**[0:01] Ann:** tone440", markdown);
@@ -75,16 +75,19 @@ public sealed class ProcessingTests : IAsyncLifetime
         Assert.Equal("account", (await SpeakerFile.ReadAsync(directory)).Sources["me"]);
         Assert.Contains("[0:01]", File.ReadAllText(Path.Combine(directory, "summary.md")));
 
-        // Asked again, the summary is written anew and no longer stale; a retranscription replaces the transcript.
+        // Asked again, the summary is written anew and no longer stale; a retranscription replaces the transcript
+        // and names the speakers again.
         File.WriteAllText(Path.Combine(directory, "summary.stale"), "edited");
         coordinator.Enqueue(directory, ProcessingCoordinator.Work.Summary);
         await coordinator.IdleAsync();
         Assert.Equal(ProcessingStep.Done, (await SessionInventory.ItemAsync(directory, default)).Summary);
         var replacing = false;
         coordinator.Changed += (_, _) => replacing |= SessionInventory.ReadInfo(directory).Transcript == ProcessingStep.Replacing;
+        lock (stages) stages.Clear();
         coordinator.Enqueue(directory, ProcessingCoordinator.Work.Retranscribe);
         await coordinator.IdleAsync();
         Assert.True(replacing);
+        Assert.Contains("naming-speakers", stages);
         Assert.Equal(ProcessingStep.Done, (await SessionInventory.ItemAsync(directory, default)).Transcript);
     }
 
@@ -101,13 +104,21 @@ public sealed class ProcessingTests : IAsyncLifetime
         Assert.Equal((ProcessingStep.Failed, ProcessingStep.Waiting, MeetingNeed.Failed), (failed.Transcript, failed.Summary, MeetingStatus.Need(failed)));
         Assert.False(string.IsNullOrEmpty(failed.Problem));
 
-        // With the engine back but no summary model, the transcript is written and the summary fails.
+        // With the engine back but no summary model, the transcript is written and the summary fails,
+        // after imports queued before it that can't be read have failed alone.
         StandIns.InstallSpeech(models);
+        File.WriteAllText(Path.Combine(root, "text.wav"), "not audio");
+        File.WriteAllText(Path.Combine(root, "empty.wav"), "");
+        var imports = new List<string>();
         await using (var coordinator = Coordinator())
         {
+            foreach (var file in new[] { "text.wav", "empty.wav" })
+                imports.Add(await coordinator.ImportAsync(Path.Combine(root, file), settings.RecordingsDirectory, default));
             coordinator.Enqueue(directory);
-            await coordinator.IdleAsync();
+            await coordinator.IdleAsync().WaitAsync(TimeSpan.FromMinutes(1));
         }
+        foreach (var import in imports)
+            Assert.True(await SessionInventory.ItemAsync(import, default) is { Transcript: ProcessingStep.Failed, Problem.Length: > 0 });
         var item = await SessionInventory.ItemAsync(directory, default);
         Assert.Equal((ProcessingStep.Done, ProcessingStep.Failed, null), (item.Transcript, item.Summary, item.Problem));
         Assert.Equal(summaryModel.ReadinessProblem, item.SummaryProblem);

@@ -76,9 +76,14 @@ internal sealed class ProcessingCoordinator : IAsyncDisposable
             await foreach (var (directory, work) in queue.Reader.ReadAllAsync(stopping.Token).ConfigureAwait(false))
             {
                 try { await ProcessAsync(directory, work, stopping.Token).ConfigureAwait(false); }
-                catch (Exception failure) when (failure is IOException or UnauthorizedAccessException && !stopping.IsCancellationRequested)
+                // A meeting that fails is marked so, and the next one is processed.
+                catch (Exception failure) when (failure is not OperationCanceledException || !stopping.IsCancellationRequested)
                 {
-                    await UpdateAsync(directory, info => info with { Problem = failure.Message }).ConfigureAwait(false);
+                    await UpdateAsync(directory, info => info with
+                    {
+                        Transcript = info.Transcript is ProcessingStep.Running or ProcessingStep.Replacing ? ProcessingStep.Failed : info.Transcript,
+                        Problem = failure.Message
+                    }).ConfigureAwait(false);
                 }
                 finally
                 {
@@ -185,8 +190,8 @@ internal sealed class ProcessingCoordinator : IAsyncDisposable
             await UpdateAsync(directory, info => info with
             {
                 Transcript = ProcessingStep.Done,
-                SpeakerNames = retranscribe ? null : info.SpeakerNames,
-                DurationSeconds = document.Segments.Max(segment => segment.EndMs) / 1000.0
+                SpeakerNames = retranscribe ? ProcessingStep.Waiting : info.SpeakerNames,
+                DurationSeconds = info.DurationSeconds ?? document.Segments.Max(segment => segment.EndMs) / 1000.0
             }).ConfigureAwait(false);
             LocalTranscriptChunks.RemoveCheckpoints(directory);
             SettleAudio(directory, current.KeepAudio, info.MicrophoneOffsetMs, info.SystemOffsetMs);
