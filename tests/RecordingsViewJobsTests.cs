@@ -77,6 +77,10 @@ public sealed class RecordingsViewJobsTests : IAsyncLifetime
 
         var segments = (await SpeakerFile.ReadTranscriptAsync(directory, default))!.Segments;
         Assert.Equal(("Hello there.", null, "Fine."), (segments[0].Text, segments[0].Words, segments[1].Text));
+        // With no user name set, the user's own turn is copied and exported under "me" in words.
+        var mine = new TranscriptTurn(segments[1].StartMs, TranscriptTurn.NameOf(segments[1].Speaker,
+            new Dictionary<string, string>(), SpeakerNamingService.OwnName(runtime.Settings), false)!, true, segments[1].Text);
+        Assert.Contains(mine.Line, new[] { "[0:01] Me: Fine.", "[0:01] Io: Fine." });
         Assert.Contains(":** Hello there.", Text(directory, "transcript.md"));
         Assert.True(MeetingFiles.TranscriptEditedByHand(directory));
         Assert.Equal(ProcessingStep.Stale, Assert.Single(await runtime.LoadSessionsAsync()).Summary);

@@ -60,7 +60,7 @@ internal sealed partial class TimelineContext
                 // An end before the start is raised to the start, so End is never earlier than
                 // Start.
                 return new Passage(s.StartMs, Math.Max(s.StartMs, s.EndMs),
-                    TranscriptTurnsView.NameOf(s.Speaker, names, ownName ?? "", unassigned),
+                    TranscriptTurn.NameOf(s.Speaker, names, ownName ?? "", unassigned),
                     text, AlignWords(text, s.Words), ownLabel is not null && s.Speaker == ownLabel);
             }), summaryMarkdown);
     }

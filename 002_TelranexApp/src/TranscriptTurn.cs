@@ -29,6 +29,17 @@ internal sealed class TranscriptTurn : INotifyPropertyChanged
         MatchOffsets = System.Array.Empty<int>();
     }
 
+    /// <summary>
+    /// The name a speaker label reads as: the name given to it, the user's own name for "me" (with
+    /// none, "me" in words), otherwise the label in words; null for a turn with no speaker.
+    /// </summary>
+    internal static string? NameOf(string? speaker, IReadOnlyDictionary<string, string> names, string? ownName, bool unassigned)
+    {
+        if (speaker is null) return null;
+        if (names.GetValueOrDefault(speaker) is { } name) return name;
+        return SpeakerLabels.Display(speaker, speaker == "me" ? ownName : null, unassigned);
+    }
+
     public event PropertyChangedEventHandler PropertyChanged;
 
     public int? Arrives { get; set; }

@@ -81,17 +81,6 @@ internal sealed class TranscriptTurnsView : ListBox
     internal bool HasEdits => turns.Any(turn => turn.Text != turn.SavedText);
 
     /// <summary>
-    /// The name a speaker label reads as: the name given to it, the user's own name for "me",
-    /// otherwise the label in words; null for a turn with no speaker.
-    /// </summary>
-    internal static string? NameOf(string? speaker, IReadOnlyDictionary<string, string> names, string ownName, bool unassigned)
-    {
-        if (speaker is null) return null;
-        if (names.GetValueOrDefault(speaker) is { } name) return name;
-        return speaker == "me" ? ownName : SpeakerLabels.Display(speaker, null, unassigned);
-    }
-
-    /// <summary>
     /// Shows a transcript. Shown again for the same meeting, the turns that are unchanged stay as
     /// they are (with any edit, and the scroll position), and with <paramref name="arriving"/> the
     /// new ones ease in, as a live draft grows.
@@ -109,7 +98,7 @@ internal sealed class TranscriptTurnsView : ListBox
         {
             var segment = segments[index];
             if (hidden[index] || string.IsNullOrWhiteSpace(segment.Text)) continue;
-            var name = NameOf(segment.Speaker, names, ownName, unassigned);
+            var name = TranscriptTurn.NameOf(segment.Speaker, names, ownName, unassigned);
             var turn = new TranscriptTurn(segment.StartMs, name!, ownLabel is not null && segment.Speaker == ownLabel, segment.Text.Trim(), index)
             {
                 // A speaker's name heads only the first of their consecutive turns.
