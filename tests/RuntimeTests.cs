@@ -83,6 +83,9 @@ public sealed class RuntimeTests : IAsyncLifetime
     public async Task ImportedFileBecomesAMeetingTranscribedBlockByBlock()
     {
         runtime.Update(settings => settings.Summary.Enabled = false);
+        // Summaries off need no summary model, not even one that is gone.
+        File.Delete(Path.Combine(Data, "Models", ModelCatalog.Models[ModelCatalog.Summary].FileName));
+        Assert.Null(runtime.SummaryModelProblem());
         var drafts = 0;
         runtime.TranscriptDraftChanged += (_, _) => Interlocked.Increment(ref drafts);
         var file = StandIns.Wav(Path.Combine(root, "interview.wav"), 16000, 70, [(1.0, 1.5, 440), (65.0, 65.5, 880)], .3f, .3f);

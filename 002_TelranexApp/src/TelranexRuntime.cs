@@ -293,8 +293,8 @@ public sealed class TelranexRuntime : IAsyncDisposable
     public bool IsSummaryModelPreparing => summaryModel.IsPreparing;
     public DownloadProgress? SummaryModelDownloadProgress => downloads.Values.FirstOrDefault(progress => ModelCatalog.IsSummaryModel(progress.Model));
 
-    /// <summary>What summaries still need, as words that follow "Telranex needs"; null when nothing.</summary>
-    public string? SummaryModelProblem() => SummaryModelReady ? null
+    /// <summary>What summaries still need, as words that follow "Telranex needs"; null when nothing, as with summaries off.</summary>
+    public string? SummaryModelProblem() => !Settings.Summary.Enabled || SummaryModelReady ? null
         : !models.HasRuntime("qwen3.5-4b") ? Localized.T("its summary engine, which is missing from this installation", "il motore dei riassunti, assente da questa installazione")
         : Localized.T("the summary model", "il modello per i riassunti");
 
