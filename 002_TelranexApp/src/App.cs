@@ -7,7 +7,6 @@ using System.Windows.Threading;
 using Microsoft.Win32;
 using Telranex.Core.Localization;
 using Telranex.Core.Processing;
-using Telranex.Core.Settings;
 using Velopack;
 
 namespace Telranex.App;
@@ -22,6 +21,9 @@ public sealed class App : Application
     static HomeWindow? home;
     static TrayIcon? tray;
     static DispatcherTimer? trialCheck;
+
+    /// <summary>The billing service's address, fixed as the update feed's is.</summary>
+    const string BillingAddress = "https://billing.vendor.example/telranex/";
 
     /// <summary>The billing service while the trial applies; null otherwise.</summary>
     internal static SubscriptionAccess? BillingAccess { get; private set; }
@@ -52,8 +54,7 @@ public sealed class App : Application
         var days = 0;
         if (TrialAccess.Enabled)
         {
-            var settings = new SettingsFile(Path.Combine(TelranexRuntime.DefaultDataDirectory, "config.json")).Settings;
-            BillingAccess = new SubscriptionAccess(TelranexRuntime.DefaultDataDirectory, settings.BillingUrl);
+            BillingAccess = new SubscriptionAccess(TelranexRuntime.DefaultDataDirectory, BillingAddress);
             var status = trial.Check();
             if (!await UnlockedAsync(status))
             {

@@ -8,8 +8,8 @@ using System.Text.Json.Serialization;
 namespace Telranex.App;
 
 /// <summary>
-/// Talks to the Telranex billing service at the address of the <c>billing_url</c> setting; with
-/// none set, the service counts as unreachable. This computer's id, the sign-in and the service's
+/// Talks to the Telranex billing service at the address it is given (the program's, fixed in App);
+/// with none, the service counts as unreachable. This computer's id, the sign-in and the service's
 /// last answer are kept in the data folder. Access comes only from the service's own answer: the
 /// kept copy, and any status given while the service can't be reached, carry none.
 /// </summary>

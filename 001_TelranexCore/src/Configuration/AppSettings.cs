@@ -29,8 +29,6 @@ public sealed class AppSettings
     [JsonPropertyName("summary")] public SummarySettings Summary { get; set; } = new();
     [JsonPropertyName("speaker_names")] public SpeakerNameSettings SpeakerNames { get; set; } = new();
     [JsonPropertyName("auto_record")] public AutoRecordSettings AutoRecord { get; set; } = new();
-    /// <summary>The billing service's base address; none set means the service can't be reached.</summary>
-    [JsonPropertyName("billing_url")] public string? BillingUrl { get; set; }
 }
 
 public sealed class TranscriptionSettings
