@@ -87,12 +87,14 @@ public sealed class App : Application
 
     /// <summary>
     /// Whether the program may run: a trial that still can, else a subscription with access,
-    /// which the subscription window may bring about.
+    /// which the subscription window may bring about. A refused status request counts as no access.
     /// </summary>
     static async Task<bool> UnlockedAsync(TrialStatus status)
     {
         if (status.CanRun) return true;
-        var subscription = await BillingAccess!.RefreshAsync();
+        SubscriptionStatus subscription;
+        try { subscription = await BillingAccess!.RefreshAsync(); }
+        catch (SubscriptionApiException) { subscription = BillingAccess!.CheckCached(); }
         if (subscription.HasAccess) return true;
         var window = new SubscriptionWindow(BillingAccess, subscription, status.VerificationFailed);
         window.Show();
