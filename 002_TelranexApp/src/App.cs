@@ -207,7 +207,7 @@ public sealed class App : Application
         runtime.SetupWindowOpen = true;
         window.Closed += (_, _) =>
         {
-            form.Release();
+            form.Detach();
             if (runtime is not null) runtime.SetupWindowOpen = false;
         };
         window.Show();
