@@ -21,6 +21,7 @@ public sealed class App : Application
     static HomeWindow? home;
     static TrayIcon? tray;
     static DispatcherTimer? trialCheck;
+    static bool quitting;
 
     /// <summary>The billing service's address, fixed as the update feed's is.</summary>
     const string BillingAddress = "https://billing.vendor.example/telranex/";
@@ -140,8 +141,14 @@ public sealed class App : Application
         }
     }
 
+    /// <summary>
+    /// One quit at a time: closing the home window calls this again, and that call leaves the
+    /// first to shut the program down once the runtime is disposed.
+    /// </summary>
     internal static async Task QuitAsync()
     {
+        if (quitting) return;
+        quitting = true;
         trialCheck?.Stop();
         if (home is { } window)
         {
