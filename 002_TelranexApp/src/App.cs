@@ -76,9 +76,15 @@ public sealed class App : Application
         if (days > 0) home.ShowTrialDays(days);
         if (TrialAccess.Enabled)
         {
-            // The trial is checked again while the program runs.
+            // The trial is checked again while the program runs, one check at a time: the timer
+            // waits while a check, and any subscription window it opens, is under way.
             trialCheck = new DispatcherTimer { Interval = TimeSpan.FromHours(1) };
-            trialCheck.Tick += async (_, _) => await CheckRunningAsync(trial);
+            trialCheck.Tick += async (_, _) =>
+            {
+                trialCheck?.Stop();
+                await CheckRunningAsync(trial);
+                if (!quitting) trialCheck?.Start();
+            };
             trialCheck.Start();
         }
         OfferSetupDownloads();
