@@ -7,7 +7,6 @@ using System.Windows.Threading;
 using Microsoft.Win32;
 using Telranex.Core.Localization;
 using Telranex.Core.Processing;
-using Telranex.Core.Settings;
 using Velopack;
 
 namespace Telranex.App;
@@ -22,6 +21,10 @@ public sealed class App : Application
     static HomeWindow? home;
     static TrayIcon? tray;
     static DispatcherTimer? trialCheck;
+    static bool quitting;
+
+    /// <summary>The billing service's address, fixed as the update feed's is.</summary>
+    const string BillingAddress = "https://billing.vendor.example/telranex/";
 
     /// <summary>The billing service while the trial applies; null otherwise.</summary>
     internal static SubscriptionAccess? BillingAccess { get; private set; }
@@ -52,8 +55,7 @@ public sealed class App : Application
         var days = 0;
         if (TrialAccess.Enabled)
         {
-            var settings = new SettingsFile(Path.Combine(TelranexRuntime.DefaultDataDirectory, "config.json")).Settings;
-            BillingAccess = new SubscriptionAccess(TelranexRuntime.DefaultDataDirectory, settings.BillingUrl);
+            BillingAccess = new SubscriptionAccess(TelranexRuntime.DefaultDataDirectory, BillingAddress);
             var status = trial.Check();
             if (!await UnlockedAsync(status))
             {
@@ -74,9 +76,15 @@ public sealed class App : Application
         if (days > 0) home.ShowTrialDays(days);
         if (TrialAccess.Enabled)
         {
-            // The trial is checked again while the program runs.
+            // The trial is checked again while the program runs, one check at a time: the timer
+            // waits while a check, and any subscription window it opens, is under way.
             trialCheck = new DispatcherTimer { Interval = TimeSpan.FromHours(1) };
-            trialCheck.Tick += async (_, _) => await CheckRunningAsync(trial);
+            trialCheck.Tick += async (_, _) =>
+            {
+                trialCheck?.Stop();
+                await CheckRunningAsync(trial);
+                if (!quitting) trialCheck?.Start();
+            };
             trialCheck.Start();
         }
         OfferSetupDownloads();
@@ -86,12 +94,14 @@ public sealed class App : Application
 
     /// <summary>
     /// Whether the program may run: a trial that still can, else a subscription with access,
-    /// which the subscription window may bring about.
+    /// which the subscription window may bring about. A refused status request counts as no access.
     /// </summary>
     static async Task<bool> UnlockedAsync(TrialStatus status)
     {
         if (status.CanRun) return true;
-        var subscription = await BillingAccess!.RefreshAsync();
+        SubscriptionStatus subscription;
+        try { subscription = await BillingAccess!.RefreshAsync(); }
+        catch (SubscriptionApiException) { subscription = BillingAccess!.CheckCached(); }
         if (subscription.HasAccess) return true;
         var window = new SubscriptionWindow(BillingAccess, subscription, status.VerificationFailed);
         window.Show();
@@ -137,8 +147,14 @@ public sealed class App : Application
         }
     }
 
+    /// <summary>
+    /// One quit at a time: closing the home window calls this again, and that call leaves the
+    /// first to shut the program down once the runtime is disposed.
+    /// </summary>
     internal static async Task QuitAsync()
     {
+        if (quitting) return;
+        quitting = true;
         trialCheck?.Stop();
         if (home is { } window)
         {
@@ -204,7 +220,7 @@ public sealed class App : Application
         runtime.SetupWindowOpen = true;
         window.Closed += (_, _) =>
         {
-            form.Release();
+            form.Detach();
             if (runtime is not null) runtime.SetupWindowOpen = false;
         };
         window.Show();
