@@ -359,6 +359,11 @@ internal sealed class ProcessingCoordinator : IAsyncDisposable
         {
             await UpdateAsync(directory, info => info with { Summary = ProcessingStep.Failed, SummaryProblem = failure.Message }).ConfigureAwait(false);
         }
+        catch (Exception) when (token.IsCancellationRequested)
+        {
+            await UpdateAsync(directory, info => info with { Summary = ProcessingStep.Stopped }).ConfigureAwait(false);
+            throw;
+        }
     }
 
     /// <summary>Asks the model for a short title from the summary; a meeting keeps its folder's name without one.</summary>
