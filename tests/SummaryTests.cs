@@ -176,7 +176,9 @@ public class SummaryTests
             "[03:00] Bea: I will send the minutes.\n[03:10] Carlo: We will email the client.");
         // Numbered as SecondLookInput lists them: decisions 1-3, tasks 4-7, questions 8-9.
         const string verdicts = """Here: {"verdicts":[{"n":1,"kind":"explained"},{"n":2,"kind":"proposed"},{"n":3,"kind":"decided"},""" +
-            """{"n":4,"kind":"offered"},{"n":6,"kind":"committed"},{"n":8,"kind":"running"},{"n":9,"kind":"open"}]} ok""";
+            """{"n":4,"kind":"offered"},{"n":6,"kind":"committed"},{"n":8,"kind":"running"},{"n":9,"kind":"open"},""" +
+            // Verdicts of the wrong shape are skipped: decision 3 keeps its "decided".
+            """7,{"n":"3","kind":"proposed"},{"n":3,"kind":5}]} ok""";
         var result = SummaryExtraction.WithSecondLook(facts, verdicts);
         Assert.Equal(["Launch Friday"], result.Decisions.Select(d => d.Text));
         Assert.Equal(["Pricing", "The fee is 10 euro per month [00:10]"], result.KeyPoints);

@@ -231,11 +231,12 @@ public static partial class SummaryExtraction
 			using var reading = JsonDocument.Parse(answer[start..(end + 1)]);
 			if (!reading.RootElement.TryGetProperty("verdicts", out var verdicts) || verdicts.ValueKind != JsonValueKind.Array)
 				return FallbackFacts();
-			// A verdict with no integer n or no string kind is skipped, and a later one with the
-			// same n overwrites the earlier. An item with no verdict gets "" below.
+			// A verdict that is not an object, or has no integer n or no string kind, is skipped, and
+			// a later one with the same n overwrites the earlier. An item with no verdict gets "" below.
 			foreach (var verdict in verdicts.EnumerateArray())
-				if (verdict.TryGetProperty("n", out var n) && n.TryGetInt32(out int item)
-					&& verdict.TryGetProperty("kind", out var kind) && kind.GetString() is { } value)
+				if (verdict.ValueKind == JsonValueKind.Object && verdict.TryGetProperty("n", out var n)
+					&& n.ValueKind == JsonValueKind.Number && n.TryGetInt32(out int item) && verdict.TryGetProperty("kind", out var kind)
+					&& kind.ValueKind == JsonValueKind.String && kind.GetString() is { } value)
 					kinds[item] = value;
 		}
 		catch (JsonException) { return FallbackFacts(); }
