@@ -281,8 +281,8 @@ internal sealed class AudioPlayerBar : Border, IDisposable
 		// or a Release has already run the callback and replaced or cleared it.
 		if (excerptEnded != finished) return; // Released or replaced while opening.
 		// A start at or beyond the known length has nothing to play, so the excerpt ends and its
-		// callback runs at once.
-		if (!opened || from >= length)
+		// callback runs at once. An unknown (zero) length sets no bound, as in SeekTo.
+		if (!opened || (length > TimeSpan.Zero && from >= length))
 		{
 			StopExcerpt();
 			return;
