@@ -728,7 +728,7 @@ sealed class HomeWindow : Window
         // Once dismissed, the setup notice does not come back on its own; only a request to show
         // model downloads clears this flag.
         setupDownloadsPostponed = true;
-        setupDownloadNotice.Hide();
+        HideSetupDownloadNotice();
         if (!closeConfirmation.IsOpen)
         {
             workspace.IsEnabled = true;
