@@ -178,8 +178,8 @@ internal sealed class NativeSpeechRuntime : IDisposable
                 Native.AbortCallback abort = _ =>
                 {
                     // The first poll reports nothing; each later poll n calls chunkStarted with n
-                    // - 1. For example, polls 1, 2 and 3 report 0, then 1.
-                    if (asked++ > 0) chunkStarted?.Invoke(asked - 1);
+                    // - 2. For example, polls 1, 2 and 3 report nothing, 0, then 1.
+                    if (asked++ > 0) chunkStarted?.Invoke(asked - 2);
                     return cancellationToken.IsCancellationRequested;
                 };
                 Native.transcribe_diarize_set_abort_callback(diarization, abort, nint.Zero);
@@ -286,15 +286,15 @@ internal sealed class NativeSpeechRuntime : IDisposable
     internal void UseThreads(int threads)
     {
         threads = Math.Max(1, threads);
-        // An unchanged count keeps the current session; any other count frees it and builds a new
-        // one on the same model.
-        if (threads == sessionThreads) return;
+        // An unchanged count keeps the current session; any other count, or no session, frees it
+        // and builds a new one on the same model.
+        if (threads == sessionThreads && session != nint.Zero) return;
         if (session != nint.Zero) { Native.transcribe_session_free(session); session = nint.Zero; }
         SessionParams parameters = new();
         Native.transcribe_session_params_init(ref parameters);
         parameters.n_threads = threads;
-        // If init fails, session stays zero and sessionThreads keeps its old value, so a later
-        // call with that same old count would return early without building a session.
+        // If init fails, session stays zero and sessionThreads keeps its old value; the next call
+        // builds the session again, whatever its count.
         Check(Native.transcribe_session_init(model, ref parameters, out session));
         sessionThreads = threads;
     }
