@@ -148,11 +148,11 @@ internal sealed class NotificationBell : Button
                 // The sizes given here are in device pixels, so the fixed offsets
                 // are scaled by the ratio between device pixels and the bell's width.
                 var ratio = ActualWidth > 0 ? targetSize.Width / ActualWidth : 1;
-                // Offsets are from the bell's top-left. The popup's right edge sits 12 units left
+                // Offsets are from the bell's top-left. The popup's right edge sits 12 units right
                 // of the bell's right edge, cancelling the 12-unit margin around the card, and its
                 // top sits 4 units above the bell's bottom so the pointer overlaps the bell.
                 return [new CustomPopupPlacement(
-                    new Point(targetSize.Width - popupSize.Width - 12 * ratio, targetSize.Height - 4 * ratio),
+                    new Point(targetSize.Width - popupSize.Width + 12 * ratio, targetSize.Height - 4 * ratio),
                     PopupPrimaryAxis.Horizontal)];
             },
             StaysOpen = true
