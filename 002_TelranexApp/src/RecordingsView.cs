@@ -676,7 +676,7 @@ internal sealed partial class RecordingsView : UserControl, IDisposable {
         // No text to land on, but the audio still has to jump to the moment it was asked about.
         if (transcriptTab.IsEnabled is false)
         {
-            if (bookmark is not null && player.HasAudio)
+            if (player.HasAudio)
                 player.Seek(moment);
             return;
         }
