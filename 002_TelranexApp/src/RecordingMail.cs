@@ -33,9 +33,9 @@ internal static partial class RecordingMail
         {
             string line = source.TrimEnd();
             Match heading; Match bullet; Match number;
-            // The checks run in this order on purpose: a line of three dashes would also start
-            // like a bullet, but Bullet needs whitespace after the sign, so "---" falls through to
-            // Rule.
+            // The checks run in this order on purpose: a rule such as "- - -" or "* * *" would
+            // also read as a bullet, so a line that is a rule is never taken for one and falls
+            // through to Rule.
             if ((heading = Heading().Match(line)).Success)
             {   // a heading under the title, set apart with a blank line; the top levels in capitals
                 string text = Inline(heading.Groups[2].Value);
@@ -43,7 +43,7 @@ internal static partial class RecordingMail
                 // ASCII change case as the reader expects.
                 sb.Append('\n').Append(heading.Groups[1].Length <= 2 ? text.ToUpper(System.Globalization.CultureInfo.CurrentCulture) : text).Append('\n');
             }
-            else if ((bullet = Bullet().Match(line)).Success)
+            else if (!Rule().IsMatch(line) && (bullet = Bullet().Match(line)).Success)
             {   // the indentation is the structure; nested items get a different bullet
                 // Two spaces or one tab count as one level; "    - item" gives depth 2 and so 8
                 // spaces of indentation, "   - item" rounds down to depth 1.
@@ -100,20 +100,21 @@ internal static partial class RecordingMail
     /// they are the address or it has none and adds the address otherwise, and emphasis and code marks are dropped.
     private static string Inline(string line)
     {
+        // Each escaped sign is set aside as a private-use character first, so no pass below
+        // takes it for a mark, and is given back last.
+        line = Escaped().Replace(line, m => ((char)(0xE000 + m.Groups[1].Value[0])).ToString());
         line = Link().Replace(line, m => { string text = m.Groups[1].Value, href = m.Groups[2].Value.Trim('<', '>'); return text == href || href.Length == 0 ? text : $"{text} ({href})"; });
         // Strong runs before Emphasis so "**a**" is not read as two single-star spans.
         line = Strong().Replace(line, "$2");
         line = Emphasis().Replace(line, "$1");
         line = Code().Replace(line, "$1");
-        // Escapes are undone last, so an escaped star or backtick survives the emphasis and code
-        // passes as a literal character.
-        return Escaped().Replace(line, "$1");
+        return string.Concat(line.Select(c => c is >= '\uE000' and < '\uE080' ? (char)(c - 0xE000) : c));
     }
 
     /// Runs of blank lines fold into one, and the ends are trimmed.
     private static string Tidy(string text) => ExtraBlankLines().Replace(text, "\n\n").Trim();
 
-    [GeneratedRegex(@"^(#{1,6})\s+(.*?)\s*#*$")] private static partial Regex Heading();
+    [GeneratedRegex(@"^(#{1,6})\s+(.*?)(?:\s+#+)?$")] private static partial Regex Heading();
     [GeneratedRegex(@"^(\s*)[-*+]\s+(.*)$")] private static partial Regex Bullet();
     [GeneratedRegex(@"^(\s*)(\d+)[.)]\s+(.*)$")] private static partial Regex Numbered();
     /// A break between sections: a line of three or more of the same rule character, on its own.
