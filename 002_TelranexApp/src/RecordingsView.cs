@@ -15,11 +15,9 @@ using Telranex.Core;
 using Telranex.Core.Processing;
 using Telranex.Core.Sessions;
 using static Telranex.App.Icon;
-using Localization = Telranex.Core.Localization.Localized;
 using Telranex.Core.Localization;
 using MenuItem = System.Windows.Controls.MenuItem;
 using Panel = System.Windows.Controls.Panel;
-using WpfButton = System.Windows.Controls.Button;
 using ListBox = System.Windows.Controls.ListBox;
 using Telranex.Core.Configuration;
 using IOPath = System.IO.Path;
@@ -60,7 +58,7 @@ internal sealed partial class RecordingsView : UserControl, IDisposable {
 
     readonly TelranexRuntime runtime;
     readonly ModelDownloadIndicator downloadIndicator;
-    readonly ListBox grid = new() { BorderThickness = new Thickness(0), Background = Brushes.Transparent, Padding = new Thickness(0) };
+    readonly ListBox recordingList = new() { BorderThickness = new Thickness(0), Background = Brushes.Transparent, Padding = new Thickness(0) };
     readonly TextBox search;
 
     /// <summary>
@@ -160,12 +158,12 @@ internal sealed partial class RecordingsView : UserControl, IDisposable {
             if (Application.Current?.TryFindResource(source) is { } style) Resources[name] = style;
         search = new TextBox();
         search.SetResourceReference(FrameworkElement.StyleProperty, "MeetingSearchBox");
-        AutomationProperties.SetName(search, Localization.T("Search for a meeting", "Cerca una riunione"));
+        AutomationProperties.SetName(search, Localized.T("Search for a meeting", "Cerca una riunione"));
         SearchBar = BuildSearchBar();
-        sidebarProgressClock.Tick += OnSettingsSaved;
+        sidebarProgressClock.Tick += OnProgressClockTick;
         // The timer stops itself so it fires once per burst. When hidden, only the notices are
         // refreshed, because the home screen still shows them.
-        reloadSoon.Tick += OnTimelineChanged;
+        reloadSoon.Tick += OnReloadSoonTick;
         speakersPanel = Ui.Scroll(speakers);
         turns.PlayRequested += player.PlayFrom;
         turns.BookmarkToggleRequested += ToggleRowBookmark;
@@ -391,7 +389,7 @@ internal sealed partial class RecordingsView : UserControl, IDisposable {
     /// <summary>The search strip: a quiet back arrow and a search field showing the filter in force.</summary>
     private Border BuildSearchBar()
     {
-        var back = new WpfButton
+        var back = new Button
         {
             Content = Ui.BackArrow(),
             ToolTip = Localized.T("Back to all recordings", "Torna a tutte le registrazioni"),
@@ -488,20 +486,20 @@ internal sealed partial class RecordingsView : UserControl, IDisposable {
     /// <summary>The recordings, one row per recording.</summary>
     private Border BuildSidebar()
     {
-        grid.SetResourceReference(ItemsControl.ItemsPanelProperty, "RecordingRowsPanel");
-        grid.SetResourceReference(ItemsControl.ItemContainerStyleProperty, "ListRow");
+        recordingList.SetResourceReference(ItemsControl.ItemsPanelProperty, "RecordingRowsPanel");
+        recordingList.SetResourceReference(ItemsControl.ItemContainerStyleProperty, "ListRow");
         // Selection changes made while the rows are rebuilt must not reload the detail.
-        grid.SelectionChanged += async (_, _) => { if (!rebuildingRows) await ShowSelectedAsync(); };
+        recordingList.SelectionChanged += async (_, _) => { if (!rebuildingRows) await ShowSelectedAsync(); };
         // Double-click is ignored during title editing. It only jumps to the transcript once
         // transcription has completed.
-        grid.MouseDoubleClick += (_, _) => { if (titleEdit is not null || Selected is not { } row) return; if (row.Item.Transcript == ProcessingStep.Done) transcriptTab.IsChecked = true; };
-        ScrollViewer.SetHorizontalScrollBarVisibility(grid, ScrollBarVisibility.Disabled);
+        recordingList.MouseDoubleClick += (_, _) => { if (titleEdit is not null || Selected is not { } row) return; if (row.Item.Transcript == ProcessingStep.Done) transcriptTab.IsChecked = true; };
+        ScrollViewer.SetHorizontalScrollBarVisibility(recordingList, ScrollBarVisibility.Disabled);
         empty.SetResourceReference(TextBlock.ForegroundProperty, "TelranexMuted");
-        var columns = new Grid { Margin = new Thickness(10, 12, 10, 10), Children = { empty, grid } };
-        columns.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-        columns.RowDefinitions.Add(new RowDefinition());
-        Grid.SetRow(grid, 1);
-        var sidebar = new Border { Child = columns, BorderThickness = new Thickness(0, 0, 1, 0) };
+        var layout = new Grid { Margin = new Thickness(10, 12, 10, 10), Children = { empty, recordingList } };
+        layout.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        layout.RowDefinitions.Add(new RowDefinition());
+        Grid.SetRow(recordingList, 1);
+        var sidebar = new Border { Child = layout, BorderThickness = new Thickness(0, 0, 1, 0) };
         sidebar.SetResourceReference(Border.BackgroundProperty, "TelranexSidebar");
         sidebar.SetResourceReference(Border.BorderBrushProperty, "TelranexStroke");
         return sidebar;
@@ -572,7 +570,7 @@ internal sealed partial class RecordingsView : UserControl, IDisposable {
     /// <summary>
     /// Rows may be bound directly or wrapped in a ListBoxItem that carries the Row in its Tag.
     /// </summary>
-    private Row? Selected => (grid.SelectedItem as ListBoxItem)?.Tag as Row ?? grid.SelectedItem as Row;
+    private Row? Selected => (recordingList.SelectedItem as ListBoxItem)?.Tag as Row ?? recordingList.SelectedItem as Row;
 
     /// <summary>Opens this recording now if the view is showing, or when it next appears.</summary>
     public void OpenRecording(string directory, bool showTranscript)
@@ -645,17 +643,17 @@ internal sealed partial class RecordingsView : UserControl, IDisposable {
             tab.IsEnabled = !isEditing;
         // The list is locked only while there are unsaved edits, so the selection cannot move to
         // another recording and leave them behind.
-        grid.IsEnabled = !hasEdits;
+        recordingList.IsEnabled = !hasEdits;
         save.Visibility = hasEdits ? Visibility.Visible : Visibility.Collapsed;
         // The editor is read-only during a save so the text being written cannot change underneath
         // it.
         save.IsEnabled = !saving;
         summaryEditor.IsReadOnly = saving;
-        var process = Selected?.Item.Directory is { } directory && runtime.ProcessingStatusFor(directory)?.IsBusy == true;
+        var busy = Selected?.Item.Directory is { } directory && runtime.ProcessingStatusFor(directory)?.IsBusy == true;
         edit.Visibility = inSummary || inTranscript ? Visibility.Visible : Visibility.Collapsed;
         // While editing, the button only toggles editing off and waits for a save to finish.
         // Otherwise it needs idle processing and something to edit.
-        edit.IsEnabled = isEditing ? !saving : !process && (inSummary ? hasSummaryToShare : inTranscript && Selected?.Item.Directory is { } selectedDirectory && CanEditTranscript(selectedDirectory));
+        edit.IsEnabled = isEditing ? !saving : !busy && (inSummary ? hasSummaryToShare : inTranscript && Selected?.Item.Directory is { } selectedDirectory && CanEditTranscript(selectedDirectory));
         edit.Content = Ui.Brush<TextBlock>(ControlIcon(isEditing ? "\uE711" : "\uE70F"), TextBlock.ForegroundProperty, "TelranexInk");
         var editingName = isEditing
             ? hasEdits ? Localized.T("Discard changes", "Annulla le modifiche") : Localized.T("Stop editing", "Termina la modifica")
@@ -719,13 +717,13 @@ internal sealed partial class RecordingsView : UserControl, IDisposable {
     {
         var query = timelineQuery ?? "";
         var context = timeline;
-        var draftMarks = bookmarks ?? Array.Empty<TranscriptBookmark>();
+        var marks = bookmarks ?? Array.Empty<TranscriptBookmark>();
         var rows = new HashSet<TranscriptBookmark>();
-        foreach (var draft in draftMarks)
+        foreach (var mark in marks)
         {
             // Bookmarks that map to no row get no row highlight but still reach the player through
-            // draftMarks. The set collapses several bookmarks that resolve to the same row.
-            var transcriptRow = context?.BookmarkRow(draft);
+            // marks. The set collapses several bookmarks that resolve to the same row.
+            var transcriptRow = context?.BookmarkRow(mark);
             if (transcriptRow is not { } row)
                 continue;
             rows.Add(row);
@@ -742,7 +740,7 @@ internal sealed partial class RecordingsView : UserControl, IDisposable {
         player.SetTimeline(
             context is null ? null : context.BookmarkPassage,
             legacyTimelineHits ?? context?.SearchHits(query) ?? Array.Empty<TimelineSearchHit>(),
-            draftMarks,
+            marks,
             context?.Chapters ?? Array.Empty<TimelineChapter>(),
             context is null ? null
                 : legacyTimelineHits is null ? context.SearchPassage
@@ -771,8 +769,8 @@ internal sealed partial class RecordingsView : UserControl, IDisposable {
             // removes it rather than adding a second mark. With no match, the row itself is
             // toggled.
             var saved = (bookmarks ?? Array.Empty<TranscriptBookmark>())
-                .FirstOrDefault(draft => draft == transcriptRow
-                    || timeline.BookmarkRow(draft) == transcriptRow,
+                .FirstOrDefault(mark => mark == transcriptRow
+                    || timeline.BookmarkRow(mark) == transcriptRow,
                     transcriptRow);
             // The store returns the whole updated list, which replaces the field. On failure the
             // old list is kept.
@@ -1131,7 +1129,7 @@ internal sealed partial class RecordingsView : UserControl, IDisposable {
             // Fast path: with no recording waiting to open and the same rows in the same order,
             // existing list entries are updated in place instead of rebuilt. An open title edit
             // always takes this path, so the list under the editor is never replaced.
-            if (titleEdit is not null || (recordingToOpen is null && grid.Items.Count > 0
+            if (titleEdit is not null || (recordingToOpen is null && recordingList.Items.Count > 0
                 && refreshed.Count == rows.Count
                 && refreshed.Zip(rows).All(pair => pair.Item1.Shows(pair.Item2))))
             {
@@ -1195,7 +1193,7 @@ internal sealed partial class RecordingsView : UserControl, IDisposable {
             if (!titleReveals[path].IsRunning)
                 titleReveals.Remove(path);
 
-        var visible = grid.Items.OfType<ListBoxItem>().Select(entry => entry.Tag).OfType<Row>()
+        var visible = recordingList.Items.OfType<ListBoxItem>().Select(entry => entry.Tag).OfType<Row>()
             .ToDictionary(row => row.Item.Directory, row => row.Item.Title, StringComparer.OrdinalIgnoreCase);
         foreach (var row in refreshed)
         {
@@ -1353,15 +1351,15 @@ internal sealed partial class RecordingsView : UserControl, IDisposable {
         rebuildingRows = true;
         try
         {
-            grid.ItemsSource = items;
+            recordingList.ItemsSource = items;
             // The same recording is reselected by directory. Otherwise the first real row is
             // chosen, skipping day headings.
-            grid.SelectedItem = items.FirstOrDefault(entry => entry.Tag is Row row && SameDirectory(row.Item.Directory, selected))
+            recordingList.SelectedItem = items.FirstOrDefault(entry => entry.Tag is Row row && SameDirectory(row.Item.Directory, selected))
                 ?? items.FirstOrDefault(entry => entry.Tag is Row);
         }
         finally { rebuildingRows = false; }
-        if (selectDirectory is not null && grid.SelectedItem is object selectedItem)
-            grid.ScrollIntoView(selectedItem);
+        if (selectDirectory is not null && recordingList.SelectedItem is object selectedItem)
+            recordingList.ScrollIntoView(selectedItem);
         empty.Text = rows.Count == 0
             ? Localized.T("No recordings yet. A meeting recorded by hand or by itself shows up here, and so does a file you import.", "Ancora nessuna registrazione. Qui compaiono le riunioni registrate a mano o in automatico, e i file che importi.")
             : filtered.Count == 0
@@ -1476,12 +1474,12 @@ internal sealed partial class RecordingsView : UserControl, IDisposable {
             var menu = BuildTitleMenu(row, nameHost, name);
             // Put the row under the pointer before the menu opens so its actions always target that row.
             entry.ContextMenu = menu;
-            entry.ContextMenuOpening += (_, _) => grid.SelectedItem = entry;
+            entry.ContextMenuOpening += (_, _) => recordingList.SelectedItem = entry;
             actions.SetResourceReference(StyleProperty, "RecordingRowMenuButton");
             actions.Click += (_, _) =>
             {
                 // Select the row first, so the menu's actions target it.
-                grid.SelectedItem = entry;
+                recordingList.SelectedItem = entry;
                 menu.PlacementTarget = actions;
                 menu.Placement = PlacementMode.Custom;
                 menu.IsOpen = true;
@@ -1958,10 +1956,10 @@ internal sealed partial class RecordingsView : UserControl, IDisposable {
         if (!speakerLabels.Contains("me") || speakerLabels.Any(SpeakerLabels.IsProperName))
             ownSpeaker = null;
         (pane.file, pane.ownSpeaker) = (file, ownSpeaker!);
-        SavedTranscript saved1 = new(shownMarkdown, ownSpeaker, document, file.Names);
+        SavedTranscript transcriptToShow = new(shownMarkdown, ownSpeaker, document, file.Names);
         // While the transcript is awaited, the existing cards and note are left alone.
         if (awaitingTranscript)
-            return saved1;
+            return transcriptToShow;
 
         bool busy = runtime.ProcessingStatusFor(directory)?.IsBusy is true;
         // Holds everything a card is built from, including the raw saved JSON. When nothing
@@ -1970,7 +1968,7 @@ internal sealed partial class RecordingsView : UserControl, IDisposable {
         string signature = string.Join('\n', directory, busy, hasAudio, ownName, Localized.Current, meetingTitle,
                                        string.Join('|', file.Names.Select(pane.Describe)), saved);
         if (signature == speakersShown && speakers.Children.Count > 0)
-            return saved1;
+            return transcriptToShow;
 
         // Stopped first because the Listen buttons that could stop it are about to be discarded.
         player.StopExcerpt();
@@ -1978,15 +1976,15 @@ internal sealed partial class RecordingsView : UserControl, IDisposable {
         speakersShown = signature;
         pane.unassignedCall = SpeakerLabels.HasUnassignedCallTurns(speakerLabels, file.Names.ContainsKey("them"));
         // Filler lines are left out of the quotes. A voice whose every line is filler falls back
-        // to all its lines at 92, so lines is never empty and lines[0] at 131 holds.
-        ILookup<string, TranscriptSegment> others = TranscriptFillers.Without(document.Segments).Where(segment => segment.Speaker is not null).ToLookup(segment => segment.Speaker!);
+        // to all its lines, so lines is never empty and lines[0] below holds.
+        ILookup<string, TranscriptSegment> withoutFillers = TranscriptFillers.Without(document.Segments).Where(segment => segment.Speaker is not null).ToLookup(segment => segment.Speaker!);
         var groups = document.Segments.Where(segment => segment.Speaker is not null).GroupBy(segment => segment.Speaker!).ToArray();
         // False sorts before true and OrderBy is stable, so "me" comes first and the rest keep the
         // order in which they first spoke.
         foreach (var group in groups.OrderBy(group => group.Key != "me")) // you first
         {
             string label = group.Key;
-            TranscriptSegment[] lines = others.Contains(label) ? others[label].ToArray() : group.ToArray();
+            TranscriptSegment[] lines = withoutFillers.Contains(label) ? withoutFillers[label].ToArray() : group.ToArray();
             string? name = file.Names.GetValueOrDefault(label);
             bool isMe = label == "me";
             bool isThem = pane.IsUnassigned(label);
@@ -2006,9 +2004,7 @@ internal sealed partial class RecordingsView : UserControl, IDisposable {
             };
             heading.SetResourceReference(TextBlock.ForegroundProperty, "TelranexMuted");
 
-            var field = Ui.Field(isMe ? ownName : isThem ? Localized.T("Who was it?", "Chi era?") : Localized.T("Write a name", "Scrivi un nome"), 210, false);
-            Grid nameRow = field.Item1;
-            TextBox box = field.Item2;
+            (Grid nameRow, TextBox box) = Ui.Field(isMe ? ownName : isThem ? Localized.T("Who was it?", "Chi era?") : Localized.T("Write a name", "Scrivi un nome"), 210, false);
             box.Text = name ?? "";
             box.IsReadOnly = busy;
             // NaN is Auto, letting the box stretch across its star column next to the choices
@@ -2069,7 +2065,7 @@ internal sealed partial class RecordingsView : UserControl, IDisposable {
             };
 
             // The other choices: this voice is somebody else the meeting heard.
-            ContextMenu menu = (ContextMenu)choose.ContextMenu!;
+            ContextMenu menu = choose.ContextMenu!;
             if (otherLabels.Length > 0)
             {
                 menu.Items.Add(new MenuItem { Header = isThem ? Localized.T("These lines are of…", "Queste frasi sono di…") : Localized.T("This is actually…", "In realtà è…"), IsEnabled = false });
@@ -2103,7 +2099,7 @@ internal sealed partial class RecordingsView : UserControl, IDisposable {
             choose.Visibility = menu.Items.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
         }
 
-        return saved1;
+        return transcriptToShow;
     }
 
     private static Button SpeakerChoices(Grid field, bool busy)
@@ -2173,9 +2169,9 @@ internal sealed partial class RecordingsView : UserControl, IDisposable {
     /// </summary>
     private static readonly Regex SavedTurnHeading = new(@"^\*\*\[[0-9]+:[0-9]{2}(?::[0-9]{2})?\](?: [^\r\n]*?:)?\*\* ", RegexOptions.Multiline);
 
-    private void OnSettingsSaved(object? sender, EventArgs e) => RefreshTranscriptionProgress();
+    private void OnProgressClockTick(object? sender, EventArgs e) => RefreshTranscriptionProgress();
 
-    private void OnTimelineChanged(object? sender, EventArgs e)
+    private void OnReloadSoonTick(object? sender, EventArgs e)
     {
         // Any queued delayed reload is dropped because the work is done now. A hidden view only
         // refreshes its notices.
@@ -2319,7 +2315,7 @@ internal sealed partial class RecordingsView : UserControl, IDisposable {
             retranscribe.IsEnabled = move.IsEnabled && row.Item.HasAudio && idle;
             // This tooltip depends only on the model, not on the enabled state. ShowOnDisabled
             // makes it visible even when the item is greyed out.
-            retranscribe.ToolTip = view.runtime.IsLocalModelReady("parakeet") ? null : modelsMissing;
+            retranscribe.ToolTip = view.runtime.IsLocalModelReady(ModelCatalog.Parakeet) ? null : modelsMissing;
             regenerate.IsEnabled = move.IsEnabled && idle && MeetingNotices.CanRegenerateSummary(row.Item, view.runtime);
             // If summaries are switched off, that reason is shown ahead of a missing model.
             regenerate.ToolTip = !view.runtime.Settings.Summary.Enabled
@@ -2334,7 +2330,7 @@ internal sealed partial class RecordingsView : UserControl, IDisposable {
         internal async void OnRetranscribe(object sender, RoutedEventArgs args) {
             // A click while the transcription model is missing asks for the models instead of
             // starting a transcription.
-            if (!view.runtime.IsLocalModelReady("parakeet")) {
+            if (!view.runtime.IsLocalModelReady(ModelCatalog.Parakeet)) {
                 view.ModelsRequested?.Invoke(view, EventArgs.Empty);
                 return;
             }
@@ -2361,7 +2357,7 @@ internal sealed partial class RecordingsView : UserControl, IDisposable {
         public string directory = null!;
         public string markdown = null!;
         public string ownName = null!;
-        public SpeakerFile.Contents @file = null!;
+        public SpeakerFile.Contents file = null!;
         public string ownSpeaker = null!;
         public bool unassignedCall;
         public RecordingsView view = null!;
@@ -2397,14 +2393,14 @@ internal sealed partial class RecordingsView : UserControl, IDisposable {
             if (label == "me") {
                 return false;
             }
-            string shown = @file.Names.GetValueOrDefault(label) ?? SpeakerLabels.Display(label, null, false);
+            string shown = file.Names.GetValueOrDefault(label) ?? SpeakerLabels.Display(label, null, false);
             return shown == ownSpeaker;
         }
 
         internal string Describe(KeyValuePair<string, string> pair) {
             // Reads as label=name=source. The source is empty when the speaker file has none for
             // the label.
-            return $"{pair.Key}={pair.Value}={@file.Sources.GetValueOrDefault(pair.Key)}";
+            return $"{pair.Key}={pair.Value}={file.Sources.GetValueOrDefault(pair.Key)}";
         }
 
         internal bool IsUnassigned(string label) {
@@ -2413,7 +2409,7 @@ internal sealed partial class RecordingsView : UserControl, IDisposable {
         }
 
         internal string NameOf(string label) {
-            string? name = @file.Names.GetValueOrDefault(label);
+            string? name = file.Names.GetValueOrDefault(label);
             if (name != null) {
                 return name;
             }
@@ -2425,7 +2421,7 @@ internal sealed partial class RecordingsView : UserControl, IDisposable {
         internal string HeadingOf(string label) {
             // The Length check is needed because All is true for an empty string. Only a
             // non-empty, all-uppercase ASCII label without a stored name reads as "Speaker A".
-            if (label.Length > 0 && label.All(char.IsAsciiLetterUpper) && !@file.Names.ContainsKey(label)) {
+            if (label.Length > 0 && label.All(char.IsAsciiLetterUpper) && !file.Names.ContainsKey(label)) {
                 return Localized.T("Speaker " + label, "Persona " + label);
             }
             return NameOf(label);
