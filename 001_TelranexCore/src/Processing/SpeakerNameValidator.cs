@@ -28,11 +28,11 @@ public static class SpeakerNameValidator {
             string utterance = lines[index][(separator + 2)..], plain = TranscriptEvidence.Plain(utterance);
             // Only lines whose utterance contains the whole quote can attribute the identity.
             if (!TranscriptEvidence.ContainsWords(plain, evidence)) continue;
-            string line = lines[index][..separator];
-            if (IntroducesThemselves(plain, spokenName)) signers.Add(line);
+            string label = lines[index][..separator];
+            if (IntroducesThemselves(plain, spokenName)) signers.Add(label);
             else if (Addresses(utterance, name.Trim()) && index + 1 < lines.Length) {
                 int next = lines[index + 1].IndexOf(": ", StringComparison.Ordinal);
-                if (next > 0 && lines[index + 1][..next] != line) signers.Add(lines[index + 1][..next]);
+                if (next > 0 && lines[index + 1][..next] != label) signers.Add(lines[index + 1][..next]);
             }
         }
         // Exactly one distinct label must be supported, so a quote that points to two speakers is

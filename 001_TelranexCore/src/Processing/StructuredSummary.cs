@@ -73,11 +73,11 @@ namespace Telranex.Core.Processing
                     // The title is cleaned so it cannot add a second ": " separator. For example,
                     // "Budget: Q3." becomes "Budget, Q3", and with text "approved" the point reads
                     // "Budget, Q3: approved".
-                    string kind = e.TryGetProperty("title", out var t) ? t.GetString()?.Trim().TrimEnd(':', '.').Replace(": ", ", ") : null;
+                    string title = e.TryGetProperty("title", out var t) ? t.GetString()?.Trim().TrimEnd(':', '.').Replace(": ", ", ") : null;
                     string text = e.TryGetProperty("text", out var x) ? x.GetString()?.Trim() : null;
                     // An item with no text is dropped even if it has a title. An item with no
                     // title keeps its text alone.
-                    if (!string.IsNullOrEmpty(text)) points.Add(string.IsNullOrEmpty(kind) ? text : kind + ": " + text);
+                    if (!string.IsNullOrEmpty(text)) points.Add(string.IsNullOrEmpty(title) ? text : title + ": " + text);
                 }
             return points;
         }

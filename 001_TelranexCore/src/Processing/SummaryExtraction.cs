@@ -246,10 +246,10 @@ public static partial class SummaryExtraction
 			kinds.GetValueOrDefault(i + 1, "") is not ("explained" or "proposed" or "unsupported")).ToArray();
 		// What is explained is not a decision, but the reader still needs it: it becomes a
 		// key point, unless a key point already holds most of its words.
-		var hadTo = (facts.KeyPoints ?? []).ToList();
+		var keyPoints = (facts.KeyPoints ?? []).ToList();
 		// One word set per key point, so an explained decision is compared against every point
 		// already kept, including those added in this loop.
-		var had = hadTo.Select(point => TranscriptEvidence.Plain(point).Split(' ').ToHashSet()).ToList();
+		var keyPointWords = keyPoints.Select(point => TranscriptEvidence.Plain(point).Split(' ').ToHashSet()).ToList();
 		foreach (var decision in decisions.Where((_, i) => kinds.GetValueOrDefault(i + 1, "") == "explained"))
 		{
 			// Only words longer than three letters are compared, so articles and short function
@@ -258,19 +258,19 @@ public static partial class SummaryExtraction
 			if (words.Count == 0) continue;
 			// The decision is already covered when a key point holds at least 60% of its words,
 			// e.g. 3 of 5 words, since 3 >= 0.6 * 5.
-			if (!had.Any(other => words.Count(other.Contains) >= 0.6 * words.Count))
+			if (!keyPointWords.Any(other => words.Count(other.Contains) >= 0.6 * words.Count))
 			{
 				// The time is written into the text in brackets, because a key point has no time
 				// field of its own.
-				hadTo.Add(decision.Text.TrimEnd('.') + (decision.Time is null ? "." : $" [{decision.Time}]"));
-				had.Add(words);
+				keyPoints.Add(decision.Text.TrimEnd('.') + (decision.Time is null ? "." : $" [{decision.Time}]"));
+				keyPointWords.Add(words);
 			}
 		}
 
 		return facts with
 		{
 			Decisions = checkedDecisions,
-			KeyPoints = hadTo,
+			KeyPoints = keyPoints,
 			// A promise found in the words of the meeting stays only when it is read as one;
 			// a task the model found goes when it is only offered or not held up.
 			Actions = actions.Where((action, index) =>
@@ -368,13 +368,13 @@ public static partial class SummaryExtraction
 			var evidence = FindSpokenTime(decision.Quote, decision.Time);
 			// An item with no evidence is dropped. One found at another time is kept with the time
 			// where it was said.
-			if (evidence is not var (attribute, line)) continue;
+			if (evidence is not var (saidAt, line)) continue;
 			// Only the cited line, not the whole transcript, has to hold the decision's numbers.
 			decisions.Add(NumbersSaid(decision.Text, lines[line])
-				? decision with { Text = decision.Text.Trim(), Time = attribute }
+				? decision with { Text = decision.Text.Trim(), Time = saidAt }
 				// A decision has no text the reader can trust more than the quote:
 				// where the summary cannot read a number that is said, it says the speaker's.
-				: decision with { Text = $"«{decision.Quote!.Trim().TrimEnd('.', ',')}»", Time = attribute });
+				: decision with { Text = $"«{decision.Quote!.Trim().TrimEnd('.', ',')}»", Time = saidAt });
 		}
 
 		var actions = new List<SummaryAction>();
@@ -382,7 +382,7 @@ public static partial class SummaryExtraction
 		{
 			if (string.IsNullOrWhiteSpace(action.Task)) continue;
 			var evidence = FindSpokenTime(action.Quote, action.Time);
-			if (evidence is not var (attribute, line)) continue;
+			if (evidence is not var (saidAt, line)) continue;
 			// Unlike a decision, a task is not rewritten from its quote: a number not said on its
 			// line removes the whole task.
 			if (!NumbersSaid(action.Task, lines[line])) continue; // a task with a number not said on its line goes
@@ -395,7 +395,7 @@ public static partial class SummaryExtraction
 			var deadline = action.Deadline?.Trim() ?? "";
 			// The deadline is looked for only in what was said, without the time and speaker.
 			if (deadline.Length > 0 && !TranscriptEvidence.ContainsWords(spoken[line], TranscriptEvidence.Plain(deadline))) deadline = "";
-			actions.Add(action with { Owner = owner, Task = action.Task.Trim(), Deadline = deadline, Time = attribute });
+			actions.Add(action with { Owner = owner, Task = action.Task.Trim(), Deadline = deadline, Time = saidAt });
 		}
 
 		var open = (facts.OpenQuestions ?? []).Where(question => !string.IsNullOrWhiteSpace(question.Text)).Select(question =>

@@ -54,14 +54,13 @@ public static class VoiceFeatures
 
             for (var bin = 0; bin <= FftSize / 2; bin++)
             {
-                // Despite its name, hz holds the bin's frequency converted to mel, so every
-                // comparison below happens in mel.
-                var hz = Mel(bin * (double)SampleRate / FftSize);
-                if (hz <= left || hz >= right) continue;
+                // The bin's frequency converted to mel, so every comparison below happens in mel.
+                var mel = Mel(bin * (double)SampleRate / FftSize);
+                if (mel <= left || mel >= right) continue;
                 // Mel rises with frequency, so a band's bins are consecutive, and a start index
                 // plus a run of weights describes the band.
                 first = first < 0 ? bin : first;
-                weights.Add((float)(hz <= center ? (hz - left) / (center - left) : (right - hz) / (right - center)));
+                weights.Add((float)(mel <= center ? (mel - left) / (center - left) : (right - mel) / (right - center)));
             }
 
             // A band with no bin strictly inside it keeps no weights; its energy is then zero and

@@ -69,12 +69,12 @@ public static class VoiceGroups
         // Keeps every weight above zero, so the division by merged weight never divides by zero.
         var weight = prints.Select(print => Math.Max(double.Epsilon, print.Seconds)).ToArray();
         var live = Enumerable.Repeat(true, count).ToArray();
-        // Despite the name, this holds similarities, so larger means nearer.
-        var distance = new double[count, count];
+        // Larger means nearer.
+        var similarity = new double[count, count];
 
         for (var first = 0; first < count; first++)
             for (var second = first + 1; second < count; second++)
-                distance[first, second] = distance[second, first] =
+                similarity[first, second] = similarity[second, first] =
                     VoicePrint.Similarity(prints[first].Vector, prints[second].Vector);
 
         for (; ; )
@@ -88,7 +88,7 @@ public static class VoiceGroups
             for (var first = 0; first < count; first++)
                 if (live[first])
                     for (var second = first + 1; second < count; second++)
-                        if (live[second] && distance[first, second] >= best) (best, into, from) = (distance[first, second], first, second);
+                        if (live[second] && similarity[first, second] >= best) (best, into, from) = (similarity[first, second], first, second);
 
             if (into < 0) break;
 
@@ -103,8 +103,8 @@ public static class VoiceGroups
                 if (!live[index] || index == into) continue;
                 // Duration-weighted average linkage. If into has 3 s at 0.8 to index and from has
                 // 1 s at 0.4, the result is (3·0.8 + 1·0.4) / 4 = 0.7.
-                distance[index, into] = distance[into, index] =
-                    (weight[into] * distance[into, index] + weight[from] * distance[from, index]) / merged;
+                similarity[index, into] = similarity[into, index] =
+                    (weight[into] * similarity[into, index] + weight[from] * similarity[from, index]) / merged;
             }
 
             // This must come after the loop, which still needs the old weight of into.

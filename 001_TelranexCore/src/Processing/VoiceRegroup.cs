@@ -27,19 +27,19 @@ public static class VoiceRegroup
         var pieces = new List<VoicePiece>();
         for (var turn = 0; turn < turns.Count; turn++)
         {
-            var long_ = turns[turn].EndMs - turns[turn].StartMs;
+            var lengthMs = turns[turn].EndMs - turns[turn].StartMs;
             // Turns shorter than minimumMs get no pieces. When the turns are rebuilt, they take
             // the number of the nearest piece instead.
-            if (long_ < minimumMs) continue;
+            if (lengthMs < minimumMs) continue;
             // Bounds come from integer division of the running product, so the pieces tile the
             // turn with no gap and the last one ends exactly at EndMs. A 25000 ms turn with
             // maximumMs 10000 gives 3 pieces: 0–8333, 8333–16666 and 16666–25000.
-            var count = (int)Math.Ceiling((double)long_ / maximumMs);
+            var count = (int)Math.Ceiling((double)lengthMs / maximumMs);
             for (var piece = 0; piece < count; piece++)
             {
                 pieces.Add(new(new(
-                    turns[turn].StartMs + long_ * piece / count,
-                    turns[turn].StartMs + long_ * (piece + 1) / count), turn));
+                    turns[turn].StartMs + lengthMs * piece / count,
+                    turns[turn].StartMs + lengthMs * (piece + 1) / count), turn));
             }
         }
 
@@ -126,8 +126,8 @@ public static class VoiceRegroup
             for (var piece = 0; piece < known.Length; piece++)
             {
                 if (sure[piece]) continue;
-                var start = pieces[known[piece]].Turn;
-                var voice = turns[start].Voice;
+                var pieceTurn = pieces[known[piece]].Turn;
+                var voice = turns[pieceTurn].Voice;
                 var near = -1;
                 var gap = long.MaxValue;
                 foreach (var other in trusted)
@@ -149,10 +149,10 @@ public static class VoiceRegroup
                     continue;
                 }
                 // At least one piece is sure here, so `centres` is not empty.
-                var put = centres.MaxBy(center => VoicePrint.Similarity(center.Value.Vector, voiced[piece].Vector));
-                if (VoicePrint.Similarity(put.Value.Vector, voiced[piece].Vector) >= sameVoice)
+                var nearestCentre = centres.MaxBy(center => VoicePrint.Similarity(center.Value.Vector, voiced[piece].Vector));
+                if (VoicePrint.Similarity(nearestCentre.Value.Vector, voiced[piece].Vector) >= sameVoice)
                 {
-                    groups[piece] = put.Key;
+                    groups[piece] = nearestCentre.Key;
                     continue;
                 }
                 // Nothing close, and nothing to send it to: a voice of its own.
@@ -174,38 +174,38 @@ public static class VoiceRegroup
         var all = Enumerable.Range(0, known.Length).Where(index => defines[index]).GroupBy(index => groups[index])
                        .ToDictionary(group => group.Key, group => group.Sum(index => voiced[index].Seconds));
         // Only defining pieces count, both in a group's seconds and in this total.
-        var all_ = all.Values.Sum();
+        var totalSeconds = all.Values.Sum();
         var trustedGroups = all.Where(pair => preserveShortVoices
                                               || ((nothingSure || !unsure.Contains(pair.Key))
-                                                  && IsPerson(pair.Value, all_)))
+                                                  && IsPerson(pair.Value, totalSeconds)))
                                .Select(pair => pair.Key).ToHashSet();
         // `all` is never empty here, so one group is always kept and the folding below always has
         // a centre to go to.
         if (trustedGroups.Count == 0) trustedGroups.Add(all.MaxBy(pair => pair.Value).Key);
         // A kept group's centre is the average of its defining pieces.
-        var centres2 = trustedGroups.ToDictionary(group => group, group => VoicePrint.Average(
+        var keptCentres = trustedGroups.ToDictionary(group => group, group => VoicePrint.Average(
             Enumerable.Range(0, known.Length).Where(index => defines[index] && groups[index] == group).Select(index => voiced[index])));
         // The pieces of the other groups go to the most similar kept centre,
         // and no longer define it.
         foreach (var piece in Enumerable.Range(0, groups.Length).Where(index => !trustedGroups.Contains(groups[index])))
         {
-            groups[piece] = centres2.MaxBy(center => VoicePrint.Similarity(center.Value.Vector, voiced[piece].Vector)).Key;
+            groups[piece] = keptCentres.MaxBy(center => VoicePrint.Similarity(center.Value.Vector, voiced[piece].Vector)).Key;
             defines[piece] = false;
         }
 
         // Groups are numbered from 1, in the time order of their first piece.
-        var numbers_ = new Dictionary<int, int>();
+        var groupNumbers = new Dictionary<int, int>();
         var voiceOf = new int[known.Length];
         // Pieces with the same start keep their index order.
         foreach (var piece in Enumerable.Range(0, known.Length).OrderBy(index => pieces[known[index]].Range.StartMs))
-            voiceOf[piece] = numbers_.TryGetValue(groups[piece], out var number) ? number : numbers_[groups[piece]] = numbers_.Count + 1;
+            voiceOf[piece] = groupNumbers.TryGetValue(groups[piece], out var number) ? number : groupNumbers[groups[piece]] = groupNumbers.Count + 1;
 
         var piecesOf = Enumerable.Range(0, known.Length).ToLookup(index => pieces[known[index]].Turn);
         var rebuilt = new List<VoiceTurn>();
         var unprinted = new Dictionary<int, int>();
         var trustedSlots = trusted.Select(index => turns[pieces[known[index]].Turn].Voice).ToHashSet<int>();
         // Overlapping turns each count in full, so overlap adds to this total.
-        var speechSeconds_ = turns.Sum(turn => (turn.EndMs - turn.StartMs) / 1000.0);
+        var speechSeconds = turns.Sum(turn => (turn.EndMs - turn.StartMs) / 1000.0);
         // Turn voices without a trusted piece that took at least two turns and
         // said enough alone to be a person are kept as they are, under a
         // number of their own.
@@ -214,7 +214,7 @@ public static class VoiceRegroup
                                   .GroupBy(entry => entry.turn.Voice)
                                   .Where(slot => slot.Count() >= 2
                                                  && IsPerson(slot.Sum(entry => SoloMs(turns, new(new(entry.turn.StartMs, entry.turn.EndMs), entry.index))) / 1000.0,
-                                                             speechSeconds_))
+                                                             speechSeconds))
                                   .Select(slot => slot.Key).ToHashSet();
         for (var turn = 0; turn < turns.Count; turn++)
         {
@@ -225,8 +225,8 @@ public static class VoiceRegroup
                 rebuilt.Add(turns[turn] with { Voice = Unprinted(turns[turn].Voice) });
                 continue;
             }
-            var pieces_ = piecesOf[turn].OrderBy(piece => pieces[known[piece]].Range.StartMs).ToArray();
-            if (pieces_.Length == 0)
+            var turnPieces = piecesOf[turn].OrderBy(piece => pieces[known[piece]].Range.StartMs).ToArray();
+            if (turnPieces.Length == 0)
             {
                 rebuilt.Add(turns[turn] with { Voice = Approximate(turns[turn]) });
                 continue; // no piece of its own: the number of the nearest one
@@ -234,15 +234,15 @@ public static class VoiceRegroup
             // The turn is cut where the voice of its pieces changes; the last
             // part runs to the turn's end.
             var start = turns[turn].StartMs;
-            for (var piece = 0; piece < pieces_.Length; piece++)
+            for (var piece = 0; piece < turnPieces.Length; piece++)
             {
-                var last = piece + 1 == pieces_.Length;
+                var last = piece + 1 == turnPieces.Length;
                 // Consecutive pieces with the same number merge. A part ends where its last piece
                 // ends, so time not covered by a known piece falls to the next part.
-                if (!last && voiceOf[pieces_[piece + 1]] == voiceOf[pieces_[piece]]) continue;
+                if (!last && voiceOf[turnPieces[piece + 1]] == voiceOf[turnPieces[piece]]) continue;
                 var end = last ? turns[turn].EndMs
-                        : pieces[known[pieces_[piece]]].Range.EndMs;
-                rebuilt.Add(new(start, end, voiceOf[pieces_[piece]]));
+                        : pieces[known[turnPieces[piece]]].Range.EndMs;
+                rebuilt.Add(new(start, end, voiceOf[turnPieces[piece]]));
                 start = end;
             }
         }
@@ -253,11 +253,11 @@ public static class VoiceRegroup
         // The third set holds the kept unsure groups under their final numbers. When nothing was
         // sure, that is every kept group.
         return new VoiceRegrouping(rebuilt, printed.ToDictionary(pair => pair.Key, pair => pair.Value),
-                                   unsure.Intersect(trustedGroups).Select(group => numbers_[group]).ToHashSet());
+                                   unsure.Intersect(trustedGroups).Select(group => groupNumbers[group]).ToHashSet());
 
         // A turn voice kept without a print gets a number after all the
         // groups' numbers, the same one for each of its turns.
-        int Unprinted(int native) => unprinted.TryGetValue(native, out var number) ? number : unprinted[native] = numbers_.Count + unprinted.Count + 1;
+        int Unprinted(int native) => unprinted.TryGetValue(native, out var number) ? number : unprinted[native] = groupNumbers.Count + unprinted.Count + 1;
 
         // The number of the piece nearest a turn, pieces of the turn's own
         // voice first. With short voices preserved and no such piece, the
@@ -265,8 +265,8 @@ public static class VoiceRegroup
         int Approximate(VoiceTurn turn)
         {
             var voice = voiceOf[0];
-            var by = long.MaxValue;
-            var already = false;
+            var bestGap = long.MaxValue;
+            var ownVoiceFound = false;
             for (var piece = 0; piece < known.Length; piece++)
             {
                 var gap = Math.Max(0, Math.Max(pieces[known[piece]].Range.StartMs - turn.EndMs,
@@ -275,15 +275,15 @@ public static class VoiceRegroup
                 // A piece of the turn's own voice always beats one of another voice, however far
                 // away it is. Between pieces of the same kind, only a strictly smaller gap wins,
                 // so the earliest index wins ties.
-                if (same == already ? gap >= by : !same) continue;
+                if (same == ownVoiceFound ? gap >= bestGap : !same) continue;
                 voice = voiceOf[piece];
-                already = same;
-                by = gap;
+                ownVoiceFound = same;
+                bestGap = gap;
             }
 
             // With short voices preserved, a turn with no piece of its own voice gets a number
             // after the group numbers instead of a neighbour's.
-            return preserveShortVoices && !already ? Unprinted(turn.Voice) : voice;
+            return preserveShortVoices && !ownVoiceFound ? Unprinted(turn.Voice) : voice;
         }
     }
 }

@@ -30,13 +30,13 @@ public static partial class Patterns
     /// Simple whitespace pattern for tokenization.
     /// </summary>
     [GeneratedRegex(@"\s+", RegexOptions.CultureInvariant)]
-    public static partial Regex WhitespacePattern2();
+    public static partial Regex WhitespacePattern();
     
     /// <summary>
-    /// Edge case patterns for text processing.
+    /// A whole word that is only a filler sound (hmm, uh, eh, mhm).
     /// </summary>
     [GeneratedRegex(@"^(?:h*m+h*m*|u+h*m*|e+h+m*|a+h+a*|o+h+|h+u+h+|h+m+|e{3,}|a{3,}|o{3,}|u{2,}|m+h+m+)$")]
-    public static partial Regex EdgCasePattern();
+    public static partial Regex FillerSoundPattern();
     
     /// <summary>
     /// Windows reserved names pattern for file names.
