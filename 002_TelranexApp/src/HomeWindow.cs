@@ -473,7 +473,7 @@ sealed class HomeWindow : Window
         }
         // The settings view is created the first time it is opened and then kept; the recordings
         // view exists from the start.
-        drawerContent.Content = next == Panel.Settings ? (object)settingsView! : recordings;
+        drawerContent.Content = next == Panel.Settings ? settingsView! : recordings;
         // The search belongs to the files: outside of them it would only keep showing
         // an active filter while there is nothing to filter.
         recordings.SearchBar.Visibility = next == Panel.Recordings ? Visibility.Visible : Visibility.Collapsed;
@@ -506,8 +506,7 @@ sealed class HomeWindow : Window
         record.IsEnabled = recordingProblem is null && !operationPending;
         record.ToolTip = recordingProblem ?? "Start recording (Ctrl+R)".Loc("Inizia registrazione (Ctrl+R)");
         record.Visibility = recording ? Visibility.Collapsed : Visibility.Visible;
-        var recordingControls = recording ? Visibility.Visible : Visibility.Collapsed;
-        pause.Visibility = time.Visibility = stop.Visibility = recordingControls;
+        pause.Visibility = time.Visibility = stop.Visibility = recording ? Visibility.Visible : Visibility.Collapsed;
         stop.IsEnabled = pause.IsEnabled = !operationPending;
         var importProblem = recording || showcaseState is not null ? null : runtime.ImportProblem();
         import.IsEnabled = !recording && importProblem is null;

@@ -482,8 +482,7 @@ internal sealed class LocalSpeechWorker : IAsyncDisposable
     internal static IReadOnlyList<double> FrameLoudness(string path, CancellationToken token)
     {
         using var reader = new WaveFileReader(path);
-        var format = reader.WaveFormat;
-        if (format is not { SampleRate: 16000, Channels: 1, BitsPerSample: 16 })
+        if (reader.WaveFormat is not { SampleRate: 16000, Channels: 1, BitsPerSample: 16 })
         {
             throw new InvalidDataException("Expected 16 kHz mono PCM16 audio.");
         }
@@ -515,8 +514,7 @@ internal sealed class LocalSpeechWorker : IAsyncDisposable
     static float[] ReadRange(string path, long fromMs, long toMs)
     {
         using var reader = new WaveFileReader(path);
-        var format = reader.WaveFormat;
-        if (format is not { SampleRate: 16000, Channels: 1, BitsPerSample: 16 })
+        if (reader.WaveFormat is not { SampleRate: 16000, Channels: 1, BitsPerSample: 16 })
         {
             throw new InvalidDataException("Expected 16 kHz mono PCM16 audio.");
         }

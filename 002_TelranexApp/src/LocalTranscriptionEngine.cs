@@ -12,7 +12,7 @@ namespace Telranex.App;
 /// </summary>
 public sealed class LocalTranscriptionEngine : ITranscriptionEngine, IRecordingSpeakerEngine
 {
-    public string Name => "parakeet";
+    public string Name => ModelCatalog.Parakeet;
     ModelManager models;
     string languagePin;
     internal bool TellsVoicesApart => SpeakerTurnDetector.Available(models);
@@ -114,7 +114,7 @@ public sealed class LocalTranscriptionEngine : ITranscriptionEngine, IRecordingS
         // before either track contributes a voice.
         heard.Clear();
         var segments = new List<TranscriptSegment>();
-        var turns = TellsVoicesApart;
+        var detectsTurns = TellsVoicesApart;
 
         async Task<IReadOnlyList<TranscriptSegment>> TrackAsync(string path, string side, int offset,
             double start, double share, bool identify, double voicesShare = 1)
@@ -129,8 +129,6 @@ public sealed class LocalTranscriptionEngine : ITranscriptionEngine, IRecordingS
 
         if (audio.BothSides)
         {
-            var microphoneMs = 0d;
-            double systemMs = 0;
             var microphoneShare = 0d;
 
             // Progress is shared out only when both tracks can be measured and their total is
@@ -141,11 +139,9 @@ public sealed class LocalTranscriptionEngine : ITranscriptionEngine, IRecordingS
                 await WorkMsAsync(audio.System, cancellationToken).ConfigureAwait(false) is double measuredSystemMs &&
                 measuredMicrophoneMs + measuredSystemMs > 0)
             {
-                microphoneMs = measuredMicrophoneMs;
-                systemMs = measuredSystemMs;
                 // For example, 30000 ms of microphone speech and 90000 ms of system speech give
                 // the microphone a share of 0.25.
-                microphoneShare = microphoneMs / (microphoneMs + systemMs);
+                microphoneShare = measuredMicrophoneMs / (measuredMicrophoneMs + measuredSystemMs);
             }
             else
                 reportProgress = null;
@@ -153,7 +149,7 @@ public sealed class LocalTranscriptionEngine : ITranscriptionEngine, IRecordingS
             // first pass. Its voice is printed later, either from the call-side branch or from the
             // re-run below.
             var mine = await TrackAsync(audio.Microphone, "me", audio.MicrophoneOffsetMs,
-                0, microphoneShare, identify: !turns);
+                0, microphoneShare, identify: !detectsTurns);
             if (reportProgress != null)
             {
                 cancellationToken.ThrowIfCancellationRequested();
@@ -166,14 +162,14 @@ public sealed class LocalTranscriptionEngine : ITranscriptionEngine, IRecordingS
             // With no words on the system track, the microphone alone is re-clustered. Its
             // recognized words are passed back in so they are not decoded again, and the speaker
             // progress uses the full 0..1 span.
-            if (turns && theirs.Count == 0 && mine.Count > 0)
+            if (detectsTurns && theirs.Count == 0 && mine.Count > 0)
             {
                 segments.Clear();
                 segments.AddRange(await TranscribeFileAsync(audio.Microphone, "me", audio.MicrophoneOffsetMs,
                     identifySpeakers: true, recognized: mine, cancellationToken, null,
                     reportSpeakers: SpeakerProgress(0, 1)));
             }
-            else if (turns && theirs.Count > 0 && mine.Count > 0)
+            else if (detectsTurns && theirs.Count > 0 && mine.Count > 0)
             {
                 // The microphone voice is printed under the label of its first segment. That print
                 // takes the last 5% of speaker progress, following the 95% given to the call side.
@@ -231,9 +227,8 @@ public sealed class LocalTranscriptionEngine : ITranscriptionEngine, IRecordingS
     {
         // A non-null result, even an empty one, is passed on as already recognized, and only the
         // track from verifiedMs on is decoded. Null happens only when there is no checkpoint.
-        var words = checkpoint?.Segments.Where(segment => (segment.Speaker == "me") == (side == "me")
+        return checkpoint?.Segments.Where(segment => (segment.Speaker == "me") == (side == "me")
             && segment.StartMs < verifiedMs).ToArray();
-        return words;
     }
 
     async Task<IReadOnlyList<TranscriptSegment>> RecognizeFileAsync(string source, string side, int offsetMs,
@@ -334,7 +329,7 @@ public sealed class LocalTranscriptionEngine : ITranscriptionEngine, IRecordingS
                 // The detector always runs over the whole track, 0 to Count * 20 ms, whatever
                 // block is being kept.
                 var reply = await LocalSpeechWorker.RecognizeAsync(models.RuntimeDirectory, modelPath, models.Gpu,
-                    new(wave, 0, loudness.Count * 20L, null, false, threads, detector), token).ConfigureAwait(false);
+                    new(wave, 0, loudness.Count * (long)SpeechActivity.FrameMs, null, false, threads, detector), token).ConfigureAwait(false);
                 var proposed = (reply.Segments ?? [])
                     .Select(row => new SpeechRange(row.StartMs, row.EndMs)).ToArray();
                 return SpeechActivity.Shape(proposed, loudness, maximumMs);
@@ -398,7 +393,7 @@ public sealed class LocalTranscriptionEngine : ITranscriptionEngine, IRecordingS
         long decodedMs = 0;
         // Each loudness frame covers 20 ms, so 500 frames give a 10000 ms track end. The voice
         // detector call and the short-range context use the same clock.
-        var trackEndMs = loudness.Count * 20L;
+        var trackEndMs = loudness.Count * (long)SpeechActivity.FrameMs;
         for (var index = 0; index < ranges.Count; index++)
         {
             var range = ranges[index];
@@ -529,12 +524,12 @@ public sealed class LocalTranscriptionEngine : ITranscriptionEngine, IRecordingS
         // requested device, and every other argument passes through unchanged.
         ProcessStartInfo Start(string device)
         {
-            var process = new ProcessStartInfo(cli);
-            process.ArgumentList.Add("--threads");
-            process.ArgumentList.Add(ComputeBudget.BatchThreads.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            var start = new ProcessStartInfo(cli);
+            start.ArgumentList.Add("--threads");
+            start.ArgumentList.Add(ComputeBudget.BatchThreads.ToString(System.Globalization.CultureInfo.InvariantCulture));
             for (var index = 0; index < listed.Length; index++)
-                process.ArgumentList.Add(index > 0 && listed[index - 1] == "--backend" ? device : listed[index]);
-            return process;
+                start.ArgumentList.Add(index > 0 && listed[index - 1] == "--backend" ? device : listed[index]);
+            return start;
         }
         try { return await LocalProcess.RunAsync(Start(backend), cancellationToken).ConfigureAwait(false); }
         catch (ProcessingFailure exception) when (backend == "auto" && !cancellationToken.IsCancellationRequested)

@@ -503,7 +503,7 @@ internal sealed partial class MarkdownPreview : RichTextBox
             {
                 // Group 2 holds the speaker name. A name is only drawn when it differs from the
                 // previous turn's speaker, so consecutive turns by the same person show it once.
-                var speaker = match.Groups[2] is { Success: true } generated ? generated.Value : null;
+                var speaker = match.Groups[2] is { Success: true } speakerGroup ? speakerGroup.Value : null;
                 if (speaker != null && speaker != transcriptSpeaker)
                     inlines.InsertBefore(name, SpeakerRun(speaker, speaker == ownSpeaker, true));
                 else if (name.NextInline is Run after) after.Text = after.Text.TrimStart();
@@ -706,7 +706,7 @@ internal sealed partial class MarkdownPreview : RichTextBox
     static Paragraph Paragraph(Markdig.Syntax.Inlines.ContainerInline inline, Action<TimeSpan> playTimestamp = null)
     {
         var paragraph = new Paragraph { FontFamily = BodyFont, Margin = new Thickness(0, 0, 0, 8),
-            LineHeight = TranscriptScrollGutter };
+            LineHeight = 20 };
         AddInlines(paragraph.Inlines, inline, playTimestamp);
         return paragraph;
     }

@@ -46,7 +46,7 @@ internal sealed class ModelDownloadStrip : StackPanel
             {
                 var progressBar = new ProgressBar { Height = 4, Maximum = 100, Margin = new(0, 4, 0, 0) };
                 AutomationProperties.SetName(progressBar, Localized.T($"Download progress for {text}", $"Avanzamento del download di {text}"));
-                var status = Ui.Status("", "TextFillColorSecondaryBrush");
+                var status = Ui.Status("", Ui.Secondary);
                 status.TextWrapping = TextWrapping.Wrap;
                 var panel = new StackPanel { Margin = new(0, 0, 0, 6) };
                 panel.Children.Add(status);

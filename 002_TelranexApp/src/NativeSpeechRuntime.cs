@@ -58,7 +58,7 @@ internal sealed class NativeSpeechRuntime : IDisposable
                 // place. The dependency search flag lets the runtime's own backend libraries load
                 // from that same directory.
                 NativeLibrary.SetDllImportResolver(typeof(NativeSpeechRuntime).Assembly,
-                    (name, assembly, _) => name == "telranex-transcribe"
+                    (name, assembly, _) => name == Native.Library
                         ? NativeLibrary.Load(Path.Combine(runtimeDirectory, "transcribe.dll"),
                             assembly, DllImportSearchPath.UseDllDirectoryForDependencies)
                         : nint.Zero);

@@ -315,7 +315,7 @@ internal sealed class NotificationBell : Button
             text.Children.Add(name);
         }
         var body = new TextBlock { Text = notice.Text, FontSize = 13, TextWrapping = TextWrapping.Wrap };
-        body.SetResourceReference(TextBlock.ForegroundProperty, notice.Tone == Ui.Tone.Critical ? "TelranexRecordText" : "TelranexInk");
+        body.SetResourceReference(TextBlock.ForegroundProperty, notice.Tone == Ui.Tone.Critical ? Ui.Critical : "TelranexInk");
         text.Children.Add(body);
 
         if (notice.Action is { } verb)

@@ -30,7 +30,7 @@ sealed class SetupForm {
   readonly TextBlock configProblem = Ui.Status("", "TelranexInk");
   readonly CheckBox launch = Ui.Switch(Localized.T("Start when you sign in", "Avvia all'accesso"));
 
-  readonly TextBlock micStatus = Ui.Status("", "TextFillColorSecondaryBrush");
+  readonly TextBlock micStatus = Ui.Status("", Ui.Secondary);
   readonly Button micSettings;
   readonly Border? microphoneIssue;
   readonly TextBlock microphoneIssueText = Ui.Detail("");
@@ -204,8 +204,7 @@ sealed class SetupForm {
     view.Children.Add(AutoRecordSection);
 
     var analyticsRow = Ui.Row(analytics, Ui.Title(Localized.T("Send usage statistics", "Invia statistiche d'uso")), Ui.Detail(Localized.T("Feature usage with a random installation identifier; no meeting content.", "Uso delle funzioni con un identificativo casuale dell'installazione; nessun contenuto delle riunioni.")));
-    var analyticsView = Ui.Box(analyticsRow);
-    AnalyticsSection = analyticsView;
+    AnalyticsSection = Ui.Box(analyticsRow);
 
     Wire();
     // Settings events refresh every view; download progress matters only where model boxes exist,
@@ -240,7 +239,7 @@ sealed class SetupForm {
   /// One model: what it does, what it needs, and whether this computer has it.
   /// </summary>
   FrameworkElement ModelBox(string model, string detail) {
-    var status = Ui.Status("", "TextFillColorSecondaryBrush");
+    var status = Ui.Status("", Ui.Secondary);
     var download = Ui.Button(Localized.T("Download model", "Scarica modello"), () => {
       _ = DownloadAsync(model);
     });
@@ -266,7 +265,7 @@ sealed class SetupForm {
     var downloadName = ModelDownloadStrip.ModelName(model);
     AutomationProperties.SetName(bar, Localized.T(
           "Download progress for " + downloadName, "Avanzamento del download di " + downloadName));
-    var text = Ui.Status("", "TextFillColorSecondaryBrush");
+    var text = Ui.Status("", Ui.Secondary);
     text.Margin = new Thickness(0, 4, 0, 0);
     var panel = new DockPanel { Visibility = Visibility.Collapsed };
     DockPanel.SetDock(bar, Dock.Top);

@@ -237,7 +237,7 @@ internal static class Ui
     /// </summary>
     internal static (Border Banner, TextBlock Text, System.Windows.Controls.Button Action) Banner(Tone tone, bool action = false)
     {
-        var text = Status("", tone == Tone.Critical ? "TelranexRecordText" : "TelranexWarnForeground");
+        var text = Status("", tone == Tone.Critical ? Critical : "TelranexWarnForeground");
         text.FontSize = 13;
         text.VerticalAlignment = VerticalAlignment.Center;
         var button = new System.Windows.Controls.Button { Margin = new Thickness(12, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
