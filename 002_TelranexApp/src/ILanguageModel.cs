@@ -1,5 +1,6 @@
 using System.Threading;
 using System.Threading.Tasks;
+using Telranex.Core.Processing;
 
 namespace Telranex.App;
 
@@ -24,5 +25,5 @@ public interface ILanguageModel
         AskAsync(system, prompt, cancellationToken);
 
     // How many characters one part of the input may hold.
-    public int PartCharacters => 40000;
+    public int PartCharacters => SummaryChunker.LocalBudget;
 }

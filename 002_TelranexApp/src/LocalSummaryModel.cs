@@ -29,7 +29,7 @@ public sealed class LocalSummaryModel(ModelManager models) : ILanguageModel, IAs
     string DataDirectory => Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(models.ModelDirectory))!;
 
     /// <summary>The 9B model only once this computer has measured it without rejecting it, the backend is automatic and the model is downloaded; otherwise the 4B model.</summary>
-    internal string ModelInUse => SummaryModelChoice.Load(DataDirectory) is { Model: "qwen3.5-9b", HourSeconds: { }, Rejected: false } chosen && models.SummaryGpu.Backend == "auto" && models.IsReady("qwen3.5-9b") ? "qwen3.5-9b" : "qwen3.5-4b";
+    internal string ModelInUse => SummaryModelChoice.Load(DataDirectory) is { Model: ModelCatalog.SummaryLarge, HourSeconds: { }, Rejected: false } && models.SummaryGpu.Backend == "auto" && models.IsReady(ModelCatalog.SummaryLarge) ? ModelCatalog.SummaryLarge : ModelCatalog.Summary;
 
     (int Context, int Part) Reading(string model) => SummaryModelChoice.Reading(model, SummaryModelChoice.Load(DataDirectory)?.DedicatedMegabytes ?? 0);
 
@@ -41,7 +41,7 @@ public sealed class LocalSummaryModel(ModelManager models) : ILanguageModel, IAs
     /// <summary>Chooses the model for the graphics card's dedicated memory (given by the caller or read here). A changed memory size chooses again. A 9B choice is prepared and measured once; the 4B model is downloaded whenever the chosen model is not ready.</summary>
     internal async Task ChooseForThisComputerAsync(CancellationToken cancellationToken, long? dedicatedMegabytes = null) {
         // Without the server runtime nothing can run, so neither model is downloaded.
-        if (!models.HasRuntime("qwen3.5-4b")) return;
+        if (!models.HasRuntime(ModelCatalog.Summary)) return;
         await selection.WaitAsync(cancellationToken).ConfigureAwait(false);
         try {
             preparing = true;
@@ -52,7 +52,7 @@ public sealed class LocalSummaryModel(ModelManager models) : ILanguageModel, IAs
             // belonged to another card.
             if (existing is null || existing.DedicatedMegabytes != memory)
                 SummaryModelChoice.Save(DataDirectory, existing = new SummaryModelChoice(SummaryModelChoice.For(memory), memory, HourSeconds: null, Rejected: false));
-            if (existing is { Model: "qwen3.5-9b", Rejected: false } && models.SummaryGpu.Backend == "auto") await PrepareLargeModelAsync(existing, cancellationToken).ConfigureAwait(false);
+            if (existing is { Model: ModelCatalog.SummaryLarge, Rejected: false } && models.SummaryGpu.Backend == "auto") await PrepareLargeModelAsync(existing, cancellationToken).ConfigureAwait(false);
             // Runs after the 9B preparation so that a rejected, failed or unmeasured 9B still
             // leaves a ready 4B model.
             if (!Ready) await EnsureSmallModelAsync(cancellationToken).ConfigureAwait(false);
@@ -67,29 +67,29 @@ public sealed class LocalSummaryModel(ModelManager models) : ILanguageModel, IAs
         // A separate lock keeps preparation and the CPU fallback from downloading the 4B model
         // twice at once.
         await smallModelDownload.WaitAsync(token).ConfigureAwait(false);
-        try { if (!models.IsReady("qwen3.5-4b")) await models.EnsureReadyAsync("qwen3.5-4b", token).ConfigureAwait(false); } finally { smallModelDownload.Release(); }
+        try { if (!models.IsReady(ModelCatalog.Summary)) await models.EnsureReadyAsync(ModelCatalog.Summary, token).ConfigureAwait(false); } finally { smallModelDownload.Release(); }
     }
 
     async Task PrepareLargeModelAsync(SummaryModelChoice choice, CancellationToken token) {
-        if (ModelInUse == "qwen3.5-9b") return;
+        if (ModelInUse == ModelCatalog.SummaryLarge) return;
         try {
             if (await LiteModeProbe.HasUsableSummaryGpuAsync(models.SummaryServerPath, token).ConfigureAwait(false) == false) return;
-            if (!models.IsReady("qwen3.5-9b")) await models.EnsureReadyAsync("qwen3.5-9b", token).ConfigureAwait(false);
+            if (!models.IsReady(ModelCatalog.SummaryLarge)) await models.EnsureReadyAsync(ModelCatalog.SummaryLarge, token).ConfigureAwait(false);
             // Checked after the download because it can take long enough for the backend setting
             // to change; a choice already measured is never measured again.
             if (choice.HourSeconds is not null || models.SummaryGpu.Backend != "auto") return;
             const string System = "Answer in one short sentence.";
             // 120 repetitions of the sentence give a long prompt so prefill speed is measured over
             // real work, with a short question keeping generation brief.
-            string small = string.Join(' ', Enumerable.Repeat("The team reviewed the plan for the next quarter and agreed on the priorities for each group.", 120)) + "\n\nWhat was reviewed?";
-            (string _, (double Prefill, double Generation)? speed) = await AskLeasedAsync(System, small, null, token, benchmark: true).ConfigureAwait(false);
+            string benchmarkPrompt = string.Join(' ', Enumerable.Repeat("The team reviewed the plan for the next quarter and agreed on the priorities for each group.", 120)) + "\n\nWhat was reviewed?";
+            (string _, (double Prefill, double Generation)? speed) = await AskLeasedAsync(System, benchmarkPrompt, null, token, benchmark: true).ConfigureAwait(false);
             // No speed means the reply carried no usable timings; the choice stays unmeasured and
             // may be measured on a later run.
             if (speed is not { } measured) return;
             double seconds = SummaryModelChoice.SecondsForAnHour(measured.Prefill, measured.Generation);
             // Above 120 seconds for an hour of material the 9B model is rejected, and ModelInUse
             // keeps choosing the 4B model.
-            SummaryModelChoice.Save(DataDirectory, choice with { HourSeconds = seconds, Rejected = seconds > 120 });
+            SummaryModelChoice.Save(DataDirectory, choice with { HourSeconds = seconds, Rejected = seconds > SummaryModelChoice.HourLimitSeconds });
         } catch (Exception failure) when (IsPreparationFailure(failure, token)) { }
     }
 
@@ -99,7 +99,7 @@ public sealed class LocalSummaryModel(ModelManager models) : ILanguageModel, IAs
     /// </summary>
     internal static bool IsPreparationFailure(Exception exception, CancellationToken token) => exception is ProcessingFailure or HttpRequestException or IOException or InvalidDataException or InvalidOperationException or UnauthorizedAccessException || exception is OperationCanceledException && !token.IsCancellationRequested;
 
-    internal string? ReadinessProblem => Ready ? null : models.HasRuntime("qwen3.5-4b")
+    internal string? ReadinessProblem => Ready ? null : models.HasRuntime(ModelCatalog.Summary)
         ? Localized.T("The local summary model is not downloaded. Download it in Settings › Summaries, then try again.", "Il modello locale per i riassunti non è scaricato. Scaricalo da Impostazioni › Riassunti, poi riprova.")
         : Localized.T("The local summary engine is missing. Reinstall Telranex, then try again.", "Manca il motore locale per i riassunti. Reinstalla Telranex, poi riprova.");
 
@@ -134,11 +134,11 @@ public sealed class LocalSummaryModel(ModelManager models) : ILanguageModel, IAs
                 if (benchmark && backend != "auto") return ("", null);
                 // Outside the automatic backend only the 4B model runs, so a CPU fallback never
                 // loads the 9B model.
-                string model = benchmark ? "qwen3.5-9b" : backend == "auto" ? ModelInUse : "qwen3.5-4b";
+                string model = benchmark ? ModelCatalog.SummaryLarge : backend == "auto" ? ModelInUse : ModelCatalog.Summary;
                 // A card is marked failed here before the retry only while the 9B model is in use;
                 // otherwise it is marked only after the CPU run answers.
-                if (suspect is not null && ModelInUse == "qwen3.5-9b") models.SummaryGpu.MarkFailed(suspect);
-                if (suspect is not null && !models.IsReady("qwen3.5-4b")) {
+                if (suspect is not null && ModelInUse == ModelCatalog.SummaryLarge) models.SummaryGpu.MarkFailed(suspect);
+                if (suspect is not null && !models.IsReady(ModelCatalog.Summary)) {
                     try { await EnsureSmallModelAsync(token).ConfigureAwait(false); } catch (Exception failure) when (IsPreparationFailure(failure, token)) {
                         throw new ProcessingFailure(FailureKind.Permanent, Localized.T("Couldn’t download the fallback summary model. Retry in Settings › Summaries.", "Impossibile scaricare il modello alternativo per i riassunti. Riprova in Impostazioni › Riassunti."), failure);
                     }

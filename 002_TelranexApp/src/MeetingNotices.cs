@@ -52,7 +52,6 @@ internal static class MeetingNotices
         var busy = status?.IsBusy ?? false;
         var directory = item.Directory;
         var finishable = CanFinish(item, runtime);
-        const Ui.Tone caution = Ui.Tone.Warning;
         string? message = null;
         string? label = null;
         Action? action = null;
@@ -121,15 +120,8 @@ internal static class MeetingNotices
         // While other work runs, the buttons that would start another run wait for it instead
         // of colliding with it.
         var key = directory + "|" + message;
-        var text = message;
-        var tone = caution;
-        var heading = item.Title;
-        var folder = directory;
-        var button = label;
-        var act = busy ? null : action;
-        var memory = remembered;
-        return new AppNotice(key, text, tone, heading, folder, button, act,
-            memory is null ? null : () => dismiss(memory.Value.File, memory.Value.Dismissed));
+        return new AppNotice(key, message, Ui.Tone.Warning, item.Title, directory, label, busy ? null : action,
+            remembered is null ? null : () => dismiss(remembered.Value.File, remembered.Value.Dismissed));
     }
 
     internal static bool IsActiveProcessing(ProcessingStatus? status) =>

@@ -222,7 +222,7 @@ internal sealed class MonitoredApps : Controls.StackPanel
     {
         if (IsExecutablePath(process) && File.Exists(process))
             return process;
-        const string Registry = @"Software\Microsoft\Windows\CurrentVersion\App Paths";
+        const string AppPathsKey = @"Software\Microsoft\Windows\CurrentVersion\App Paths";
         // The per-user registration is checked before the machine-wide one, so a user install
         // wins.
         foreach (var hive in new[] { "HKEY_CURRENT_USER", "HKEY_LOCAL_MACHINE" })
@@ -231,7 +231,7 @@ internal sealed class MonitoredApps : Controls.StackPanel
             {
                 // The default value of the App Paths key holds the executable path; it is still
                 // checked to exist.
-                if (Microsoft.Win32.Registry.GetValue($@"{hive}\{Registry}\{name}.exe", null, null) is string path
+                if (Microsoft.Win32.Registry.GetValue($@"{hive}\{AppPathsKey}\{name}.exe", null, null) is string path
                     && IsExecutablePath(path) && File.Exists(path))
                     return path;
             }

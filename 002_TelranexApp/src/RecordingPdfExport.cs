@@ -13,7 +13,7 @@ using List = System.Windows.Documents.List;
 using WpfSection = System.Windows.Documents.Section;
 using Table = System.Windows.Documents.Table;
 using WpfFontStyles = System.Windows.FontStyles;
-using Paragraphs = System.Windows.Documents.Paragraph;
+using WpfParagraph = System.Windows.Documents.Paragraph;
 using Underline = MigraDocCore.DocumentObjectModel.Underline;
 
 namespace Telranex.App;
@@ -94,7 +94,7 @@ internal static class RecordingPdfExport
         {
             switch (block)
             {
-                case Paragraphs paragraph:
+                case WpfParagraph paragraph:
                 {
                     Paragraph output = target.AddParagraph();
                     double size = BodySize;
@@ -139,7 +139,7 @@ internal static class RecordingPdfExport
                             for (int i = 0; i < row.Cells.Count; i++)
                             {
                                 if (i > 0) output.AddText("  |  ");
-                                foreach (Paragraphs cell in row.Cells[i].Blocks.OfType<Paragraphs>())
+                                foreach (WpfParagraph cell in row.Cells[i].Blocks.OfType<WpfParagraph>())
                                     AppendInlines(output.Elements, cell.Inlines, WordLimit(indent, BodySize));
                             }
                         }
@@ -222,7 +222,7 @@ internal static class RecordingPdfExport
         encoder.Save(png); png.Position = 0;
         using XImage image = XImage.FromStream(() => png);
         var headline = new XFont(FontName, 12, XFontStyle.Bold);
-        var footerFont = new XFont(FontName, 10, XFontStyle.Bold);
+        var kindFont = new XFont(FontName, 10, XFontStyle.Bold);
         var muted = new XFont(FontName, 9);
         XSolidBrush ink = new XSolidBrush(XColor.FromArgb(19, 29, 52)), accent = new XSolidBrush(Accent), dim = new XSolidBrush(Muted);
         var rule = new XPen(Rule, .75);
@@ -234,7 +234,7 @@ internal static class RecordingPdfExport
             double width = page.Width.Point - Margin * 2;
             canvas.DrawImage(image, Margin, 35, 22, 22);
             canvas.DrawString("Telranex", headline, ink, new XRect(82, 35, width - 30, 22), XStringFormats.CenterLeft);
-            canvas.DrawString(kind, footerFont, accent, new XRect(Margin, 35, width, 22), XStringFormats.CenterRight);
+            canvas.DrawString(kind, kindFont, accent, new XRect(Margin, 35, width, 22), XStringFormats.CenterRight);
             canvas.DrawLine(rule, Margin, 67, Margin + width, 67);
             double bottom = page.Height.Point - 53;
             canvas.DrawLine(rule, Margin, bottom, Margin + width, bottom);

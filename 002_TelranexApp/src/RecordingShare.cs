@@ -57,7 +57,7 @@ internal static class RecordingShare {
             string link = RecordingMail.Link(subject, body);
             // A margin under the 32 767-character limit leaves room for the shell's own handling
             // of the link.
-            if (link.Length > 30000) {
+            if (link.Length > RecordingMail.MaxLink) {
                 // The platform refuses URLs beyond 32 767 characters, and it
                 // refuses them silently — the mail app simply stays closed.
                 // So the words travel through the clipboard instead, and the

@@ -109,15 +109,15 @@ static class RecordingSpeakers
 		}
 		// Reinforcement waits until every voice has been matched, so averaging one print cannot
 		// shift the matches of the others in the same block.
-		foreach ((string Label, VoicePrint Print) day in confirmed)
-			Hear(day.Label, day.Print);
-		foreach ((string, VoicePrint) instance in fresh)
+		foreach ((string Label, VoicePrint Print) confirmedVoice in confirmed)
+			Hear(confirmedVoice.Label, confirmedVoice.Print);
+		foreach ((string Label, VoicePrint Print) newVoice in fresh)
 		{
 			// Numbers follow the count of voices held, which includes "me" if it is present, so a
 			// new label depends on what the map holds.
 			string label = SpeakerLabels.Numbered("them", voices.Count);
-			labels[instance.Item1] = label;
-			voices.Add(label, instance.Item2);
+			labels[newVoice.Label] = label;
+			voices.Add(label, newVoice.Print);
 		}
 		return [.. labelled.Select(segment => segment with
 		{
@@ -153,31 +153,26 @@ static class RecordingSpeakers
 			int left = -1, right = -1;
 			// Each pass merges only the single most similar pair at or above 0.45, then rescans,
 			// since averaging changes the merged print's similarity to the rest.
-			for (int left1 = 0; left1 < all.Count; left1++)
-				for (int right1 = left1 + 1; right1 < all.Count; right1++)
+			for (int first = 0; first < all.Count; first++)
+				for (int second = first + 1; second < all.Count; second++)
 				{
-					double sim = VoicePrint.Similarity(all[left1].Value.Vector, all[right1].Value.Vector);
+					double sim = VoicePrint.Similarity(all[first].Value.Vector, all[second].Value.Vector);
 					if (sim >= best)
 					{
-						(int, int, double) cand = (left1, right1, sim);
-						left = cand.Item1; right = cand.Item2; best = cand.Item3;
+						left = first; right = second; best = sim;
 					}
 				}
 			if (left < 0) break;
 			// The longer-spoken voice survives the merge so its id and turns stay as the anchor;
 			// the shorter one is folded into it.
 			if (all[left].Value.Seconds < all[right].Value.Seconds)
-			{
-				int tmp = right;
-				right = left;
-				left = tmp;
-			}
+				(left, right) = (right, left);
 			merged[all[right].Key] = all[left].Key;
 			all[left] = new(all[left].Key, VoicePrint.Average([all[left].Value, all[right].Value]));
 			all.RemoveAt(right);
 		}
-		double all_seconds = all.Sum(pair => pair.Value.Seconds);
-		KeyValuePair<string, VoicePrint>[] people = [.. all.Where(pair => VoiceRegroup.IsPerson(pair.Value.Seconds, all_seconds))];
+		double allSeconds = all.Sum(pair => pair.Value.Seconds);
+		KeyValuePair<string, VoicePrint>[] people = [.. all.Where(pair => VoiceRegroup.IsPerson(pair.Value.Seconds, allSeconds))];
 		// With no voice counted as a person there is nobody to fold the small voices into, so the
 		// recording is left unchanged.
 		if (people.Length == 0) return (segments, voices);

@@ -706,7 +706,7 @@ internal sealed partial class RecordingsView : UserControl, IDisposable {
             var line = bookmark is { } anchor ? timeline?.BookmarkRow(anchor) : null;
 
             if (turnsMarkdown is not null)
-                turns.ShowPosition(moment, scrollIntoView: true, openRun: true, line);
+                turns.ShowPosition(moment, scrollIntoView: true, jump: true, line);
             else
                 transcript.RevealTimestamp(moment, line);
         }

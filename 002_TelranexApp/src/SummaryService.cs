@@ -290,7 +290,7 @@ public sealed class SummaryService
 
         // Merge runs before the overview, so a missing or rejected overview still leaves a
         // complete report.
-        var facts2 = SummaryExtraction.Merge(parts);
+        var report = SummaryExtraction.Merge(parts);
 
         // A meeting of more than one chunk gets an overview written from every
         // part's context and key points. It is checked against the whole transcript
@@ -315,17 +315,17 @@ public sealed class SummaryService
             if (overview is not null)
                 if (overview.Context is { Length: > 0 }
                     && SummaryExtraction.Checked(overview, string.Concat(chunks), above) is { Context: { Length: > 0 } } presented)
-                    facts2 = facts2 with
+                    report = report with
                     {
                         Context = presented.Context,
-                        KeyPoints = presented.KeyPoints is { Count: > 0 } points ? points : facts2.KeyPoints,
-                        Takeaway = presented.Takeaway is { Length: > 0 } moral ? moral : facts2.Takeaway
+                        KeyPoints = presented.KeyPoints is { Count: > 0 } points ? points : report.KeyPoints,
+                        Takeaway = presented.Takeaway is { Length: > 0 } moral ? moral : report.Takeaway
                     };
         }
 
         // Every decision, task and open question is judged against the transcript
         // lines it cites.
-        var second = SummaryExtraction.SecondLookInput(facts2, string.Concat(chunks));
+        var second = SummaryExtraction.SecondLookInput(report, string.Concat(chunks));
         // When SecondLookInput returns null there is nothing to judge, so no request is made and
         // the facts are kept as they are.
         if (second is not null
@@ -357,10 +357,10 @@ public sealed class SummaryService
                        "properties":{"n":{"type":"integer"},"why":{"type":"string"},
                          "kind":{"type":"string","enum":["decided","explained","proposed","committed","offered","open","running","answered","unsupported"]}}}}}}
                     """).ConfigureAwait(false) is var verified)
-            facts2 = SummaryExtraction.WithSecondLook(facts2, verified.Text);
+            report = SummaryExtraction.WithSecondLook(report, verified.Text);
 
         // last is never null here, because every chunk ran at least one request, or the method
         // threw. The answer's other fields come from the latest request.
-        return last! with { Text = SummaryExtraction.Render(facts2, language) };
+        return last! with { Text = SummaryExtraction.Render(report, language) };
     }
 }

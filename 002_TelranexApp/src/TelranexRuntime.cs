@@ -295,7 +295,7 @@ public sealed class TelranexRuntime : IAsyncDisposable
 
     /// <summary>What summaries still need, as words that follow "Telranex needs"; null when nothing, as with summaries off.</summary>
     public string? SummaryModelProblem() => !Settings.Summary.Enabled || SummaryModelReady ? null
-        : !models.HasRuntime("qwen3.5-4b") ? Localized.T("its summary engine, which is missing from this installation", "il motore dei riassunti, assente da questa installazione")
+        : !models.HasRuntime(ModelCatalog.Summary) ? Localized.T("its summary engine, which is missing from this installation", "il motore dei riassunti, assente da questa installazione")
         : Localized.T("the summary model", "il modello per i riassunti");
 
     // Windows and the outside

@@ -348,23 +348,23 @@ internal sealed partial class TimelineContext
     private static IEnumerable<TimelineChapter> ReadTopics(string? markdown)
     {
         if (markdown is null) yield break;
-        var many = false;
-        var clean = false;
+        var topicsHeading = false;
+        var describedTopics = false;
         var section = new List<TimelineChapter>();
         foreach (var line in markdown.Split('\n').Select(l => l.Trim()))
         {
             if (line.StartsWith('#'))
             {
                 // A renamed topics heading abandons its old chapters.
-                if (many || clean)
+                if (topicsHeading || describedTopics)
                     foreach (var chapter in section)
                         yield return chapter;
                 section.Clear();
                 var heading = line.TrimStart('#', ' ').TrimEnd(':').ToLowerInvariant();
                 // Headings compare lower-case with trailing colons removed, so "## Topics:"
                 // counts.
-                many = heading is "topics" or "themen" or "thèmes" or "sujets" or "argomenti" or "tópicos" or "temas" or "chapters" or "capitoli";
-                clean = false;
+                topicsHeading = heading is "topics" or "themen" or "thèmes" or "sujets" or "argomenti" or "tópicos" or "temas" or "chapters" or "capitoli";
+                describedTopics = false;
                 continue;
             }
             var match = TopicRow().Match(line);
@@ -374,11 +374,11 @@ internal sealed partial class TimelineContext
             if (title.Length == 0) continue;
             // Adopted caption-start times carry no prose. A timestamped title
             // with an additional description is its topic, even when singular.
-            clean |= match.Groups["title"].Value.StartsWith("**", StringComparison.Ordinal)
+            describedTopics |= match.Groups["title"].Value.StartsWith("**", StringComparison.Ordinal)
                 && match.Groups["description"].Success;
             section.Add(new(Milliseconds(match.Groups["time"].Value), title));
         }
-        if (many || clean)
+        if (topicsHeading || describedTopics)
             foreach (var chapter in section)
                 yield return chapter;
     }

@@ -145,9 +145,9 @@ internal sealed class TranscriptTurnsView : ListBox
     /// <summary>
     /// Marks the turn spoken at <paramref name="moment"/> (the bookmarked <paramref name="line"/>,
     /// when given and shown). <paramref name="scrollIntoView"/> brings it into sight if it is out
-    /// of it; <paramref name="openRun"/> moves the view to it even when in sight, a third of the way down.
+    /// of it; <paramref name="jump"/> moves the view to it even when in sight, a third of the way down.
     /// </summary>
-    internal void ShowPosition(TimeSpan moment, bool scrollIntoView = true, bool openRun = false, TranscriptBookmark? line = null)
+    internal void ShowPosition(TimeSpan moment, bool scrollIntoView = true, bool jump = false, TranscriptBookmark? line = null)
     {
         var ms = (long)moment.TotalMilliseconds;
         var turn = line is null ? null : turns.FirstOrDefault(each => each.Bookmark == line);
@@ -159,8 +159,8 @@ internal sealed class TranscriptTurnsView : ListBox
             current = turn;
             if (turn is not null) turn.IsCurrent = true;
         }
-        if (turn is null || !IsVisible || !(scrollIntoView || openRun)) return;
-        Reveal(turn, openRun);
+        if (turn is null || !IsVisible || !(scrollIntoView || jump)) return;
+        Reveal(turn, jump);
     }
 
     void Reveal(TranscriptTurn turn, bool jump)

@@ -91,9 +91,9 @@ internal static class UninstallCleanup
         DirectoryInfo? recovery = null;
         // Walks the install tree and moves each session folder out whole; its contents are not
         // searched further.
-        Dry(installRoot);
+        Rescue(installRoot);
 
-        void Dry(DirectoryInfo directory)
+        void Rescue(DirectoryInfo directory)
         {
             if (!directory.Exists || IsLink(directory)) return;
             if (directory.FullName != installRoot.FullName
@@ -114,7 +114,7 @@ internal static class UninstallCleanup
             }
 
             foreach (var child in directory.GetDirectories())
-                Try(() => Dry(child));
+                Try(() => Rescue(child));
         }
     }
 

@@ -28,7 +28,7 @@ internal static class VoicePrinter
     /// ms is 128,000.
     /// </summary>
     internal const int MinimumMs = 800, MaximumMs = 8000;
-    private const int SamplesPerMs = 16, Dimensions = 80;
+    private const int SamplesPerMs = 16, Dimensions = VoiceFeatures.Bands;
 
     /// <summary>Whether a voice-print model is present.</summary>
     internal static bool Available(ModelManager models) => models.VoicePrintPath is not null;
@@ -68,7 +68,7 @@ internal static class VoicePrinter
             if (frames == 0) continue;
             using var outputs = session.Run([NamedOnnxValue.CreateFromTensor(input,
                 new DenseTensor<float>(features, [1, frames, Dimensions]))]);
-            var vector = ((NamedOnnxValue)outputs.First()).AsEnumerable<float>().ToArray();
+            var vector = outputs.First().AsEnumerable<float>().ToArray();
             // A vector holding NaN or infinity gets no print.
             if (!vector.All(float.IsFinite)) continue;
             results[index] = Convert.ToBase64String(MemoryMarshal.AsBytes(vector.AsSpan()));
