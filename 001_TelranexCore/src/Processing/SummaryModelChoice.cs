@@ -32,14 +32,14 @@ public sealed record SummaryModelChoice(
     /// Exactly 10000 megabytes already selects the 9B model.
     /// </summary>
     public static string For(long dedicatedMegabytes) =>
-        dedicatedMegabytes >= LargeModelMegabytes ? "qwen3.5-9b" : "qwen3.5-4b";
+        dedicatedMegabytes >= LargeModelMegabytes ? ModelCatalog.SummaryLarge : ModelCatalog.Summary;
 
     /// <summary>
     /// Only the 9B model on enough memory gets the larger chunk and merge sizes; the 9B name with
     /// less memory falls back to the 4B sizes.
     /// </summary>
     public static (int ChunkSeconds, int MergeGroup) Reading(string model, long dedicatedMegabytes) =>
-        model == "qwen3.5-9b" && dedicatedMegabytes >= LargeModelMegabytes ? (49152, 110000) : (24576, 40000);
+        model == ModelCatalog.SummaryLarge && dedicatedMegabytes >= LargeModelMegabytes ? (49152, 110000) : (24576, 40000);
 
     /// <summary>
     /// Fixed budget per hour of audio: 15000 tokens read and 1200 written. At 500 read and 20
